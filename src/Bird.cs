@@ -1,0 +1,949 @@
+using HarmonyLib;
+using System;
+using System.Linq;
+using System.Reflection.Emit;
+using UnityEngine;
+
+namespace TheDeadRemain
+{
+	internal sealed class Bird
+	{
+		internal BirdState State;
+
+		internal BirdView View;
+
+		internal float Delay;
+
+		internal Vector3 Pos;
+
+		internal float Yaw;
+
+		private float yawRate;
+
+		private float speed;
+
+		private float vy;
+
+		private float pitch;
+
+		private float roll;
+
+		private float stateTime;
+
+		private float nextGround = 0f;
+
+		private float groundY = NoGround;
+
+		private readonly float radiusOffset;
+
+		private readonly float heightOffset;
+
+		private readonly float speedFactor;
+
+		private readonly float bobPhase;
+
+		private readonly float bobRate;
+
+		private readonly float breathePhase;
+
+		private readonly float breatheRate;
+
+		private readonly float noiseSeed;
+
+		private readonly float sizeJitter;
+
+		private readonly float animJitter;
+
+		private const float Gravity = 9.81f;
+
+		private const float CruiseSpeed = 8f;
+
+		private const float ArriveSpeed = 11f;
+
+		private const float GlideSpeed = 9.5f;
+
+		private const float ApproachSpeed = 6.5f;
+
+		private const float TouchdownSpeed = 1f;
+
+		private const float ScatterSpeed = 10f;
+
+		private const float LeaveSpeed = 11f;
+
+		private const float ApproachRadius = 4.5f;
+
+		private const float ApproachAngle = 0.75f;
+
+		private const float ApproachHeight = 2.2f;
+
+		private const float Clearance = 6f;
+
+		private const float TreeAllowance = 20f;
+
+		private const float MaxArriveDistance = 400f;
+
+		private const float FlarePitch = 38f;
+
+		private const float PeckSeconds = 0.38f;
+
+		private const float HopSeconds = 0.32f;
+
+		private const float HopHeight = 0.18f;
+
+		private const float NoGround = -10000f;
+
+		private float flapLeft;
+
+		private bool flapping = true;
+
+		private float animSpeed = 1f;
+
+		private float nextDescent;
+
+		private int segment;
+
+		private float pathU;
+
+		private float startSpeed;
+
+		private Vector3 pathCenter;
+
+		private float a0;
+
+		private float aA;
+
+		private float r0;
+
+		private float rA;
+
+		private float y0;
+
+		private float yA;
+
+		private Vector3 b0;
+
+		private Vector3 b1;
+
+		private Vector3 b2;
+
+		private Vector3 b3;
+
+		private float flare;
+
+		internal Vector3 Spot;
+
+		private float feedLeft;
+
+		private float nextLook;
+
+		private float lookYaw;
+
+		private float nextPeck;
+
+		private float peckTime = -1f;
+
+		private float hopTime = -1f;
+
+		private Vector3 hopFrom;
+
+		private Vector3 hopTo;
+
+		private Vector3 target;
+
+		private float scatterWide;
+
+		private Vector3 leaveDir;
+
+		private float leaveY;
+
+		internal bool IsDown
+		{
+			get
+			{
+				return State == BirdState.Descending || State == BirdState.Feeding;
+			}
+		}
+
+		internal Bird(Flock flock)
+		{
+			radiusOffset = flock.Range(-4f, 4f);
+			heightOffset = flock.Range(-4f, 4f);
+			speedFactor = flock.Range(0.9f, 1.1f);
+			bobPhase = flock.Range(0f, 6.283f);
+			bobRate = 6.283f / flock.Range(9f, 16f);
+			breathePhase = flock.Range(0f, 6.283f);
+			breatheRate = 6.283f / flock.Range(11f, 19f);
+			noiseSeed = flock.Range(0f, 100f);
+			sizeJitter = flock.Range(0.92f, 1.08f);
+			animJitter = flock.Range(0.9f, 1.12f);
+			flapLeft = flock.Range(0.2f, 2f);
+		}
+
+		private void SetState(BirdState state)
+		{
+			State = state;
+			stateTime = 0f;
+		}
+
+		internal void PlaceOnCircle(Flock flock, float angle)
+		{
+			Vector3 circleCentre = flock.CircleCentre;
+			float num = CircleRadius(flock);
+			Pos = new Vector3(circleCentre.x + Mathf.Cos(angle) * num, CircleY(flock), circleCentre.z + Mathf.Sin(angle) * num);
+			Yaw = TangentYaw(flock, angle);
+			speed = 8f * speedFactor;
+			vy = 0f;
+			// Starts already turning at the steady circle rate, so a bird placed on the circle
+			// does not wobble on the first frame.
+			yawRate = (0f - (float)flock.Dir) * (speed / num) * 57.29578f;
+			SetState(BirdState.Circling);
+			nextDescent = flock.Range(2f, 20f);
+		}
+
+		internal bool PlaceLanded(Flock flock, float angle)
+		{
+			float num = flock.LandingRadius();
+			Vector3 center = flock.Center;
+			if (!flock.FindSpot(this, new Vector3(center.x + Mathf.Cos(angle) * num, center.y, center.z + Mathf.Sin(angle) * num), out var spot))
+			{
+				return false;
+			}
+			Spot = spot;
+			Pos = spot;
+			Yaw = YawTo(Spot, center) + flock.Range(-60f, 60f);
+			Land(flock);
+			feedLeft = flock.Range(2f, 15f);
+			return true;
+		}
+
+		internal void BeginArriving(Flock flock)
+		{
+			Vector3 center = flock.Center;
+			float num = flock.ArrivalBearing + flock.Range(-0.7f, 0.7f);
+			float distance = flock.Range(90f, 120f);
+			float height = center.y + flock.BaseHeight + flock.Range(6f, 16f);
+			Pos = ArrivalPoint(center, num, distance, height);
+			if (!BirdFlocks.Unseen(Pos))
+			{
+				Vector3 vector = ArrivalPoint(center, num + 3.1415927f, distance, height);
+				if (BirdFlocks.Unseen(vector))
+				{
+					Pos = vector;
+				}
+				else
+				{
+					float num2 = DistancePastView(center, num, distance);
+					float num3 = DistancePastView(center, num + 3.1415927f, distance);
+					if (num3 < num2)
+					{
+						num += 3.1415927f;
+						num2 = num3;
+					}
+					// Neither bearing is out of view, so the bird starts on the bearing whose
+					// unseen crossing is nearer. The distance is capped at MaxArriveDistance
+					// (400).
+					Pos = ArrivalPoint(center, num, Mathf.Min(num2, 400f), height);
+				}
+			}
+			Yaw = YawTo(Pos, center);
+			speed = 11f * speedFactor;
+			vy = 0f;
+			yawRate = 0f;
+			SetState(BirdState.Arriving);
+		}
+
+		private static Vector3 ArrivalPoint(Vector3 c, float bearing, float distance, float height)
+		{
+			Vector3 result = new Vector3(c.x + Mathf.Cos(bearing) * distance, height, c.z + Mathf.Sin(bearing) * distance);
+			// Arrival point is lifted to at least Clearance + TreeAllowance (6+8) above solid
+			// height. This matters when the start point is far out, where terrain may be high.
+			result.y = Mathf.Max(result.y, SolidHeight(result) + 6f + 8f);
+			return result;
+		}
+
+		private static float DistancePastView(Vector3 c, float bearing, float distance)
+		{
+			Vector3 cameraPos = BirdFlocks.CameraPos;
+			float num = cameraPos.x - c.x;
+			float num2 = cameraPos.z - c.z;
+			float num3 = num * Mathf.Cos(bearing) + num2 * Mathf.Sin(bearing);
+			// Perpendicular distance² from the camera to the bearing ray. If it is at least
+			// UnseenDistance², the ray never enters the view radius and the distance is kept.
+			float num4 = num * num + num2 * num2 - num3 * num3;
+			float unseenDistance = BirdFlocks.UnseenDistance;
+			if (num4 >= unseenDistance * unseenDistance)
+			{
+				return distance;
+			}
+			// Distance along the ray to where it leaves the view circle, plus a 1 m margin. It is
+			// never less than the requested distance.
+			return Mathf.Max(distance, num3 + Mathf.Sqrt(unseenDistance * unseenDistance - num4) + 1f);
+		}
+
+		internal void Update(Flock flock, float dt)
+		{
+			stateTime += dt;
+			switch (State)
+			{
+			default:
+				return;
+			case BirdState.Waiting:
+				Delay -= dt;
+				if (Delay <= 0f)
+				{
+					BeginArriving(flock);
+				}
+				return;
+			case BirdState.Arriving:
+				UpdateArriving(flock, dt);
+				break;
+			case BirdState.Circling:
+				UpdateCircling(flock, dt);
+				break;
+			case BirdState.Descending:
+				UpdateDescending(flock, dt);
+				break;
+			case BirdState.Feeding:
+				UpdateFeeding(flock, dt);
+				return;
+			case BirdState.Ascending:
+				UpdateAscending(flock, dt);
+				break;
+			case BirdState.Scatter:
+				UpdateScatter(flock, dt);
+				break;
+			case BirdState.Leaving:
+				UpdateLeaving(flock, dt);
+				break;
+			}
+			// Feeding birds have their pose set directly in ApplyView, so flight orientation is
+			// skipped for them.
+			if (State != BirdState.Feeding)
+			{
+				Orient(flock, dt);
+			}
+		}
+
+		internal void ApplyView(Flock flock)
+		{
+			if (!(View == null))
+			{
+				View.SetScale(TdrConfig.BirdScale.Value * sizeJitter);
+				if (State == BirdState.Feeding)
+				{
+					View.SetLanded(value: true);
+					Vector3 position = Spot;
+					if (hopTime >= 0f)
+					{
+						float num = Mathf.Clamp01(hopTime / 0.32f);
+						// Parabolic arc peaks at 0.72·0.25 = 0.18 m (HopHeight) at mid-hop.
+						position = Vector3.Lerp(hopFrom, hopTo, num) + Vector3.up * (0.72f * num * (1f - num));
+					}
+					float x = ((peckTime >= 0f) ? (Mathf.Sin(Mathf.Clamp01(peckTime / 0.38f) * (float)Math.PI) * 30f) : 0f);
+					View.T.SetPositionAndRotation(position, Quaternion.Euler(x, Yaw, 0f));
+				}
+				else
+				{
+					View.SetLanded(value: false);
+					View.T.SetPositionAndRotation(Pos, Quaternion.Euler(pitch, Yaw, roll));
+					View.SetFlapping(flapping);
+					View.SetAnimSpeed(animSpeed * animJitter);
+				}
+			}
+		}
+
+		private void UpdateArriving(Flock flock, float dt)
+		{
+			FlyCircle(flock, 11f * speedFactor, 3f, 3f, 3f, dt);
+			Flap(flock, vy > 1.2f, dt);
+			animSpeed = 1f;
+			Vector3 vector = Pos - flock.CircleCentre;
+			vector.y = 0f;
+			if (Mathf.Abs(vector.magnitude - CircleRadius(flock)) < 5f && Mathf.Abs(Pos.y - FlightY(flock)) < 5f)
+			{
+				SetState(BirdState.Circling);
+				nextDescent = flock.Range(6f, 20f);
+			}
+		}
+
+		private void UpdateCircling(Flock flock, float dt)
+		{
+			FlyCircle(flock, 8f * speedFactor, 3f, 3f, 2.5f, dt);
+			Flap(flock, vy > 1.2f, dt);
+			animSpeed = 1f;
+			nextDescent -= dt;
+			if (!(nextDescent > 0f))
+			{
+				if (flock.MayDescend() && TryStartDescent(flock))
+				{
+					return;
+				}
+				nextDescent = flock.Range(3f, 9f);
+			}
+		}
+
+		private void UpdateAscending(Flock flock, float dt)
+		{
+			float climbMax = ((stateTime < 0.4f) ? 2f : 3.5f);
+			FlyCircle(flock, 8f * speedFactor, climbMax, 4.5f, 1.5f, dt);
+			Flap(flock, force: true, dt);
+			animSpeed = ((stateTime < 1.5f) ? 1.25f : 1f);
+			if (!(stateTime <= 2f) && !(Mathf.Abs(Pos.y - FlightY(flock)) >= 2.5f))
+			{
+				SetState(BirdState.Circling);
+				animSpeed = 1f;
+				nextDescent = flock.Range(6f, 20f);
+			}
+		}
+
+		private void FlyCircle(Flock flock, float cruise, float accel, float climbMax, float sinkMax, float dt)
+		{
+			SampleGround(dt);
+			Vector3 circleCentre = flock.CircleCentre;
+			float num = CircleRadius(flock);
+			float targetY = FlightY(flock);
+			Vector3 vector = Pos - circleCentre;
+			vector.y = 0f;
+			float magnitude = vector.magnitude;
+			Vector3 vector2 = ((magnitude > 0.01f) ? (vector / magnitude) : Vector3.right);
+			Vector3 vector3 = ((flock.Dir > 0) ? new Vector3(0f - vector2.z, 0f, vector2.x) : new Vector3(vector2.z, 0f, 0f - vector2.x));
+			// Radial correction steers inward when outside the radius and outward when inside, up
+			// to 1.5× the tangent. For example, 9 m out gives a 1.5 pull, with the bird at about
+			// 56° toward the centre.
+			float num2 = Mathf.Clamp((magnitude - num) / 6f, -1.5f, 1.5f);
+			Vector3 desired = vector3 - vector2 * num2;
+			float num3 = 1f - Mathf.Clamp01(Mathf.Abs(magnitude - num) / 12f);
+			// Feed-forward yaw rate is v/r in °/s for a steady circle. It fades to 0 when the bird
+			// is 12 m or more off the radius, so the steering term dominates while joining. r is
+			// floored at 3 to bound the rate.
+			float feedForward = (0f - (float)flock.Dir) * (speed / Mathf.Max(magnitude, 3f)) * 57.29578f * num3;
+			SteerHeading(desired, feedForward, dt);
+			speed = Mathf.MoveTowards(speed, cruise, accel * dt);
+			SteerClimb(targetY, climbMax, sinkMax, dt);
+			Integrate(dt);
+		}
+
+		private float CircleRadius(Flock flock)
+		{
+			// Radius breathes ±1.5 m and widens by 0.6·BaseRadius+4 at full alarm. It is never
+			// less than 3 + flock size, so large flocks do not pile onto the centre.
+			return Mathf.Max(flock.BaseRadius + radiusOffset + 1.5f * Mathf.Sin(flock.Clock * breatheRate + breathePhase) + flock.AlarmBlend * (flock.BaseRadius * 0.6f + 4f), 3f + flock.Size);
+		}
+
+		private float CircleY(Flock flock)
+		{
+			return flock.Center.y + flock.BaseHeight + heightOffset + 1.8f * Mathf.Sin(flock.Clock * bobRate + bobPhase) + flock.AlarmBlend * 10f;
+		}
+
+		private float FlightY(Flock flock)
+		{
+			// Flight height stays at least Clearance (6 m) above the last sampled solid height.
+			// groundY is NoGround until sampled, so it has no effect then.
+			return Mathf.Max(CircleY(flock), groundY + 6f);
+		}
+
+		private static float TangentYaw(Flock flock, float angle)
+		{
+			Vector3 normalized = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+			Vector3 vector = ((flock.Dir > 0) ? new Vector3(0f - normalized.z, 0f, normalized.x) : new Vector3(normalized.z, 0f, 0f - normalized.x));
+			return Mathf.Atan2(vector.x, vector.z) * 57.29578f;
+		}
+
+		private bool TryStartDescent(Flock flock)
+		{
+			Vector3 center = flock.Center;
+			Vector3 vector = Pos - center;
+			vector.y = 0f;
+			float num = Mathf.Max(vector.magnitude, 3f);
+			float num2 = Mathf.Atan2(vector.z, vector.x);
+			float dir = flock.Dir;
+			float num3 = Mathf.Max(0f, Pos.y - (center.y + 2.2f));
+			// Spiral sweep angle grows with height above the approach height: π·(0.8 + h/22). For
+			// example, h=22 gives 1.8π ≈ 5.65 rad. It is clamped to 135°–396° so that high birds
+			// circle more before landing.
+			float num4 = Mathf.Clamp((float)Math.PI * (0.8f + num3 / 22f), 2.3561945f, 6.911504f);
+			for (int i = 0; i < 6; i++)
+			{
+				float num5 = num4 * flock.Range(0.8f, 1.25f);
+				// The landing spot sits ApproachAngle (0.75 rad) further round than the spiral's
+				// end. This leaves room for the Bézier segment to curve in.
+				float num6 = num2 + dir * (num5 + 0.75f);
+				float num7 = flock.LandingRadius();
+				Vector3 candidate = new Vector3(center.x + Mathf.Cos(num6) * num7, center.y, center.z + Mathf.Sin(num6) * num7);
+				if (flock.FindSpot(this, candidate, out var spot))
+				{
+					pathCenter = center;
+					a0 = num2;
+					r0 = num;
+					y0 = Pos.y;
+					aA = num2 + dir * num5;
+					rA = num7 + 4.5f;
+					yA = spot.y + 2.2f;
+					// If the ground under the spiral's end is within 1 m of the approach height,
+					// the end is raised to 1.5 m above that ground so the spiral does not clip
+					// terrain.
+					if (flock.GroundAt(new Vector3(center.x + Mathf.Cos(aA) * rA, center.y, center.z + Mathf.Sin(aA) * rA), out var ground) && ground.y > yA - 1f)
+					{
+						yA = ground.y + 1.5f;
+					}
+					// Touchdown target is TouchdownDrop below the spot. TakeOff uses the same
+					// offset, so landing and takeoff start from the same height.
+					Vector3 vector2 = spot - Vector3.up * flock.TouchdownDrop;
+					Vector3 vector3 = SpiralPoint(1f);
+					Vector3 d = new Vector3(Mathf.Cos(aA), 0f, Mathf.Sin(aA));
+					Vector3 d2 = ((dir > 0f) ? new Vector3(0f - d.z, 0f, d.x) : new Vector3(d.z, 0f, 0f - d.x));
+					Vector3 vector4 = vector2 - vector3;
+					vector4.y = 0f;
+					float num8 = Mathf.Max(vector4.magnitude, 1f);
+					b0 = vector3;
+					// b1 lies on the tangent at the spiral end, so the Bézier starts in the bird's
+					// current flight direction. The 0.45 and 0.3 fractions of the horizontal gap
+					// shape the curve.
+					b1 = vector3 + d2 * (num8 * 0.45f);
+					Vector3 vector5 = vector2 - b1;
+					vector5.y = 0f;
+					vector5 = ((vector5.sqrMagnitude > 0.0001f) ? vector5.normalized : d2);
+					// b2 approaches along the line from b1 and sits 0.5 m high, so the last part
+					// of the curve flattens into the landing.
+					b2 = vector2 - vector5 * (num8 * 0.3f) + Vector3.up * 0.5f;
+					b3 = vector2;
+					Spot = spot;
+					segment = 0;
+					pathU = 0f;
+					startSpeed = speed;
+					flare = 0f;
+					SetState(BirdState.Descending);
+					return true;
+				}
+			}
+			return false;
+		}
+
+		private void UpdateDescending(Flock flock, float dt)
+		{
+			float num;
+			if (segment == 0)
+			{
+				// Segment 0 speed eases from the entry speed to GlideSpeed over the first 30% of
+				// u. It then eases to ApproachSpeed over the last 30%, so it matches segment 1's
+				// start of 6.5.
+				num = Mathf.Lerp(startSpeed, 9.5f, Smooth01(pathU / 0.3f));
+				num = Mathf.Lerp(num, 6.5f, Smooth01((pathU - 0.7f) / 0.3f));
+			}
+			else
+			{
+				num = Mathf.Lerp(6.5f, 1f, Smooth01(pathU));
+			}
+			// Speed is floored at 0.6 m/s so that u always reaches 1 and Land is called.
+			Vector3 next = AdvancePath(Mathf.Max(num, 0.6f), dt);
+			FollowPath(next, dt);
+			if (segment == 0)
+			{
+				flare = 0f;
+				flapping = false;
+				animSpeed = 1f;
+				if (pathU >= 1f)
+				{
+					segment = 1;
+					pathU = 0f;
+				}
+			}
+			else
+			{
+				// Flare ramps from u 0.35 to 0.8, then eases back by 60% over the final 15% so the
+				// bird levels out just before Land resets it.
+				flare = Smooth01((pathU - 0.35f) / 0.45f) * (1f - 0.6f * Smooth01((pathU - 0.85f) / 0.15f));
+				bool flag = pathU > 0.4f;
+				flapping = flag;
+				animSpeed = (flag ? 1.25f : 1f);
+				if (pathU >= 1f)
+				{
+					Land(flock);
+				}
+			}
+		}
+
+		private Vector3 PathPoint(float u)
+		{
+			if (segment == 0)
+			{
+				return SpiralPoint(u);
+			}
+			float num = 1f - u;
+			// Cubic Bézier from b0 (spiral end) to b3 (touchdown point). At u=0 it equals b0, so
+			// the switch from segment 0 is seamless.
+			return num * num * num * b0 + 3f * num * num * u * b1 + 3f * num * u * u * b2 + u * u * u * b3;
+		}
+
+		private Vector3 SpiralPoint(float u)
+		{
+			float num = Smooth01(u);
+			float num2 = Mathf.Lerp(a0, aA, u);
+			float d = Mathf.Lerp(r0, rA, num);
+			return new Vector3(pathCenter.x + Mathf.Cos(num2) * d, Mathf.Lerp(y0, yA, num), pathCenter.z + Mathf.Sin(num2) * d);
+		}
+
+		private Vector3 AdvancePath(float metresPerSecond, float dt)
+		{
+			float u = Mathf.Max(0f, pathU - 0.01f);
+			float u2 = Mathf.Min(1f, pathU + 0.01f);
+			// Estimates the path's length per unit u with a central difference of width 0.02. This
+			// is clamped at the ends, and the 0.0001 floor avoids division by zero.
+			float num = (PathPoint(u2) - PathPoint(u)).magnitude / Mathf.Max(u2 - u, 0.0001f);
+			// Advances u so that the bird moves about metresPerSecond in world space. This holds
+			// even where the spiral and Bézier are unevenly parameterised. u never exceeds 1.
+			pathU = Mathf.Min(1f, pathU + metresPerSecond * dt / Mathf.Max(num, 0.05f));
+			return PathPoint(pathU);
+		}
+
+		private void FollowPath(Vector3 next, float dt)
+		{
+			Vector3 vector = next - Pos;
+			Pos = next;
+			// Skips derivation for near-zero dt to avoid dividing by it.
+			if (!(dt <= 1E-05f))
+			{
+				Vector3 vector2 = new Vector3(vector.x, 0f, vector.z);
+				float magnitude = vector2.magnitude;
+				// Frame-rate-independent smoothing. Speed, vy and yaw are derived from the path
+				// step itself, so Orient sees consistent motion while the position is set
+				// directly.
+				float t = 1f - Mathf.Exp(-10f * dt);
+				speed = Mathf.Lerp(speed, magnitude / dt, t);
+				vy = Mathf.Lerp(vy, vector.y / dt, t);
+				if (!(magnitude < 0.0001f))
+				{
+					float yaw = Yaw;
+					Yaw = Mathf.LerpAngle(Yaw, Mathf.Atan2(vector2.x, vector2.z) * 57.29578f, t);
+					yawRate = Mathf.Lerp(yawRate, Mathf.DeltaAngle(yaw, Yaw) / dt, 1f - Mathf.Exp(-6f * dt));
+				}
+			}
+		}
+
+		private void Land(Flock flock)
+		{
+			SetState(BirdState.Feeding);
+			Pos = Spot;
+			speed = 0f;
+			vy = 0f;
+			yawRate = 0f;
+			pitch = 0f;
+			roll = 0f;
+			flare = 0f;
+			peckTime = -1f;
+			hopTime = -1f;
+			lookYaw = YawTo(Spot, flock.Center) + flock.Range(-45f, 45f);
+			feedLeft = flock.Range(5f, 15f);
+			nextLook = flock.Range(0.6f, 2f);
+			nextPeck = flock.Range(0.3f, 1.2f);
+		}
+
+		private void UpdateFeeding(Flock flock, float dt)
+		{
+			feedLeft -= dt;
+			// Take-off waits for any hop to finish, so the bird does not leave from a mid-hop
+			// position.
+			if (feedLeft <= 0f && hopTime < 0f)
+			{
+				TakeOff(flock, panic: false);
+				SetState(BirdState.Ascending);
+				return;
+			}
+			Yaw = Mathf.MoveTowardsAngle(Yaw, lookYaw, 160f * dt);
+			if (hopTime >= 0f)
+			{
+				hopTime += dt;
+				if (hopTime >= 0.32f)
+				{
+					hopTime = -1f;
+					Spot = hopTo;
+				}
+			}
+			if (peckTime >= 0f)
+			{
+				peckTime += dt;
+				if (peckTime >= 0.38f)
+				{
+					peckTime = -1f;
+				}
+			}
+			else if (hopTime < 0f)
+			{
+				nextPeck -= dt;
+				if (nextPeck <= 0f)
+				{
+					peckTime = 0f;
+					nextPeck = flock.Range(0.4f, 1.8f);
+				}
+			}
+			nextLook -= dt;
+			if (!(nextLook > 0f))
+			{
+				nextLook = flock.Range(0.8f, 2.6f);
+				lookYaw = YawTo(Spot, flock.Center) + flock.Range(-70f, 70f);
+				// About 30% of look changes attempt a hop. Hops are only tried when not pecking or
+				// hopping.
+				if (peckTime < 0f && hopTime < 0f && flock.Range(0f, 1f) < 0.3f)
+				{
+					TryHop(flock);
+				}
+			}
+		}
+
+		private void TryHop(Flock flock)
+		{
+			float yaw = flock.Range(0f, 360f);
+			float num = flock.Range(0.25f, 0.55f);
+			// Tries the chosen direction and then its opposite. If both fail the bird simply does
+			// not hop.
+			for (int i = 0; i < 2; i++)
+			{
+				Vector3 vector = Quaternion.Euler(0f, yaw + (float)i * 180f, 0f) * Vector3.forward * num;
+				Vector3 candidate = Spot + vector;
+				float num2 = Utils.DistanceXZ(candidate, flock.Center);
+				// A hop target must stay inside the landing ring (with 0.6 m slack outward) and
+				// within 0.6 m of the current height.
+				if (!(num2 < flock.MinLandRadius) && !(num2 > flock.MaxLandRadius + 0.6f) && flock.GroundAt(candidate, out var ground) && !(Mathf.Abs(ground.y - Spot.y) > 0.6f))
+				{
+					hopFrom = Spot;
+					hopTo = ground;
+					hopTime = 0f;
+					lookYaw = Mathf.Atan2(vector.x, vector.z) * 57.29578f;
+					break;
+				}
+			}
+		}
+
+		private void TakeOff(Flock flock, bool panic)
+		{
+			// Takes off from the hop target if mid-hop. The ground sample is cleared and forced to
+			// refresh on the next frame.
+			if (hopTime >= 0f)
+			{
+				Spot = hopTo;
+			}
+			hopTime = -1f;
+			peckTime = -1f;
+			Pos = Spot - Vector3.up * flock.TouchdownDrop;
+			speed = (panic ? 1.5f : 0.8f);
+			vy = (panic ? 5f : 3f);
+			yawRate = 0f;
+			roll = 0f;
+			pitch = -20f;
+			flapping = true;
+			flapLeft = flock.Range(1f, 1.6f);
+			groundY = -10000f;
+			nextGround = 0f;
+		}
+
+		internal void BeginScatter(Flock flock, Vector3 from)
+		{
+			if (State == BirdState.Feeding)
+			{
+				TakeOff(flock, panic: true);
+			}
+			else
+			{
+				vy = Mathf.Max(vy, 2.5f);
+			}
+			Vector3 center = flock.Center;
+			Vector3 vector = Pos - center;
+			vector.y = 0f;
+			if (vector.sqrMagnitude < 0.01f)
+			{
+				vector = Quaternion.Euler(0f, flock.Range(0f, 360f), 0f) * Vector3.forward;
+			}
+			Vector3 vector2 = Pos - from;
+			vector2.y = 0f;
+			// Scatter direction is away from the flock centre, plus 0.8 of the direction away from
+			// the disturbance. If the two cancel, it falls back to the outward direction.
+			Vector3 vector3 = vector.normalized + ((vector2.sqrMagnitude > 0.01f) ? (vector2.normalized * 0.8f) : Vector3.zero);
+			if (vector3.sqrMagnitude < 0.01f)
+			{
+				vector3 = vector;
+			}
+			vector3.Normalize();
+			scatterWide = flock.BaseRadius * 1.6f + 6f + flock.Range(0f, 6f);
+			target = center + vector3 * scatterWide;
+			target.y = center.y + flock.BaseHeight + 10f + heightOffset;
+			flare = 0f;
+			SetState(BirdState.Scatter);
+		}
+
+		private void UpdateScatter(Flock flock, float dt)
+		{
+			SampleGround(dt);
+			SteerHeading(target - Pos, 0f, dt);
+			speed = Mathf.MoveTowards(speed, 10f * speedFactor, 6f * dt);
+			SteerClimb(Mathf.Max(target.y, groundY + 6f), 7f, 2f, dt);
+			Integrate(dt);
+			flapping = true;
+			animSpeed = 1.35f;
+			// Ends after 7 s at most, or after 2 s once near the target height or past scatterWide
+			// from the centre.
+			if (stateTime > 7f || (stateTime > 2f && (Pos.y > target.y - 4f || Utils.DistanceXZ(Pos, flock.Center) > scatterWide)))
+			{
+				SetState(BirdState.Circling);
+				animSpeed = 1f;
+				nextDescent = flock.Range(6f, 20f);
+			}
+		}
+
+		internal void BeginLeaving(Flock flock, float bearing)
+		{
+			// Birds not yet in the world cannot fly off, so they are removed straight away.
+			if (State == BirdState.Waiting || State == BirdState.Gone)
+			{
+				SetState(BirdState.Gone);
+				return;
+			}
+			if (State == BirdState.Feeding)
+			{
+				TakeOff(flock, panic: false);
+			}
+			float max = bearing + flock.Range(-0.9f, 0.9f);
+			leaveDir = new Vector3(Mathf.Cos(max), 0f, Mathf.Sin(max));
+			leaveY = flock.Center.y + flock.BaseHeight + flock.Range(25f, 40f);
+			flare = 0f;
+			animSpeed = 1f;
+			SetState(BirdState.Leaving);
+		}
+
+		internal void Vanish()
+		{
+			SetState(BirdState.Gone);
+		}
+
+		internal void Rejoin(Flock flock)
+		{
+			if (State == BirdState.Leaving)
+			{
+				SetState(BirdState.Circling);
+				nextDescent = flock.Range(6f, 20f);
+			}
+		}
+
+		private void UpdateLeaving(Flock flock, float dt)
+		{
+			SampleGround(dt);
+			SteerHeading(leaveDir, 0f, dt);
+			speed = Mathf.MoveTowards(speed, 11f * speedFactor, 3f * dt);
+			SteerClimb(Mathf.Max(leaveY, groundY + 6f), 4f, 2f, dt);
+			Integrate(dt);
+			Flap(flock, vy > 1.2f || stateTime < 1.5f, dt);
+			// Time to cover twice the visible distance plus 120 m at LeaveSpeed. For example, 200
+			// m gives 520/11 ≈ 47 s before the bird is removed.
+			if (stateTime > (2f * TdrConfig.BirdsVisibleDistance.Value + 120f) / 11f)
+			{
+				SetState(BirdState.Gone);
+			}
+		}
+
+		private void SteerHeading(Vector3 desired, float feedForward, float dt)
+		{
+			desired.y = 0f;
+			if (!(desired.sqrMagnitude < 1E-06f))
+			{
+				float num = Mathf.Atan2(desired.x, desired.z) * 57.29578f;
+				// Turn-rate limit shrinks from 300°/s when slow to 75°/s at cruise speed, so fast
+				// birds make wide turns.
+				float num2 = Mathf.Lerp(300f, 75f, Mathf.Clamp01(speed / 8f));
+				float num3 = Mathf.Clamp(feedForward + Mathf.DeltaAngle(Yaw, num) * 2.5f, 0f - num2, num2);
+				yawRate = Mathf.Lerp(yawRate, num3, 1f - Mathf.Exp(-4f * dt));
+				Yaw = Mathf.Repeat(Yaw + yawRate * dt, 360f);
+			}
+		}
+
+		private void SteerClimb(float targetY, float climbMax, float sinkMax, float dt)
+		{
+			float num = Mathf.Clamp((targetY - Pos.y) * 0.7f, 0f - sinkMax, climbMax);
+			vy = Mathf.Lerp(vy, num, 1f - Mathf.Exp(-2.5f * dt));
+		}
+
+		private void Integrate(float dt)
+		{
+			float num = Yaw * ((float)Math.PI / 180f);
+			Pos += new Vector3(Mathf.Sin(num) * speed * dt, vy * dt, Mathf.Cos(num) * speed * dt);
+		}
+
+		private void SampleGround(float dt)
+		{
+			nextGround -= dt;
+			if (!(nextGround > 0f))
+			{
+				nextGround = 0.4f;
+				groundY = SolidHeight(Pos);
+			}
+		}
+
+		private static float SolidHeight(Vector3 point)
+		{
+			// Solid height falls back to terrain height plus 20 m when the zone is not loaded. If
+			// neither source exists it returns NoGround, which makes clearance checks a no-op.
+			if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(point, out var height, 1000))
+			{
+				return height;
+			}
+			if (WorldGenerator.instance != null)
+			{
+				return WorldGenerator.instance.GetHeight(point.x, point.z) + 20f;
+			}
+			return -10000f;
+		}
+
+		private void Flap(Flock flock, bool force, float dt)
+		{
+			flapLeft -= dt;
+			if (force)
+			{
+				flapping = true;
+				// While forced, keeps at least 0.3 s of flapping so it does not stop the instant
+				// the force ends.
+				if (flapLeft < 0.3f)
+				{
+					flapLeft = 0.3f;
+				}
+			}
+			else if (!(flapLeft > 0f))
+			{
+				flapping = !flapping;
+				// Alternates flapping and gliding spells with per-kind durations, scaled randomly
+				// by 0.75–1.3.
+				flapLeft = (flapping ? flock.Kind.FlapSeconds : flock.Kind.SailSeconds) * flock.Range(0.75f, 1.3f);
+			}
+		}
+
+		private void Orient(Flock flock, float dt)
+		{
+			// Bank angle for a level turn is atan(v·ω/g), with ω in rad/s. For example, 8 m/s at
+			// 20°/s gives atan(8·0.349/9.81) ≈ 16°. The sign is flipped so the bird banks into the
+			// turn.
+			float num = (0f - Mathf.Atan(speed * yawRate * ((float)Math.PI / 180f) / 9.81f)) * 57.29578f;
+			num = Mathf.Clamp(num, -55f, 55f);
+			// Speed is floored at 1 so that near-zero speed after takeoff does not give a pitch
+			// near ±90°.
+			float num2 = (0f - Mathf.Atan2(vy, Mathf.Max(speed, 1f))) * 57.29578f * 0.8f;
+			// As flare goes from 0 to 1, the flight-path pitch fades out and is replaced by the
+			// fixed nose-up FlarePitch (38°). A full flare therefore pitches -38° whatever the
+			// sink rate.
+			num2 = Mathf.Clamp(num2, -55f, 45f) * (1f - flare) - flare * 38f;
+			float num3 = flock.Clock * 0.35f;
+			num += (Mathf.PerlinNoise(noiseSeed, num3) - 0.5f) * 10f;
+			num2 += (Mathf.PerlinNoise(num3, noiseSeed) - 0.5f) * 5f;
+			float t = 1f - Mathf.Exp(-3.5f * dt);
+			roll = Mathf.Lerp(roll, num, t);
+			pitch = Mathf.Lerp(pitch, num2, t);
+		}
+
+		private static float YawTo(Vector3 from, Vector3 to)
+		{
+			return Mathf.Atan2(to.x - from.x, to.z - from.z) * 57.29578f;
+		}
+
+		private static float Smooth01(float x)
+		{
+			x = Mathf.Clamp01(x);
+			return x * x * (3f - 2f * x);
+		}
+	}
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace TheDeadRemain
+{
+    internal sealed partial class Carcass
+    {
+    }
+}

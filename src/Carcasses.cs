@@ -1,0 +1,8 @@
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+
+namespace TheDeadRemain
+{
+}
