@@ -466,7 +466,7 @@ internal static class BirdFlocks
                 float heldFor = now - carcass.SecondsLoaded;
                 if (killed > 0 && heldFor >= flock.CreatedAt && carcass.SecondsLoaded <= 10f)
                 {
-                    int applied = flock.ApplyRemoteKills(killed, flock.Center, triggerEffect: false);
+                    int applied = flock.ApplyRemoteKills(killed, flock.Center, loud: false);
                     if (applied > 0 && Plugin.LogEvents)
                         Plugin.Event("bird(s) shot before: " + applied + " off " + flock.Kind.Name
                             + " flock over " + flock.SpeciesName + " " + flock.Id
@@ -482,7 +482,7 @@ internal static class BirdFlocks
             // Only the rise since the last look is applied, placed at the recorded kill spot, or
             // at the flock's centre when none is stored.
             int applied2 = flock.ApplyRemoteKills(killed - seen,
-                zdo.GetVec3(ZdoKeys.BirdKillAt, flock.Center), triggerEffect: true);
+                zdo.GetVec3(ZdoKeys.BirdKillAt, flock.Center), loud: true);
             if (applied2 <= 0) continue;
 
             // Counts only the birds the flock actually lost, which can be fewer than the rise.

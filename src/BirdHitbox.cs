@@ -58,8 +58,8 @@ internal sealed class BirdHitbox : MonoBehaviour, IDestructible
         {
             if (dead || hit == null || this.Flock == null || this.Bird == null || !TdrConfig.BirdsKillable.Value) return;
 
-            // Sitting birds and gone birds cannot be shot.
-            if (Bird.State == BirdState.Gone || Bird.State == BirdState.Landed) return;
+            // Gone birds cannot be shot; birds on the ground can.
+            if (Bird.State == BirdState.Gone) return;
 
             if (hit.GetTotalDamage() <= 0f) return;
             var attacker = hit.GetAttacker();

@@ -82,12 +82,12 @@ namespace TheDeadRemain
             }
             // In Vanilla mode, stages 0 and 1 drop scaled loot and stage 2 drops nothing; every
             // other mode drops the full amount.
-            if (TdrConfig.Loot.Value == TdrConfig.LootMode.Vanilla && carcass.Stage >= 2)
+            if (TdrConfig.Loot.Value == LootMode.Vanilla && carcass.Stage >= 2)
             {
                 return;
             }
             int stage = Mathf.Min(carcass.Stage, 2);
-            float factor = TdrConfig.Loot.Value == TdrConfig.LootMode.Vanilla ? FactorFor(stage) : 1f;
+            float factor = TdrConfig.Loot.Value == LootMode.Vanilla ? FactorFor(stage) : 1f;
             Drop(carcass, factor);
         }
 

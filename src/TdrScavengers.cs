@@ -142,6 +142,7 @@ namespace TheDeadRemain
 
     static class Scavenging
     {
+        internal const int Idle = FeedStates.None, Approach = FeedStates.Approaching, Feeding = FeedStates.Feeding, Waiting = FeedStates.Waiting, Fighting = FeedStates.Fighting;
         const float StateTickInterval = 0.25f;
         const float FightScanInterval = 0.5f;
         const float PruneInterval = 10f;
@@ -167,7 +168,7 @@ namespace TheDeadRemain
             // Feeding is the whole mechanic, so without its hook the disposition changes
             // nothing and the contest is not attempted.
             feedingHooked = TdrPatches.TryPatch(harmony, "scavengers", AccessTools.Method(
-                typeof(MonsterAI), "UpdateConsumeItem", new[] { typeof(Humanoid), typeof(float) }), new HarmonyMethod(typeof(Scavenging), "UpdateConsumeItemPrefix"));
+                typeof(MonsterAI), "UpdateConsumeItem", new[] { typeof(Humanoid), typeof(float) }), new HarmonyMethod(typeof(Scavenging), "UpdateConsumeItemPrefix"), null);
             if (!feedingHooked) return;
 
             contestsHooked = TdrPatches.TryPatch(harmony, "scavenger contests", AccessTools.Method(

@@ -1,0 +1,142 @@
+// Stand-in for UnityEngine (Unity engine): Time, Input and the player loop (the stand-in `Frames`). Not the real engine.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    /// <summary>Game time, advanced by the stand-in frame loop.</summary>
+    public partial class Time
+    {
+        internal static double s_time, s_unscaled;
+        public static float time { get { return (float)s_time; } }
+        public static float deltaTime { get; internal set; }
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static int frameCount { get; internal set; }
+        public static float unscaledTime { get { return (float)s_unscaled; } }
+        public static float timeScale { get; set; } = 1f;
+        public static float realtimeSinceStartup { get { return time; } }
+    }
+
+    /// <summary>Stand-in only: the player loop. Each Step is one frame of fixedDeltaTime seconds.</summary>
+    public static partial class Frames
+    {
+        /// <summary>True while a frame is being run (Object.Destroy then waits for the end of the frame).</summary>
+        public static bool IsRunning { get; private set; }
+
+        /// <summary>One frame: Starts, FixedUpdate, Physics.Simulate, due Invokes, Update, LateUpdate, OnAnimatorIK,
+        /// then the end of the frame (keys pressed this frame cleared, deferred destroys done).</summary>
+        public static void Step()
+        {
+            if (IsRunning) throw new InvalidOperationException("Frames.Step called from inside a frame.");
+            IsRunning = true;
+            try
+            {
+                Time.frameCount++;
+                Time.deltaTime = Time.fixedDeltaTime * Time.timeScale;
+                Time.s_time += Time.deltaTime;
+                Time.s_unscaled += Time.fixedDeltaTime;
+                foreach (MonoBehaviour mb in Live()) Ready(mb);
+                Phase(Object.Msg.FixedUpdate);
+                Physics.Simulate(Time.fixedDeltaTime);
+                MonoBehaviour.FireTimers();
+                Phase(Object.Msg.Update);
+                Phase(Object.Msg.LateUpdate);
+                foreach (MonoBehaviour mb in Live())
+                    if (Object.MessageOf(mb.GetType(), Object.Msg.OnAnimatorIK) != null && mb.gameObject.GetComponent<Animator>() != null)
+                        Object.Send(mb, Object.Msg.OnAnimatorIK);
+                Input.EndFrame();
+                Object.FlushDestroyQueue();
+            }
+            finally { IsRunning = false; }
+        }
+
+        public static void Run(int frames) { for (int i = 0; i < frames; i++) Step(); }
+
+        /// <summary>Runs as many frames as cover <paramref name="seconds"/> of game time.</summary>
+        public static void RunSeconds(float seconds)
+        {
+            Run((int)Math.Ceiling(seconds / (Time.fixedDeltaTime * Time.timeScale) - 1e-4));
+        }
+
+        /// <summary>Destroys every live root GameObject at once and drops pending destroys and Invokes (for tests that restart).</summary>
+        public static void Clear()
+        {
+            foreach (GameObject go in Object.s_objects.ToArray())
+                if (!go.m_destroyed && go.transform.parent == null) Object.DestroyImmediate(go);
+            Object.s_destroyQueue.Clear();
+            MonoBehaviour.s_timers.Clear();
+        }
+
+        /// <summary>A snapshot of the behaviours that get per-frame messages now (enabled, active in hierarchy).</summary>
+        private static List<MonoBehaviour> Live()
+        {
+            var list = new List<MonoBehaviour>();
+            foreach (Component c in Object.s_components)
+                if (c is MonoBehaviour mb) list.Add(mb);
+            return list;
+        }
+
+        private static bool Eligible(MonoBehaviour mb) { return !mb.m_destroyed && mb.m_awake && mb.m_enabled && mb.gameObject.activeInHierarchy; }
+
+        /// <summary>Runs Start once, before the behaviour's first FixedUpdate/Update/LateUpdate.</summary>
+        private static bool Ready(MonoBehaviour mb)
+        {
+            if (!Eligible(mb)) return false;
+            if (!mb.m_started)
+            {
+                mb.m_started = true;
+                Object.Send(mb, Object.Msg.Start);
+            }
+            return Eligible(mb);
+        }
+
+        private static void Phase(Object.Msg msg)
+        {
+            foreach (MonoBehaviour mb in Live())
+                if (Object.MessageOf(mb.GetType(), msg) != null && Ready(mb)) Object.Send(mb, msg);
+        }
+    }
+
+    /// <summary>Keyboard state, driven by the stand-in controls Press / SetHeld.</summary>
+    public partial class Input
+    {
+        private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(),
+            s_up = new HashSet<KeyCode>(), s_once = new HashSet<KeyCode>();
+
+        public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
+        public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
+        public static bool GetKeyUp(KeyCode key) { return s_up.Contains(key); }
+        public static bool GetMouseButton(int button) { return false; }
+        public static bool GetMouseButtonDown(int button) { return false; }
+
+        /// <summary>Stand-in: the key goes down and is held for the next frame only.</summary>
+        public static void Press(KeyCode key)
+        {
+            s_down.Add(key);
+            s_held.Add(key);
+            s_once.Add(key);
+        }
+
+        /// <summary>Stand-in: the key is held until released; down on the first frame after it is set.</summary>
+        public static void SetHeld(KeyCode key, bool held)
+        {
+            s_once.Remove(key);
+            if (held) { if (s_held.Add(key)) s_down.Add(key); }
+            else if (s_held.Remove(key)) s_up.Add(key);
+        }
+
+        /// <summary>Stand-in: every key released, no pending down/up.</summary>
+        public static void ResetAll()
+        {
+            s_held.Clear(); s_down.Clear(); s_up.Clear(); s_once.Clear();
+        }
+
+        internal static void EndFrame()
+        {
+            s_down.Clear();
+            s_up.Clear();
+            foreach (KeyCode k in s_once) { s_held.Remove(k); s_up.Add(k); }
+            s_once.Clear();
+        }
+    }
+}
