@@ -129,13 +129,14 @@ public static partial class GameWorld
         Frames.Step();
     }
 
-    /// <summary>The player walks <paramref name="metres"/> ahead through its own movement, frame by frame. Returns the distance
-    /// actually covered (less when the player cannot move, e.g. held back).</summary>
+    /// <summary>The player walks <paramref name="metres"/> ahead (backwards when negative) through its own movement, frame by frame.
+    /// Returns the distance actually covered (less when the player cannot move).</summary>
     public static float Walk(float metres)
     {
         Player player = Player.m_localPlayer;
-        if (player == null || metres <= 0f) return 0f;
-        Vector3 dir = Flat(player.transform.forward), start = player.transform.position;
+        if (player == null || metres == 0f) return 0f;
+        Vector3 dir = Flat(player.transform.forward) * Mathf.Sign(metres), start = player.transform.position;
+        metres = Mathf.Abs(metres);
         float covered = 0f;
         int stuck = 0;
         while (covered < metres - 0.001f && stuck < 50)
