@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Bootstrap;
 using TheDeadRemain;
 using Xunit;
@@ -23,6 +25,15 @@ namespace TheDeadRemain.Tests
             BepInEx.Logging.Logger.WriteToConsole = false;
             Plugin = (Plugin)Chainloader.LoadPlugin(typeof(Plugin));
             return Plugin;
+        }
+
+        /// <summary>A new stand-in world with the plug-in loaded and every setting at its default.</summary>
+        internal static void NewWorld()
+        {
+            Load();
+            foreach (FieldInfo f in typeof(TdrConfig).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                if (f.GetValue(null) is ConfigEntryBase e && !Equals(e.BoxedValue, e.DefaultValue)) e.BoxedValue = e.DefaultValue;
+            GameWorld.Start();
         }
 
         internal static string LogLine(string startsWith) =>

@@ -1,0 +1,29 @@
+using Xunit;
+
+namespace TheDeadRemain.Tests
+{
+    public class WorldTests
+    {
+        [Fact]
+        public void LeavingTheWorldResetsEverySubsystem_AndANewWorldWorks()
+        {
+            Host.NewWorld();
+            GameWorld.Spawn("Boar");
+            GameWorld.KillNearest();
+            GameWorld.Wait(1f);
+            Assert.Equal(1, CarcassRegistry.Count);
+            Assert.Equal(1, ServerCarcassIndex.Count);
+
+            GameWorld.Leave();
+            Assert.Equal(0, CarcassRegistry.Count);
+            Assert.Equal(0, ServerCarcassIndex.Count);
+
+            GameWorld.Start();
+            GameWorld.Spawn("Deer");
+            GameWorld.KillNearest();
+            GameWorld.Wait(1f);
+            Assert.Equal(1, CarcassRegistry.Count);
+            Assert.Contains("Deer  Fresh", string.Join("\n", GameWorld.RunConsole("tdr_list")));
+        }
+    }
+}
