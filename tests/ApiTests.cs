@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -8,20 +9,16 @@ namespace TheDeadRemain.Tests
 {
     public class ApiTests
     {
-        /// <summary>Another mod's component: runs the queued call inside the next frame, as game code would.</summary>
-        private sealed class Caller : MonoBehaviour
+        // Another mod's hook on the death's ragdoll, after the mod's own: it registers the dying creature there.
+        private static Character s_dying;
+        private static CarcassHandle s_registered;
+        private static void AfterRagdollSetup()
         {
-            internal static Action Next;
-            private void Update() { Action a = Next; Next = null; if (a != null) a(); }
-        }
-
-        private static void InFrame(Action call)
-        {
-            var go = new GameObject("caller");
-            go.AddComponent<Caller>();
-            Caller.Next = call;
-            Frames.Step();
-            UnityEngine.Object.Destroy(go);
+            Character c = s_dying;
+            s_dying = null;
+            if (c == null) return;
+            TdrConfig.Enabled.Value = true;
+            s_registered = DeadRemainApi.RegisterCarcass(c);
         }
 
         private static void Kill(Character c)
@@ -74,24 +71,21 @@ namespace TheDeadRemain.Tests
             Assert.False(DeadRemainApi.TieToCarcass(new GameObject("early"), Vector3.zero, 100f));
 
             Host.NewWorld();
-            Character deer = GameWorld.Spawn("Deer");
-            CarcassHandle again = null;
-            InFrame(() => { Kill(deer); again = DeadRemainApi.RegisterCarcass(deer); });
-            Assert.Equal(1, CarcassRegistry.Count);
-            Assert.Equal(CarcassRegistry.Loaded[0].Id, again?.Id);
-
-            // A death that left no carcass (mod off then) is not made into one afterwards.
-            Character hare = GameWorld.Spawn("Hare", 8f);
-            CarcassHandle dead = again;
-            InFrame(() =>
+            var caller = new Harmony("tests.api.caller");
+            caller.Patch(AccessTools.Method(typeof(Ragdoll), "Setup"), postfix: new HarmonyMethod(typeof(ApiTests), nameof(AfterRagdollSetup)));
+            try
             {
+                Kill(s_dying = GameWorld.Spawn("Deer"));
+                Assert.Equal(1, CarcassRegistry.Count);
+                Assert.Equal(CarcassRegistry.Loaded[0].Id, s_registered?.Id);
+
+                // A death that left no carcass (the mod was off) is not made into one afterwards.
                 TdrConfig.Enabled.Value = false;
-                Kill(hare);
-                TdrConfig.Enabled.Value = true;
-                dead = DeadRemainApi.RegisterCarcass(hare);
-            });
-            Assert.Null(dead);
-            Assert.Equal(1, CarcassRegistry.Count);
+                Kill(s_dying = GameWorld.Spawn("Boar", 8f));
+                Assert.Null(s_registered);
+                Assert.Equal(1, CarcassRegistry.Count);
+            }
+            finally { caller.UnpatchAll(caller.Id); }
 
             // A creature another peer owns only gets back that peer's carcass of it, never a new one.
             Character wolf = GameWorld.Spawn("Wolf", 12f);
