@@ -65,7 +65,8 @@ namespace TheDeadRemain.Tests
         [Fact]
         public void Register_RefusedWithoutAWorld_DeduplicatedAgainstADeath_AndByPrefab()
         {
-            GameWorld.Leave();
+            Host.NewWorld();
+            GameWorld.Leave(); // loaded and enabled, but no world
             Assert.Null(DeadRemainApi.RegisterCarcass("Boar", Vector3.zero, Quaternion.identity));
             Assert.Empty(DeadRemainApi.GetCarcassesInRange(Vector3.zero, 100f));
             Assert.False(DeadRemainApi.TieToCarcass(new GameObject("early"), Vector3.zero, 100f));
