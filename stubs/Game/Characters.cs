@@ -343,8 +343,8 @@ public partial class Player : Humanoid
         GameObject go = best.gameObject;
         Interactable interactable = go.GetComponentInParent<Interactable>();
         Hoverable hoverable = go.GetComponentInParent<Hoverable>();
-        if (interactable != null) hover = ((Component)interactable).gameObject;
-        else if (hoverable != null) hover = ((Component)hoverable).gameObject;
+        // The part hit (its body's object), as in the game; callers look up the Interactable in its parents.
+        if (interactable != null || hoverable != null) hover = best.attachedRigidbody != null ? best.attachedRigidbody.gameObject : go;
         Character creature = go.GetComponentInParent<Character>();
         if (creature != null) hoverCreature = creature;
     }

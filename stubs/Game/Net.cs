@@ -126,7 +126,7 @@ public partial class ZDOMan
     private uint m_nextUid = 1u;
 
     public ZDOMan() { instance = this; }
-    public static long GetSessionID() => SessionID;
+    public static long GetSessionID() => s_actingPeer != 0L ? s_actingPeer : SessionID;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -298,9 +298,10 @@ public partial class ZNetView : MonoBehaviour
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
-        if (IsValid()) HandleRPC(ZDOMan.GetSessionID(), method, parameters);
+        if (IsValid()) ZDOMan.DeliverTo(targetID, sender => HandleRPC(sender, method, parameters));
     }
-    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(ZRoutedRpc.Everybody, method, parameters);
+    // As in the game, a call with no target goes to the ZDO's owner.
+    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(IsValid() ? m_zdo.GetOwner() : ZRoutedRpc.Everybody, method, parameters);
 
     internal bool HandleRPC(long sender, string method, object[] parameters)
     {
