@@ -264,6 +264,12 @@ public static partial class GameWorld
         character.m_name = kind.Token;
         character.m_faction = kind.Faction;
         character.m_eye = Child(go, "Eye", new Vector3(0f, kind.Height * 0.85f, kind.Radius)).transform;
+        if (kind.Monster) // a monster's animator has the "consume" trigger its AI plays when it eats
+        {
+            Animator animator = Child(go, "Visual", Vector3.zero).AddComponent<Animator>();
+            animator.runtimeAnimatorController = new RuntimeAnimatorController { name = kind.Name.ToLowerInvariant() };
+            animator.parameters = new[] { new AnimatorControllerParameter { name = "consume", type = AnimatorControllerParameterType.Trigger } };
+        }
         character.m_deathEffects = new EffectList
         {
             m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll, m_enabled = true } }
