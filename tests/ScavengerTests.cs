@@ -145,7 +145,7 @@ namespace TheDeadRemain.Tests
         [Fact]
         public void LateHitsFromTheLastOpponentAreIgnored_AndTheCooldownHoldsTheNextContest()
         {
-            Carcass carcass = DeerCarcass();
+            DeerCarcass();
             TdrConfig.MaxFeeders.Value = 1;
             TdrConfig.FightSeconds.Value = 4f;
             TdrConfig.ContestCooldown.Value = 40f;
