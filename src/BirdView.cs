@@ -34,6 +34,8 @@ internal sealed class BirdView
 
     internal void SetLanded(bool value)
     {
+        // The hitbox is told on every call, so it follows the pose and BirdsKillable.
+        if (Hitbox != null) Hitbox.SetLanded(value);
         if (landed == value) return;
         landed = value;
         // A kind without a landed body only flips the flag, which still stops flap and speed

@@ -281,5 +281,25 @@ namespace TheDeadRemain.Tests
             Assert.Equal(start, flock.StartCount);
             Assert.Equal(start - 1, flock.Birds.Count);
         }
+
+        [Fact]
+        public void ASittingBirdIsASmallerTarget_AndNoBirdIsATargetWithBirdsKillableOff()
+        {
+            Host.NewWorld();
+            Carcass carcass = DeadBoar(30f);
+            GameWorld.Wait(10f);
+            Flock flock = FlockOver(carcass);
+            Assert.True(WaitFor(() => flock.LandedCount > 0 && flock.Birds.Any(b => b.State == BirdState.Circling && b.View != null), 120f));
+            int mask = LayerMask.GetMask("hitbox");
+            // A weapon's ray straight down, 0.6 m beside the bird's sphere: it meets a flying bird (0.75 m), not a sitting one.
+            bool Beside(Bird b) => Physics.Raycast(b.View.Hitbox.Collider.bounds.center + new Vector3(0.6f, 5f, 0f), Vector3.down, 10f, mask);
+            Assert.False(Beside(flock.Birds.First(b => b.State == BirdState.Feeding)));
+            Bird flying = flock.Birds.First(b => b.State == BirdState.Circling && b.View != null);
+            Assert.True(Beside(flying));
+
+            TdrConfig.BirdsKillable.Value = false;
+            Frames.Step();
+            Assert.False(Physics.Raycast(flying.View.Hitbox.Collider.bounds.center + Vector3.up * 5f, Vector3.down, 10f, mask));
+        }
     }
 }
