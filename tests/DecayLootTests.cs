@@ -169,5 +169,223 @@ namespace TheDeadRemain.Tests
             Assert.Equal("Refused: another player owns this carcass.", Console("tdr_age 2"));
             Assert.Equal(0, c.Stage);
         }
+    
+
+        // ---------------------------------------------------------------- rules
+
+        /// <summary>Stages per day the owner's one-second ticks add over about three seconds.</summary>
+        private static double Rate(Carcass c)
+        {
+            double t0 = -1, p0 = 0, t1 = 0, p1 = 0;
+            float last = c.Progress;
+            for (int i = 0; i < 160; i++)
+            {
+                Frames.Step();
+                if (c.Progress == last) continue;
+                last = c.Progress;
+                if (t0 < 0) { t0 = GameTime.NowDay; p0 = last; }
+                else { t1 = GameTime.NowDay; p1 = last; }
+            }
+            return (p1 - p0) / (t1 - t0);
+        }
+
+        [Fact]
+        public void Decay_FeedersAndLandedBirdsAddTheirRateOnTopOfTime()
+        {
+            Host.NewWorld();
+            TdrConfig.EnableScavengers.Value = false;
+            GameWorld.Spawn("Boar");
+            GameWorld.KillNearest();
+            GameWorld.LocalPlayer.transform.position = new Vector3(0f, GameWorld.GroundY, -40f); // away, so the birds stay down
+            GameWorld.Wait(3f);
+            Carcass c = CarcassRegistry.Loaded.Single();
+            Assert.Equal(1.0, Rate(c), 3); // LifespanDays 3: one stage a day
+
+            var flock = ((IDictionary)typeof(BirdFlocks).GetField("ById", Any).GetValue(null))[c.Id];
+            var birds = (IList)flock.GetType().GetField("Birds", Any).GetValue(flock);
+            MethodInfo land = typeof(Bird).GetMethod("Land", Any);
+            land.Invoke(birds[0], new[] { flock });
+            land.Invoke(birds[1], new[] { flock });
+            Assert.Equal(2, BirdFlocks.LandedBirdCount(c));
+            Assert.Equal(1.0 + 2 * 0.15 * 1.5, Rate(c), 3);
+            TdrConfig.BirdsAffectDecay.Value = false;
+            Assert.Equal(1.0, Rate(c), 3);
+
+            Character deer = GameWorld.Spawn("Deer", 44.5f);
+            Assert.True(FeedingSlots.Claim(c, deer));
+            Assert.Equal(1.0 + 1.5, Rate(c), 3);
+            Assert.Equal(1, c.NView.GetZDO().GetInt(ZdoKeys.FeederCount, 0));
+        }
+
+        [Fact]
+        public void Decay_UsesTheBiomeMultiplierFixedAtCreation_AndAPeerThatDoesNotOwnItFollowsTheZdo()
+        {
+            Host.NewWorld();
+            TdrConfig.BiomeDecayMultipliers.Value = "Meadows:2";
+            GameWorld.Spawn("Boar");
+            GameWorld.KillNearest();
+            GameWorld.Wait(2f);
+            Carcass c = CarcassRegistry.Loaded.Single();
+            TdrConfig.BiomeDecayMultipliers.Value = "Meadows:0.5";
+            Days(0.5);
+            Assert.Equal(1, c.Stage);
+
+            ZDO zdo = c.NView.GetZDO();
+            zdo.SetOwner(ZDOMan.GetSessionID() + 1);
+            zdo.Set(ZdoKeys.Stage, 2, false);
+            zdo.Set(ZdoKeys.FeedProgress, 0.5f);
+            zdo.Set(ZdoKeys.LastUpdate, (float)GameTime.NowDay);
+            GameWorld.Wait(1.1f);
+            Assert.Equal(2, c.Stage);
+            Assert.True(c.Visual.Bones);
+            Days(1.0);
+            Assert.True(c != null && c.Stage == 2); // only the owner removes it
+            Assert.Equal(2, zdo.GetInt(ZdoKeys.Stage, 0));
+        }
+
+        [Fact]
+        public void Visuals_EachStageShowsAndGoingBackUndoesIt()
+        {
+            Carcass c = Boar();
+            Renderer[] renderers = c.GetComponentsInChildren<Renderer>();
+            Collider[] colliders = c.GetComponentsInChildren<Collider>(true);
+            var hsv = new Material(Shader.Find("Placeholder"));
+            hsv.SetFloat("_Value", 0.5f);
+            hsv.SetFloat("_Saturation", 0.4f);
+            renderers[0].sharedMaterial = hsv;
+            var colour = new Material(Shader.Find("Placeholder"));
+            colour.SetColor("_Color", Color.white);
+            renderers[1].sharedMaterial = colour;
+            var block = new MaterialPropertyBlock();
+            block.SetColor("_Color", new Color(0.5f, 0.5f, 0.5f, 1f)); // an override set elsewhere: the tint starts from it
+            renderers[1].SetPropertyBlock(block);
+
+            Console("tdr_stage 1");
+            renderers[0].GetPropertyBlock(block);
+            Assert.Equal(0.42f, block.GetFloat("_Value"), 4);
+            Assert.Equal(0.25f, block.GetFloat("_Saturation"), 4);
+            renderers[1].GetPropertyBlock(block);
+            Assert.Equal("RGBA(0.300, 0.250, 0.250, 1.000)", block.GetColor("_Color").ToString());
+            Assert.False(renderers[2].HasPropertyBlock()); // a material without those properties is left alone
+
+            Console("tdr_stage 2");
+            Assert.All(renderers, r => Assert.False(r.enabled));
+            Assert.All(colliders, col => Assert.False(col.enabled));
+            List<GameObject> props = c.Visual.Props.ToList();
+            Assert.Equal(2, props.Count); // size 1: two chunks
+            Assert.All(props, p => Assert.Equal(GameWorld.GroundY - 0.02f, p.GetComponentInChildren<Renderer>().bounds.min.y, 3));
+
+            Console("tdr_stage 0");
+            GameWorld.Wait(0.1f);
+            Assert.All(props, p => Assert.True(p == null));
+            Assert.All(renderers, r => Assert.True(r.enabled));
+            Assert.All(colliders, col => Assert.True(col.enabled));
+            renderers[0].GetPropertyBlock(block);
+            Assert.Equal(0.5f, block.GetFloat("_Value"), 4);
+            Assert.Equal(0.4f, block.GetFloat("_Saturation"), 4);
+            renderers[1].GetPropertyBlock(block);
+            Assert.Equal("RGBA(0.500, 0.500, 0.500, 1.000)", block.GetColor("_Color").ToString());
+        }
+
+        [Fact]
+        public void Loot_PickedGivesItsShareRoundedEitherWay_BonesNothing_AndAnUnsettledCarcassWaits()
+        {
+            for (int round = 0; round < 4; round++)
+            {
+                Carcass picked = Boar();
+                TdrConfig.PickedLootFactor.Value = 0.5f;
+                Console("tdr_stage 1");
+                Dictionary<string, int> stored = Stored(picked);
+                GameWorld.PressKey(KeyCode.B);
+                foreach (var drop in stored) Assert.InRange(Items(drop.Key), drop.Value / 2, (drop.Value + 1) / 2);
+                Assert.Equal(1, picked.NView.GetZDO().GetInt(ZdoKeys.Looted, 0));
+            }
+
+            Carcass bones = Boar();
+            Console("tdr_stage 2");
+            Assert.Equal("boar carcass (Bones)", bones.GetHoverText());
+            Assert.False(bones.Interact(GameWorld.LocalPlayer, false, false));
+            Assert.False(CarcassLoot.Butcher(bones));
+            Assert.Equal(0, Items());
+
+            Host.NewWorld();
+            GameWorld.Spawn("Boar");
+            GameWorld.KillNearest();
+            Carcass loose = CarcassRegistry.Loaded.Single();
+            Assert.False(loose.Settled);
+            int total = Stored(loose).Values.Sum();
+            GameWorld.PressKey(KeyCode.E); // hovered while loose (CarcassHover), butchered once it lies still
+            Assert.Equal(0, Items());
+            GameWorld.Wait(2f);
+            Assert.True(loose.Settled);
+            Assert.Equal(total, Items());
+        }
+
+        [Fact]
+        public void VanillaLoot_GoneDropsWhatIsLeftByStage_ButNeverTwice_AndHarvestGoneDropsNothing()
+        {
+            Carcass fresh = Boar(LootMode.Vanilla);
+            int total = Stored(fresh).Values.Sum();
+            Assert.False(fresh.Interact(GameWorld.LocalPlayer, false, false));
+            Console("tdr_stage 3");
+            Assert.Equal(total, Items());
+
+            Carcass picked = Boar(LootMode.Vanilla);
+            TdrConfig.PickedLootFactor.Value = 0f;
+            Console("tdr_stage 1");
+            Console("tdr_stage 3");
+            Assert.Equal(0, Items());
+
+            Carcass late = Boar(LootMode.Vanilla);
+            total = Stored(late).Values.Sum();
+            GameWorld.Wait(7f);
+            Console("tdr_stage 3");
+            Assert.Equal(total, Items());
+
+            Boar();
+            Console("tdr_stage 3");
+            Assert.Equal(0, Items());
+        }
+
+        [Fact]
+        public void Keys_DoNothingWhileAWindowOrInputHoldsThem_AndNeedTheirModifiers()
+        {
+            Carcass c = Boar();
+            int total = Stored(c).Values.Sum();
+            GameWorld.Root.AddComponent<Chat>();
+            FieldInfo bound = typeof(CarcassKeys).GetField("configManagerBound", Any);
+            var cm = (ConfigurationManager.ConfigManagerPlugin)Chainloader.LoadPlugin(typeof(ConfigurationManager.ConfigManagerPlugin));
+            bound.SetValue(null, false); // as at a start with it installed: the mod looks it up once
+            try
+            {
+                var blocks = new (string, Action<bool>)[]
+                {
+                    ("console", v => global::Console.s_visible = v), ("menu", v => Menu.s_visible = v),
+                    ("inventory", v => InventoryGui.s_visible = v), ("map", v => Minimap.s_visible = v),
+                    ("text input", v => TextInput.s_visible = v), ("chat", v => Chat.instance.m_hasFocus = v),
+                    ("configuration manager", v => cm.DisplayingWindow = v),
+                };
+                foreach (var (name, set) in blocks)
+                {
+                    set(true);
+                    try { GameWorld.PressKey(KeyCode.B); }
+                    finally { set(false); }
+                    Assert.True(Items() == 0, name);
+                }
+
+                TdrConfig.ButcherKey.Value = new KeyboardShortcut(KeyCode.B, KeyCode.LeftControl);
+                GameWorld.PressKey(KeyCode.B);
+                Assert.Equal(0, Items());
+                Input.SetHeld(KeyCode.LeftControl, true);
+                try { GameWorld.PressKey(KeyCode.B); }
+                finally { Input.SetHeld(KeyCode.LeftControl, false); }
+                Assert.Equal(total, Items());
+            }
+            finally
+            {
+                Chainloader.UnloadPlugin("com.bepis.bepinex.configurationmanager");
+                bound.SetValue(null, false);
+            }
+        }
     }
 }
