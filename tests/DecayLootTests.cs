@@ -135,13 +135,19 @@ namespace TheDeadRemain.Tests
         }
 
         [Fact]
-        public void Keys_ButcherKeyButchersTheHoveredCarcass()
+        public void Keys_ButcherKeyAndPickUpKeyActOnTheHoveredCarcass()
         {
             Carcass c = Boar();
             int total = Stored(c).Values.Sum();
             GameWorld.PressKey(KeyCode.B);
             Assert.Equal(total, Items());
             Assert.Contains("butcher Boar", Host.LogLine("[tdr] butcher"));
+
+            c = Boar();
+            GameWorld.PressKey(KeyCode.P);
+            GameWorld.Wait(0.5f);
+            Assert.True(c.Dragging);
+            Assert.Equal(0, Items());
         }
 
         [Fact]
@@ -290,16 +296,16 @@ namespace TheDeadRemain.Tests
         [Fact]
         public void Loot_PickedGivesItsShareRoundedEitherWay_BonesNothing_AndAnUnsettledCarcassWaits()
         {
-            for (int round = 0; round < 4; round++)
-            {
-                Carcass picked = Boar();
-                TdrConfig.PickedLootFactor.Value = 0.5f;
-                Console("tdr_stage 1");
-                Dictionary<string, int> stored = Stored(picked);
-                GameWorld.PressKey(KeyCode.B);
-                foreach (var drop in stored) Assert.InRange(Items(drop.Key), drop.Value / 2, (drop.Value + 1) / 2);
-                Assert.Equal(1, picked.NView.GetZDO().GetInt(ZdoKeys.Looted, 0));
-            }
+            Carcass picked = Boar();
+            TdrConfig.PickedLootFactor.Value = 0.5f;
+            Console("tdr_stage 1");
+            ZDO zdo = picked.NView.GetZDO();
+            zdo.Set("drop_amount0", 101); // RawMeat: 50.5 rounds either way
+            zdo.Set("drop_amount1", 40);  // LeatherScraps: exactly 20
+            GameWorld.PressKey(KeyCode.B);
+            Assert.InRange(Items("RawMeat"), 50, 51);
+            Assert.Equal(20, Items("LeatherScraps"));
+            Assert.Equal(1, zdo.GetInt(ZdoKeys.Looted, 0));
 
             Carcass bones = Boar();
             Console("tdr_stage 2");
