@@ -18,29 +18,29 @@ public static partial class GameWorld
 
     private static Material s_placeholder;
 
-    // Creature: prefab, m_name, faction, monster (Humanoid+MonsterAI), capsule radius/height, ragdoll body w/h/l, head, drops.
+    // Creature: prefab, m_name, faction, monster (Humanoid+MonsterAI), capsule radius/height, ragdoll body w/h/l, head, health, drops.
     private struct Kind
     {
         public string Name, Token;
         public Faction Faction;
         public bool Monster;
-        public float Radius, Height, W, H, L, Head;
+        public float Radius, Height, W, H, L, Head, Health;
         public (string item, int min, int max)[] Drops;
     }
 
     private static readonly Kind[] Creatures =
     {
         new Kind { Name = "Boar", Token = "$enemy_boar", Faction = Faction.ForestMonsters, Monster = true, Radius = 0.5f, Height = 1f,
-            W = 0.6f, H = 0.6f, L = 1.2f, Head = 0.35f, Drops = new[] { ("RawMeat", 1, 2), ("LeatherScraps", 1, 2) } },
+            W = 0.6f, H = 0.6f, L = 1.2f, Head = 0.35f, Health = 20f, Drops = new[] { ("RawMeat", 1, 2), ("LeatherScraps", 1, 2) } },
         new Kind { Name = "Wolf", Token = "$enemy_wolf", Faction = Faction.MountainMonsters, Monster = true, Radius = 0.45f, Height = 1.3f,
-            W = 0.5f, H = 0.55f, L = 1.4f, Head = 0.35f, Drops = new[] { ("RawMeat", 1, 2), ("LeatherScraps", 1, 1) } },
+            W = 0.5f, H = 0.55f, L = 1.4f, Head = 0.35f, Health = 80f, Drops = new[] { ("RawMeat", 1, 2), ("LeatherScraps", 1, 1) } },
         new Kind { Name = "Deer", Token = "$enemy_deer", Faction = Faction.AnimalsVeg, Radius = 0.5f, Height = 1.7f,
-            W = 0.5f, H = 0.7f, L = 1.4f, Head = 0.35f, Drops = new[] { ("RawMeat", 1, 2), ("LeatherScraps", 1, 2) } },
+            W = 0.5f, H = 0.7f, L = 1.4f, Head = 0.35f, Health = 20f, Drops = new[] { ("RawMeat", 1, 2), ("LeatherScraps", 1, 2) } },
         new Kind { Name = "Hare", Token = "$enemy_hare", Faction = Faction.AnimalsVeg, Radius = 0.2f, Height = 0.45f,
-            W = 0.2f, H = 0.2f, L = 0.4f, Head = 0.15f, Drops = new[] { ("RawMeat", 1, 1) } },
+            W = 0.2f, H = 0.2f, L = 0.4f, Head = 0.15f, Health = 5f, Drops = new[] { ("RawMeat", 1, 1) } },
         // Bigger than the default DragMaxSize (5): max(2 × 1.2, 6.6) = 6.6.
         new Kind { Name = "Troll", Token = "$enemy_troll", Faction = Faction.ForestMonsters, Monster = true, Radius = 1.2f, Height = 6.6f,
-            W = 2f, H = 1.6f, L = 5f, Head = 1.2f, Drops = new[] { ("LeatherScraps", 3, 5), ("BoneFragments", 1, 2) } },
+            W = 2f, H = 1.6f, L = 5f, Head = 1.2f, Health = 600f, Drops = new[] { ("LeatherScraps", 3, 5), ("BoneFragments", 1, 2) } },
     };
 
     // ---------------------------------------------------------------- start / leave
@@ -263,6 +263,7 @@ public static partial class GameWorld
         if (kind.Monster) go.AddComponent<MonsterAI>(); else go.AddComponent<BaseAI>();
         character.m_name = kind.Token;
         character.m_faction = kind.Faction;
+        character.m_health = kind.Health;
         character.m_eye = Child(go, "Eye", new Vector3(0f, kind.Height * 0.85f, kind.Radius)).transform;
         if (kind.Monster) // a monster's animator has the "consume" trigger its AI plays when it eats
         {
