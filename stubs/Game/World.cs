@@ -152,13 +152,14 @@ public static partial class GameWorld
         return covered;
     }
 
-    /// <summary>Runs a line in the game's console as typed there; returns the lines it added.</summary>
+    /// <summary>Runs a line in the game's console as typed there (in the next frame, which is run); returns the lines it added.</summary>
     public static List<string> RunConsole(string line)
     {
         Console console = Console.instance;
         if (console == null) return new List<string> { "(no console: no world)" };
         int before = console.m_chatBuffer.Count;
-        console.TryRunCommand(line);
+        console.m_typed.Enqueue(line);
+        Frames.Step();
         return console.m_chatBuffer.GetRange(before, console.m_chatBuffer.Count - before);
     }
 
