@@ -210,6 +210,22 @@ namespace TheDeadRemain.Tests
             Revert("ship", mark);
         }
 
+        [Fact]
+        public void ACarcassDraggedIntoAWardReverts_WhenDragIntoWardsIsOff()
+        {
+            World();
+            TdrConfig.DragIntoWards.Value = false;
+            Ward(true).transform.position = new Vector3(0f, 32f, -40f);
+            int mark = Mark;
+            Carcass carcass = Kill("Boar", 2f);
+            GameWorld.Wait(2f);
+            Assert.StartsWith("Dragging Boar", Run("tdr_drag"));
+            GameWorld.Walk(-15f); // backwards, into the ward
+            Run("tdr_drop");
+            GameWorld.Wait(3f);
+            Assert.True(Logged(mark, "revert Boar " + carcass.Id + " (dragged into a ward)"));
+        }
+
         private static void Revert(string reason, int mark)
         {
             int items = Items;
