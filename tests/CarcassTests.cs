@@ -205,6 +205,7 @@ namespace TheDeadRemain.Tests
 
             GameWorld.Ground.transform.position = Vector3.zero;
             var deck = new GameObject("deck") { layer = LayerMask.NameToLayer("vehicle") };
+            deck.transform.SetParent(GameWorld.Root.transform); // gone with the world
             deck.AddComponent<BoxCollider>().size = new Vector3(6f, 0.5f, 6f);
             deck.transform.position = new Vector3(0f, 31.75f, 4f); // level with the ground
             Revert("ship", mark);
@@ -244,6 +245,7 @@ namespace TheDeadRemain.Tests
         {
             World();
             Carcass carcass = Kill("Boar");
+            foreach (Rigidbody body in carcass.AllBodies) body.transform.position += Vector3.right; // knocked aside
             GameWorld.Wait(30f);
             Assert.True(carcass != null && carcass.Settled);
             ZDO zdo = carcass.NView.GetZDO();
