@@ -71,6 +71,9 @@ namespace TheDeadRemain.Tests
             Assert.Equal("Boar", zdo.GetString(ZdoKeys.Species, ""));
             Assert.Equal((float)GameTime.NowDay, zdo.GetFloat(ZdoKeys.DeathDay, 0f), 2);
             Assert.Equal(1f, zdo.GetFloat(ZdoKeys.Size, 0f), 3);
+            foreach (int key in new[] { ZdoKeys.FeedProgress, ZdoKeys.LastUpdate, ZdoKeys.BiomeMultiplier })
+                Assert.NotEqual(-1f, zdo.GetFloat(key, -1f));
+            Assert.Equal(0, zdo.GetInt(ZdoKeys.Stage, -1));
             Assert.Equal(1, ServerCarcassIndex.Count);
             Assert.Equal(1, raised);
             Assert.True(Logged(mark, "[tdr] create Boar " + carcass.Id + " (death) biome=Meadows"));
