@@ -33,6 +33,7 @@ namespace TheDeadRemain.Tests
             Load();
             foreach (FieldInfo f in typeof(TdrConfig).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 if (f.GetValue(null) is ConfigEntryBase e && !Equals(e.BoxedValue, e.DefaultValue)) e.BoxedValue = e.DefaultValue;
+            UnityEngine.Random.InitState(7); // each world's rolls the same from run to run
             GameWorld.Start();
         }
 
