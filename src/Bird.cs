@@ -385,7 +385,7 @@ namespace TheDeadRemain
 		private void UpdateAscending(Flock flock, float dt)
 		{
 			float climbMax = ((stateTime < 0.4f) ? 2f : 3.5f);
-			FlyCircle(flock, 8f * speedFactor, climbMax, 4.5f, 1.5f, dt);
+			FlyCircle(flock, 8f * speedFactor, 4.5f, climbMax, 1.5f, dt);
 			Flap(flock, force: true, dt);
 			animSpeed = ((stateTime < 1.5f) ? 1.25f : 1f);
 			if (!(stateTime <= 2f) && !(Mathf.Abs(Pos.y - FlightY(flock)) >= 2.5f))

@@ -72,6 +72,27 @@ namespace TheDeadRemain.Tests
         }
 
         [Fact]
+        public void ABirdTakingOffClimbsNoFasterThanItsClimbLimit()
+        {
+            Host.NewWorld();
+            Carcass carcass = DeadBoar(30f);
+            GameWorld.Wait(10f);
+            Flock flock = FlockOver(carcass);
+            var vy = typeof(Bird).GetField("vy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            int ascending = 0;
+            for (int i = 0; i < 7500; i++)
+            {
+                Frames.Step();
+                foreach (Bird b in flock.Birds.Where(b => b.State == BirdState.Ascending))
+                {
+                    ascending++;
+                    Assert.True((float)vy.GetValue(b) <= 3.5f + 1e-3f);
+                }
+            }
+            Assert.True(ascending > 0);
+        }
+
+        [Fact]
         public void WalkingWithinFlushRange_ScattersTheFeedingBirds_AndStopsLandings()
         {
             Host.NewWorld();
