@@ -267,6 +267,7 @@ namespace TheDeadRemain
                 // Taken out of the buffer whether or not ForceGone removed it, so a carcass
                 // already going cannot stall the loop.
                 SectorBuffer.RemoveAt(oldest);
+                if (Carcass.DragActive(victim)) continue; // never remove a carcass mid-drag
                 if (ForceGone(victim, "cap-zone", true))
                 {
                     CappedThisSession++;
@@ -577,7 +578,10 @@ namespace TheDeadRemain
                 return null;
             }
 
-            return TryMake(ragdoll, live, creaturePrefab, size, "api", out reason);
+            Carcass made = TryMake(ragdoll, live, creaturePrefab, size, "api", out reason);
+            // Remembered like a death, so registering the same creature again hands this carcass back.
+            if (made != null && live != null) RecentDeaths[live.GetInstanceID()] = new RecentDeath { Id = made.Id, Time = Time.time };
+            return made;
         }
 
         internal static GameObject RagdollPrefabFor(GameObject creaturePrefab)

@@ -101,6 +101,12 @@ namespace TheDeadRemain.Tests
             Assert.NotNull(DeadRemainApi.RegisterCarcass("Wolf", at, Quaternion.identity));
             Assert.Null(DeadRemainApi.RegisterCarcass("NoSuchThing", at, Quaternion.identity));
             Assert.Equal(3, CarcassRegistry.Count);
+
+            // The same live creature registered twice gets its one carcass back.
+            Character boar = GameWorld.Spawn("Boar", 6f);
+            CarcassHandle once = DeadRemainApi.RegisterCarcass(boar);
+            Assert.Equal(once, DeadRemainApi.RegisterCarcass(boar));
+            Assert.Equal(4, CarcassRegistry.Count);
         }
     
         [Fact]

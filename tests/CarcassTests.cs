@@ -147,6 +147,22 @@ namespace TheDeadRemain.Tests
         }
 
         [Fact]
+        public void TheZoneCapLeavesACarcassBeingDragged()
+        {
+            Host.NewWorld();
+            TdrConfig.MaxPerZone.Value = 1;
+            GameWorld.Spawn("Boar", 3f);
+            GameWorld.KillNearest();
+            GameWorld.Wait(30f);
+            Assert.StartsWith("Dragging", GameWorld.RunConsole("tdr_drag")[0]);
+            GameWorld.Spawn("Deer", 8f);
+            GameWorld.KillNearest();
+            GameWorld.Wait(1f);
+            Assert.Equal(2, CarcassRegistry.Count);
+            Assert.StartsWith("Let go", GameWorld.RunConsole("tdr_drop")[0]);
+        }
+
+        [Fact]
         public void TheZoneCapTakesTheEarliestDeathInThatZoneOnly()
         {
             World();
