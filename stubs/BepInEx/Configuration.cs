@@ -15,7 +15,6 @@ namespace BepInEx.Configuration
         public string Key { get; }
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
         public bool Equals(ConfigDefinition o) => o != null && o.Section == Section && o.Key == Key;
-        public override bool Equals(object o) => Equals(o as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
         public override string ToString() => Section + "." + Key;
     }
@@ -39,7 +38,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -59,7 +57,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + TomlTypeConverter.ToText(MinValue)
             + " to " + TomlTypeConverter.ToText(MaxValue);
     }
@@ -166,11 +163,8 @@ namespace BepInEx.Configuration
         public BepInPlugin OwnerMetadata { get; }
         /// <summary>Save after any entry's Value changes.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
-        public ICollection<ConfigDefinition> Keys => entries.Keys;
         public event EventHandler ConfigReloaded;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -179,8 +173,6 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -344,11 +336,6 @@ namespace BepInEx.Configuration
             this.modifiers = (modifiers ?? new KeyCode[0]).Where(k => k != KeyCode.None && k != mainKey).Distinct().ToArray();
         }
 
-        /// <summary>Main key down this frame and every modifier held.</summary>
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(k => Input.GetKey(k));
-        /// <summary>Main key held and every modifier held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(k => Input.GetKey(k));
-
         /// <summary>"B", or "LeftShift + B": modifiers first, joined by " + ".</summary>
         public override string ToString() => string.Join(" + ", Modifiers.Concat(new[] { MainKey }));
 
@@ -367,7 +354,5 @@ namespace BepInEx.Configuration
         public bool Equals(KeyboardShortcut o) => MainKey == o.MainKey && Modifiers.SequenceEqual(o.Modifiers);
         public override bool Equals(object o) => o is KeyboardShortcut k && Equals(k);
         public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (h, k) => h * 31 + (int)k);
-        public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-        public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
     }
 }

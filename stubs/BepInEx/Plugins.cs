@@ -42,7 +42,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; set; }
         public BaseUnityPlugin Instance { get; set; }
         public string Location { get; set; }
-        public override string ToString() => Metadata == null ? "?" : Metadata.Name + " " + Metadata.Version;
     }
 
     /// <summary>A plug-in: a MonoBehaviour whose constructor reads its [BepInPlugin] and makes Info, Logger and Config.</summary>

@@ -17,7 +17,6 @@ public partial class BaseAI : MonoBehaviour
     private ZSyncAnimation m_animator;
     private float m_timeSinceHurt = 99999f;
     private bool m_alerted;
-    private bool m_moving;
     private Vector3 m_randomMoveTarget;
     private float m_randomMoveTimer;
 
@@ -49,11 +48,9 @@ public partial class BaseAI : MonoBehaviour
     public void SetAlerted(bool alert) { m_alerted = alert; }
     public bool IsEventCreature() { return m_eventCreature; }
     public bool IsSleeping() { return m_sleeping; }
-    public bool IsMoving() { return m_moving; }
 
     public void StopMoving()
     {
-        m_moving = false;
         if (m_character != null) m_character.SetMoveDir(Vector3.zero);
     }
 
@@ -72,7 +69,6 @@ public partial class BaseAI : MonoBehaviour
         Vector3 next = pos + dir * step;
         if (ZoneSystem.instance != null) next.y = ZoneSystem.instance.GetGroundHeight(next);
         transform.SetPositionAndRotation(next, Quaternion.LookRotation(dir));
-        m_moving = true;
         if (distance - step > dist + 0.001f) return false;
         StopMoving();
         return true;
@@ -230,12 +226,6 @@ public partial class Tameable : MonoBehaviour
 {
     public float m_fedDuration = 30f;
     private float m_lastFed = float.NegativeInfinity;
-
-    public bool IsTamed()
-    {
-        Character character = GetComponent<Character>();
-        return character != null && character.IsTamed();
-    }
 
     public bool IsHungry() { return Time.time - m_lastFed > m_fedDuration; }
 

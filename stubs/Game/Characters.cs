@@ -99,19 +99,10 @@ public partial class Character : MonoBehaviour
     public ZSyncAnimation GetZAnim() => m_zanim != null ? m_zanim : (m_zanim = GetComponent<ZSyncAnimation>());
     public BaseAI GetBaseAI() => m_baseAI != null ? m_baseAI : (m_baseAI = GetComponent<BaseAI>());
     public ZDOID GetZDOID() { ZDO zdo = Zdo; return zdo != null ? zdo.m_uid : ZDOID.None; }
-    public Vector3 GetVelocity() => m_currentVel;
-    public Vector3 GetMoveDir() => m_moveDir;
 
     // Stand-in controls: the direction to walk in (world space, length up to 1) and the run request.
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_running = run;
-
-    public void SetTamed(bool tamed)
-    {
-        m_tamed = tamed;
-        ZDO zdo = Zdo;
-        if (zdo != null) zdo.Set(TamedHash, tamed ? 1 : 0, false);
-    }
 
     public virtual bool IsPlayer() => false;
     public bool IsBoss() => m_boss;

@@ -388,11 +388,6 @@ public partial class PrivateArea : MonoBehaviour
 
     private void OnDestroy() { m_allAreas.Remove(this); }
 
-    public bool IsEnabled()
-    {
-        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled, false);
-    }
-
     // Stand-in control: switches the ward on or off.
     public void SetEnabled(bool enabled)
     {

@@ -40,7 +40,6 @@ public partial class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
 
     public ZDO(ZDOID uid, Vector3 position) { m_uid = uid; m_position = position; }
@@ -58,15 +57,9 @@ public partial class ZDO
     public void Set(int hash, long value) => Put(m_longs, hash, value);
     public void Set(int hash, string value) => Put(m_strings, hash, value);
     public void Set(int hash, Vector3 value) => Put(m_vec3, hash, value);
-    public void Set(int hash, Quaternion value) => Put(m_quats, hash, value);
     public void Set(int hash, byte[] value) { m_bytes[hash] = value; DataRevision++; }
     public void Set(int hash, bool value) => Put(m_ints, hash, value ? 1 : 0);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(KeyValuePair<int, int> hashes, ZDOID id) { Set(hashes.Key, id.UserID); Set(hashes.Value, (long)id.ID); }
 
     public float GetFloat(int hash, float defaultValue = 0f) => Take(m_floats, hash, defaultValue);
@@ -75,15 +68,9 @@ public partial class ZDO
     public string GetString(int hash, string defaultValue = "") => Take(m_strings, hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Take(m_vec3, hash, defaultValue);
     public bool GetVec3(int hash, out Vector3 value) => m_vec3.TryGetValue(hash, out value);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Take(m_quats, hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Take(m_bytes, hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
 
     public static KeyValuePair<int, int> GetHashZDOID(string name)
         => new KeyValuePair<int, int>((name + "_u").GetStableHashCode(), (name + "_i").GetStableHashCode());
@@ -112,7 +99,6 @@ public partial class ZDO
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) { if (m_rotation == rot) return; m_rotation = rot; DataRevision++; }
     public Vector2s GetSector() => ZoneSystem.GetZone(m_position);
-    public override string ToString() => "ZDO " + m_uid;
 }
 
 /// <summary>Holds every ZDO of the session, by id and by zone sector.</summary>
@@ -141,13 +127,6 @@ public partial class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
     public int NrOfObjects() => m_objectsByID.Count;
-    /// <summary>Stand-in: every live ZDO, in creation order.</summary>
-    public List<ZDO> GetAllZDOs()
-    {
-        var all = new List<ZDO>(m_objectsByID.Values);
-        all.Sort((a, b) => a.m_uid.CompareTo(b.m_uid));
-        return all;
-    }
 
     public void DestroyZDO(ZDO zdo)
     {
@@ -213,7 +192,6 @@ public partial class ZNet : MonoBehaviour
     private void Update() => m_netTime += Time.deltaTime;
 
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => Epoch.AddTicks((long)(m_netTime * TimeSpan.TicksPerSecond));
     /// <summary>Stand-in: sets the net time (seconds).</summary>
@@ -221,7 +199,6 @@ public partial class ZNet : MonoBehaviour
 
     public ZNetPeer GetPeer(long uid) => m_peers.TryGetValue(uid, out ZNetPeer p) ? p : null;
     public ZNetPeer GetServerPeer() => null;
-    public List<ZNetPeer> GetConnectedPeers() => new List<ZNetPeer>(m_peers.Values);
     /// <summary>Stand-in: pretend a remote peer is connected (or gone).</summary>
     public ZNetPeer AddPeer(long uid, string playerName)
     {
@@ -290,11 +267,6 @@ public partial class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => Rpcs[name] = (s, a) => f(s, ZRoutedRpc.Arg<T>(a, 0));
     public void Register<T, U>(string name, Action<long, T, U> f)
         => Rpcs[name] = (s, a) => f(s, ZRoutedRpc.Arg<T>(a, 0), ZRoutedRpc.Arg<U>(a, 1));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-        => Rpcs[name] = (s, a) => f(s, ZRoutedRpc.Arg<T>(a, 0), ZRoutedRpc.Arg<U>(a, 1), ZRoutedRpc.Arg<V>(a, 2));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f)
-        => Rpcs[name] = (s, a) => f(s, ZRoutedRpc.Arg<T>(a, 0), ZRoutedRpc.Arg<U>(a, 1), ZRoutedRpc.Arg<V>(a, 2), ZRoutedRpc.Arg<B>(a, 3));
-    public void Unregister(string name) => Rpcs.Remove(name);
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
@@ -327,12 +299,7 @@ public partial class ZRoutedRpc
         if (v is T t) return t;
         return (T)Convert.ChangeType(v, typeof(T));
     }
-
-    public void Register(string name, Action<long> f) => m_functions[name] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (s, a) => f(s, Arg<T>(a, 0));
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-        => m_functions[name] = (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1), Arg<V>(a, 2));
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
@@ -347,8 +314,6 @@ public partial class ZRoutedRpc
         ZNetView view = go != null ? go.GetComponent<ZNetView>() : null;
         if (view != null) view.HandleRPC(sender, methodName, parameters);
     }
-    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
-        => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
         => InvokeRoutedRPC(Everybody, ZDOID.None, methodName, parameters);
 }
@@ -364,30 +329,14 @@ public partial class ZPackage
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_writer.Flush(); m_stream.Position = 0; }
 
     public void Write(int v) => m_writer.Write(v);
-    public void Write(uint v) => m_writer.Write(v);
-    public void Write(long v) => m_writer.Write(v);
-    public void Write(float v) => m_writer.Write(v);
-    public void Write(bool v) => m_writer.Write(v);
-    public void Write(string v) => m_writer.Write(v ?? "");
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
     public void Write(Quaternion v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); m_writer.Write(v.w); }
-    public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
-    public void Write(ZDOID v) { m_writer.Write(v.UserID); m_writer.Write(v.ID); }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
-    public long ReadLong() => m_reader.ReadInt64();
-    public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
-    public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
-    public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
 }
 
 /// <summary>The prefab table and the loaded instances of ZDOs.</summary>
@@ -410,13 +359,6 @@ public partial class ZNetScene : MonoBehaviour
         foreach (GameObject go in m_prefabs)
             if (go != null) m_namedPrefabs[Utils.GetPrefabName(go).GetStableHashCode()] = go;
         m_mappedCount = m_prefabs.Count;
-    }
-
-    /// <summary>Stand-in: adds a prefab after Awake.</summary>
-    public void RegisterPrefab(GameObject prefab)
-    {
-        if (prefab != null && !m_prefabs.Contains(prefab)) m_prefabs.Add(prefab);
-        MapPrefabs();
     }
 
     public GameObject GetPrefab(string name) => string.IsNullOrEmpty(name) ? null : GetPrefab(name.GetStableHashCode());

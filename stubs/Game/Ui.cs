@@ -110,8 +110,6 @@ public partial class TextViewer : MonoBehaviour
     public static TextViewer instance;
     public bool m_visible;
     public bool IsVisible() => m_visible;
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
 }
 
 public partial class GameCamera : MonoBehaviour

@@ -28,8 +28,6 @@ public partial class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 point) => true;
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
-    /// <summary>Stand-in control: turns a global key on or off.</summary>
-    public void SetGlobalKey(GlobalKeys key, bool on = true) { if (on) m_globalKeys.Add(key); else m_globalKeys.Remove(key); }
 
     public static Vector2s GetZone(Vector3 point)
         => new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
@@ -80,7 +78,6 @@ public partial class WorldGenerator
 
     public float GetHeight(float wx, float wy) => (HeightFunc ?? DefaultHeight)(wx, wy);
     public Heightmap.Biome GetBiome(Vector3 point) => (BiomeFunc ?? DefaultBiome)(point);
-    public Heightmap.Biome GetBiome(float wx, float wy) => GetBiome(new Vector3(wx, GetHeight(wx, wy), wy));
 }
 
 /// <summary>Day and night from the net time.</summary>
@@ -95,7 +92,6 @@ public partial class EnvMan : MonoBehaviour
     private double Seconds => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0d;
     private double DayLength => m_dayLengthSec > 0 ? m_dayLengthSec : 1200d;
     public float GetDayFraction() => (float)(Seconds % DayLength / DayLength);
-    public int GetDay() => (int)Math.Floor(Seconds / DayLength);
     public static bool IsDaylight()
     {
         if (instance == null) return true;
@@ -149,11 +145,6 @@ public partial class ZDOVars
     public static readonly int s_cheated = "cheated".GetStableHashCode();
     public static readonly int s_drops = "drops".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_velocity = "velocity".GetStableHashCode();
 }
 
 public enum GlobalKeys
