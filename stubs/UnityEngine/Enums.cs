@@ -5,10 +5,7 @@ namespace UnityEngine
 {
     public partial struct LayerMask
     {
-        int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+        public static implicit operator LayerMask(int intVal) => new LayerMask();
 
         // The stand-in world's fixed layer table (name -> index); other names are -1.
         static readonly Dictionary<string, int> s_layers = new Dictionary<string, int>
@@ -19,11 +16,6 @@ namespace UnityEngine
             ["piece_nonsolid"] = 26, ["static_solid"] = 27, ["vehicle"] = 28, ["smoke"] = 29,
         };
         public static int NameToLayer(string layerName) => layerName != null && s_layers.TryGetValue(layerName, out int i) ? i : -1;
-        public static string LayerToName(int layer)
-        {
-            foreach (var kv in s_layers) if (kv.Value == layer) return kv.Key;
-            return "";
-        }
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -52,8 +44,6 @@ namespace UnityEngine
     public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
     public enum ConfigurableJointMotion { Locked = 0, Limited = 1, Free = 2 }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum Space { World = 0, Self = 1 }
     public enum AvatarIKGoal { LeftFoot = 0, RightFoot = 1, LeftHand = 2, RightHand = 3 }
     public enum AvatarIKHint { LeftKnee = 0, RightKnee = 1, LeftElbow = 2, RightElbow = 3 }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }

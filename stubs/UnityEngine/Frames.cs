@@ -7,14 +7,12 @@ namespace UnityEngine
     /// <summary>Game time, advanced by the stand-in frame loop.</summary>
     public partial class Time
     {
-        internal static double s_time, s_unscaled;
+        internal static double s_time;
         public static float time { get { return (float)s_time; } }
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
-        public static float unscaledTime { get { return (float)s_unscaled; } }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup { get { return time; } }
     }
 
     /// <summary>Stand-in only: the player loop. Each Step is one frame of fixedDeltaTime seconds.</summary>
@@ -34,7 +32,6 @@ namespace UnityEngine
                 Time.frameCount++;
                 Time.deltaTime = Time.fixedDeltaTime * Time.timeScale;
                 Time.s_time += Time.deltaTime;
-                Time.s_unscaled += Time.fixedDeltaTime;
                 foreach (MonoBehaviour mb in Live()) Ready(mb);
                 Phase(Object.Msg.FixedUpdate);
                 Physics.Simulate(Time.fixedDeltaTime);
@@ -56,15 +53,6 @@ namespace UnityEngine
         public static void RunSeconds(float seconds)
         {
             Run((int)Math.Ceiling(seconds / (Time.fixedDeltaTime * Time.timeScale) - 1e-4));
-        }
-
-        /// <summary>Destroys every live root GameObject at once and drops pending destroys and Invokes (for tests that restart).</summary>
-        public static void Clear()
-        {
-            foreach (GameObject go in Object.s_objects.ToArray())
-                if (!go.m_destroyed && go.transform.parent == null) Object.DestroyImmediate(go);
-            Object.s_destroyQueue.Clear();
-            MonoBehaviour.s_timers.Clear();
         }
 
         /// <summary>A snapshot of the behaviours that get per-frame messages now (enabled, active in hierarchy).</summary>
@@ -105,9 +93,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return s_up.Contains(key); }
-        public static bool GetMouseButton(int button) { return false; }
-        public static bool GetMouseButtonDown(int button) { return false; }
 
         /// <summary>Stand-in: the key goes down and is held for the next frame only.</summary>
         public static void Press(KeyCode key)
@@ -123,12 +108,6 @@ namespace UnityEngine
             s_once.Remove(key);
             if (held) { if (s_held.Add(key)) s_down.Add(key); }
             else if (s_held.Remove(key)) s_up.Add(key);
-        }
-
-        /// <summary>Stand-in: every key released, no pending down/up.</summary>
-        public static void ResetAll()
-        {
-            s_held.Clear(); s_down.Clear(); s_up.Clear(); s_once.Clear();
         }
 
         internal static void EndFrame()

@@ -27,7 +27,6 @@ namespace UnityEngine
         public int GetInstanceID() { return m_id; }
         public override int GetHashCode() { return m_id; }
         public override bool Equals(object other) { return other is Object o ? ReferenceEquals(this, o) : other == null && m_destroyed; }
-        public override string ToString() { return m_destroyed ? "null" : name + " (" + GetType().FullName + ")"; }
 
         private static bool IsNull(Object o) { return (object)o == null || o.m_destroyed; }
         public static bool operator ==(Object a, Object b)
@@ -37,8 +36,6 @@ namespace UnityEngine
         }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public static implicit operator bool(Object o) { return !IsNull(o); }
-
-        public static void DontDestroyOnLoad(Object target) { }
 
         /// <summary>Destroys at the end of the current frame, or at once when no frame is running.</summary>
         public static void Destroy(Object obj)
@@ -83,28 +80,11 @@ namespace UnityEngine
             return result.ToArray();
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
-
         // ---- Instantiate ----
-        public static T Instantiate<T>(T original) where T : Object { return (T)Clone(original, null, false, false, default, default); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         { return (T)Clone(original, null, false, true, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        { return (T)Clone(original, parent, false, true, position, rotation); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return Instantiate(original, parent, false); }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         { return (T)Clone(original, parent, worldPositionStays, false, default, default); }
-        public static Object Instantiate(Object original) { return Clone(original, null, false, false, default, default); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        { return Clone(original, null, false, true, position, rotation); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        { return Clone(original, parent, false, true, position, rotation); }
-        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays)
-        { return Clone(original, parent, worldPositionStays, false, default, default); }
 
         private static Object Clone(Object original, Transform parent, bool worldStays, bool placed, Vector3 pos, Quaternion rot)
         {
@@ -298,15 +278,9 @@ namespace UnityEngine
             m_transform = (Transform)Attach(typeof(Transform));
         }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
 
         public Transform transform { get { return m_transform; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get { return m_layer; } set { m_layer = value; } }
         public string tag { get { return m_tag; } set { m_tag = value; } }
         public bool CompareTag(string tag) { return m_tag == tag; }
@@ -387,12 +361,6 @@ namespace UnityEngine
             foreach (Component c in m_comps) if (c is T t && !c.m_destroyed) return t;
             return default(T);
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_comps) if (type.IsInstanceOfType(c) && !c.m_destroyed) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results)
         {
@@ -419,14 +387,12 @@ namespace UnityEngine
             Collect(this, includeInactive, l, true);
             return l.Count > 0 ? l[0] : default(T);
         }
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var l = new List<T>();
             Collect(this, includeInactive, l, false);
             return l.ToArray();
         }
-        public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -487,19 +453,15 @@ namespace UnityEngine
 
         public GameObject gameObject { get { return m_go; } }
         public Transform transform { get { return m_go.transform; } }
-        public string tag { get { return m_go.tag; } set { m_go.tag = value; } }
         public bool CompareTag(string tag) { return m_go.CompareTag(tag); }
 
         public T GetComponent<T>() { return m_go.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return m_go.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return m_go.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return m_go.GetComponents<T>(); }
         public void GetComponents<T>(List<T> results) { m_go.GetComponents(results); }
         public T GetComponentInChildren<T>() { return m_go.GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return m_go.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() { return m_go.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_go.GetComponentsInChildren<T>(includeInactive); }
-        public void GetComponentsInChildren<T>(List<T> results) { m_go.GetComponentsInChildren(false, results); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { m_go.GetComponentsInChildren(includeInactive, results); }
         public T GetComponentInParent<T>() { return m_go.GetComponentInParent<T>(false); }
         public T GetComponentInParent<T>(bool includeInactive) { return m_go.GetComponentInParent<T>(includeInactive); }
@@ -525,17 +487,6 @@ namespace UnityEngine
     public partial class Behaviour : Component
     {
         internal bool m_enabled = true;
-        public bool enabled
-        {
-            get { return m_enabled; }
-            set
-            {
-                if (m_enabled == value) return;
-                m_enabled = value;
-                if (this is MonoBehaviour mb && mb.m_awake && !m_destroyed && gameObject.activeInHierarchy)
-                    Send(mb, value ? Msg.OnEnable : Msg.OnDisable);
-            }
-        }
         public bool isActiveAndEnabled { get { return m_enabled && !m_destroyed && gameObject.activeInHierarchy; } }
     }
 
@@ -551,10 +502,7 @@ namespace UnityEngine
         {
             s_timers.Add(new Timer { Target = this, Method = methodName, Due = Time.time + Math.Max(0f, time) });
         }
-        public void CancelInvoke() { s_timers.RemoveAll(t => t.Target == (object)this); }
         public void CancelInvoke(string methodName) { s_timers.RemoveAll(t => t.Target == (object)this && t.Method == methodName); }
-        public bool IsInvoking() { return s_timers.Exists(t => t.Target == (object)this); }
-        public bool IsInvoking(string methodName) { return s_timers.Exists(t => t.Target == (object)this && t.Method == methodName); }
 
         /// <summary>Fires the timers due by now (called by the frame loop).</summary>
         internal static void FireTimers()

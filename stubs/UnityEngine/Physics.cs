@@ -158,9 +158,8 @@ namespace UnityEngine
     /// <summary>Scene queries over the live colliders; Simulate moves bodies by velocity and pulls jointed bodies together.</summary>
     public partial class Physics
     {
-        public const int IgnoreRaycastLayer = 1 << 2, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
+        public const int IgnoreRaycastLayer = 1 << 2, DefaultRaycastLayers = ~IgnoreRaycastLayer;
         public static bool queriesHitTriggers = true;
-        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
         internal static RaycastHit MakeHit(Collider c, Vector3 point, Vector3 normal, float distance)
             => new RaycastHit { collider = c, point = point, normal = normal, distance = distance };
@@ -185,19 +184,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
-
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>Fills results with the nearest hits (nearest first) up to its length; returns how many.</summary>
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -207,30 +193,6 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) results[i] = hits[i];
             return count;
         }
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        /// <summary>Enabled colliders (layer in mask) whose closest point lies within radius of position.</summary>
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var found = new List<Collider>();
-            bool skipTriggers = queryTriggerInteraction == QueryTriggerInteraction.Ignore || (queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers);
-            foreach (Collider c in Object.FindObjectsOfType<Collider>())
-            {
-                if (!c.enabled || (skipTriggers && c.isTrigger) || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if ((c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) found.Add(c);
-            }
-            return found.ToArray();
-        }
-
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
         /// <summary>
         /// Called once per frame by Frames: non-kinematic bodies move by linearVelocity*dt (damped by linearDamping
@@ -299,7 +261,6 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public float maxDepenetrationVelocity { get; set; } = 1e32f;
-        public float maxAngularVelocity { get; set; } = 7f;
         public int solverIterations { get; set; } = 6;
         public int solverVelocityIterations { get; set; } = 1;
         public RigidbodyInterpolation interpolation { get; set; }
@@ -311,11 +272,7 @@ namespace UnityEngine
         /// <summary>True when both velocities are below 0.005 and nothing woke or moved the body this frame.</summary>
         public bool IsSleeping() => m_wakeFrame != Time.frameCount && linearVelocity.magnitude < 0.005f && angularVelocity.magnitude < 0.005f;
         public void WakeUp() { m_wakeFrame = Time.frameCount; }
-        public void Sleep() { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; m_wakeFrame = int.MinValue; }
         public void MovePosition(Vector3 position) { transform.position = position; WakeUp(); }
-        public void MoveRotation(Quaternion rot) { transform.rotation = rot; WakeUp(); }
-        /// <summary>Changes the velocity by force / mass (the force mode is not told apart).</summary>
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { linearVelocity += force / m_mass; WakeUp(); }
     }
 
     public partial class Joint : Component
@@ -343,10 +300,8 @@ namespace UnityEngine
             set { m_connectedAnchor = value; m_autoConfigured = true; }
         }
         public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public Vector3 axis { get; set; } = Vector3.right;
         public float breakForce { get; set; } = float.PositiveInfinity;
         public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
         public bool enablePreprocessing { get; set; } = true;
 
         internal static float InverseMass(Rigidbody b) => b.isKinematic || !b.gameObject.activeInHierarchy ? 0f : 1f / b.mass;
@@ -354,7 +309,6 @@ namespace UnityEngine
 
     public partial class CharacterJoint : Joint
     {
-        public Vector3 swingAxis { get; set; } = Vector3.up;
         public bool enableProjection { get; set; }
         public float projectionDistance { get; set; } = 0.1f;
         public float projectionAngle { get; set; } = 180f;
@@ -372,7 +326,6 @@ namespace UnityEngine
         public JointDrive yDrive { get; set; }
         public JointDrive zDrive { get; set; }
         public Vector3 targetPosition { get; set; }
-        public Quaternion targetRotation { get; set; } = Quaternion.identity;
     }
 
     public partial struct JointDrive

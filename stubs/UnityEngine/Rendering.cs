@@ -22,14 +22,11 @@ namespace UnityEngine
         public T Get<T>(int key, T fallback) { int i = keys.IndexOf(key); return i >= 0 && values[i] is T v ? v : fallback; }
         public void Set(int key, object value) { int i = keys.IndexOf(key); if (i >= 0) values[i] = value; else { keys.Add(key); values.Add(value); } }
         public void Clear() { keys.Clear(); values.Clear(); }
-        public KeyedValues Copy() => new KeyedValues { keys = new List<int>(keys), values = new List<object>(values) };
     }
 
     public partial class Renderer : Component
     {
         Material[] m_materials = new Material[0];
-        List<Material> m_instances = new List<Material>();
-        int m_instancesOwner;
         bool m_hasLocalBounds;
         Bounds m_localBounds;
         MaterialPropertyBlock m_block; // replaced, never changed in place
@@ -49,19 +46,6 @@ namespace UnityEngine
             set { m_materials = m_materials.Length > 0 ? (Material[])m_materials.Clone() : new Material[1]; m_materials[0] = value; }
         }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = value != null ? (Material[])value.Clone() : new Material[0]; }
-        /// <summary>This renderer's own copy of the first material (made on first use).</summary>
-        public Material material { get { Instance(0); return sharedMaterial; } set => sharedMaterial = value; }
-        public Material[] materials { get { for (int i = 0; i < m_materials.Length; i++) Instance(i); return sharedMaterials; } set => sharedMaterials = value; }
-
-        void Instance(int i)
-        {
-            if (m_instancesOwner != GetInstanceID()) { m_instances = new List<Material>(); m_instancesOwner = GetInstanceID(); }
-            Material m = i < m_materials.Length ? m_materials[i] : null;
-            if (m == null || m_instances.Contains(m)) return;
-            Material copy = new Material(m) { name = m.name + " (Instance)" };
-            m_instances.Add(copy);
-            m_materials[i] = copy;
-        }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -102,18 +86,7 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         Mesh m_mesh;
-        bool m_ownMesh;
-        public Mesh sharedMesh { get => m_mesh; set { m_mesh = value; m_ownMesh = false; } }
-        /// <summary>This filter's own copy of the mesh (made on first use).</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_mesh != null && !m_ownMesh) { m_mesh = new Mesh { name = m_mesh.name + " Instance", bounds = m_mesh.bounds }; m_ownMesh = true; }
-                return m_mesh;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get => m_mesh; set => m_mesh = value; }
     }
 
     public partial class Mesh : Object
@@ -124,31 +97,18 @@ namespace UnityEngine
     public partial class Material : Object
     {
         KeyedValues m_colors = new KeyedValues(), m_floats = new KeyedValues();
-        static readonly int ColorId = Shader.PropertyToID("_Color");
 
-        Material() { }
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            m_colors = source.m_colors.Copy();
-            m_floats = source.m_floats.Copy();
-        }
 
         public Shader shader { get; set; }
-        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
 
         /// <summary>True for properties set on this material or declared by its shader's property list.</summary>
         public bool HasProperty(int nameID) => m_colors.Has(nameID) || m_floats.Has(nameID) || (shader != null && shader.Declares(nameID));
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         /// <summary>Unset colours read white when the shader declares them, else clear black.</summary>
         public Color GetColor(int nameID) => m_colors.Get(nameID, shader != null && shader.Declares(nameID) ? new Color(1f, 1f, 1f, 1f) : default(Color));
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => m_colors.Set(nameID, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => m_floats.Get(nameID, 0f);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => m_floats.Set(nameID, value);
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
     }
@@ -166,11 +126,8 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => m_colors.Set(nameID, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_floats.Set(nameID, value);
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public bool HasColor(int nameID) => m_colors.Has(nameID);
-        public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
         public bool HasFloat(int nameID) => m_floats.Has(nameID);
-        public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
@@ -215,9 +172,6 @@ namespace UnityEngine
     {
         public string name { get; set; } = "";
         public AnimatorControllerParameterType type { get; set; }
-        public int nameHash => Animator.StringToHash(name);
-        public bool defaultBool { get; set; }
-        public float defaultFloat { get; set; }
     }
 
     /// <summary>Keeps parameter values, IK goals and (stand-in) humanoid bones as set; plays nothing.</summary>
@@ -234,7 +188,6 @@ namespace UnityEngine
             get => (AnimatorControllerParameter[])m_parameters.Clone();
             set => m_parameters = value != null ? (AnimatorControllerParameter[])value.Clone() : new AnimatorControllerParameter[0];
         }
-        public int parameterCount => m_parameters.Length;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
         /// <summary>True once a humanoid bone was given with SetBoneTransform (stand-in).</summary>
@@ -252,28 +205,7 @@ namespace UnityEngine
             return unchecked((int)~crc);
         }
 
-        object Default(int id)
-        {
-            foreach (AnimatorControllerParameter p in m_parameters)
-            {
-                if (p == null || p.nameHash != id) continue;
-                if (p.type == AnimatorControllerParameterType.Float) return p.defaultFloat;
-                if (p.type == AnimatorControllerParameterType.Bool) return p.defaultBool;
-            }
-            return null;
-        }
-        public bool GetBool(int id) => m_values.Get(id, Default(id) is bool b && b);
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetBool(int id, bool value) => m_values.Set(id, value);
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public float GetFloat(int id) => m_values.Get(id, Default(id) is float f ? f : 0f);
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public void SetFloat(int id, float value) => m_values.Set(id, value);
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-        public void SetTrigger(int id) => m_values.Set(id, true);
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => m_values.Set(id, false);
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
 
         /// <summary>Stand-in (not Unity API): gives the transform GetBoneTransform answers for a bone.</summary>
         public void SetBoneTransform(HumanBodyBones humanBoneId, Transform bone)
@@ -294,21 +226,15 @@ namespace UnityEngine
         public void SetIKPositionWeight(AvatarIKGoal goal, float value) => m_ik.Set(IkPosW + (int)goal, value);
         public float GetIKPositionWeight(AvatarIKGoal goal) => m_ik.Get(IkPosW + (int)goal, 0f);
         public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) => m_ik.Set(IkRot + (int)goal, goalRotation);
-        public Quaternion GetIKRotation(AvatarIKGoal goal) => m_ik.Get(IkRot + (int)goal, Quaternion.identity);
         public void SetIKRotationWeight(AvatarIKGoal goal, float value) => m_ik.Set(IkRotW + (int)goal, value);
-        public float GetIKRotationWeight(AvatarIKGoal goal) => m_ik.Get(IkRotW + (int)goal, 0f);
         public void SetIKHintPosition(AvatarIKHint hint, Vector3 hintPosition) => m_ik.Set(HintPos + (int)hint, hintPosition);
-        public Vector3 GetIKHintPosition(AvatarIKHint hint) => m_ik.Get(HintPos + (int)hint, Vector3.zero);
         public void SetIKHintPositionWeight(AvatarIKHint hint, float value) => m_ik.Set(HintW + (int)hint, value);
-        public float GetIKHintPositionWeight(AvatarIKHint hint) => m_ik.Get(HintW + (int)hint, 0f);
     }
 
     public partial class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 65f;
         public float aspect { get; set; } = 16f / 9f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
 
         /// <summary>The first enabled camera tagged "MainCamera", else the first enabled camera; null when none.</summary>
         public static Camera main
@@ -329,7 +255,6 @@ namespace UnityEngine
 
     public partial class LODGroup : Component
     {
-        public bool enabled { get; set; } = true;
         public float size { get; set; } = 1f;
         public Vector3 localReferencePoint { get; set; }
     }
