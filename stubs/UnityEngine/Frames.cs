@@ -89,7 +89,7 @@ namespace UnityEngine
     public partial class Input
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(),
-            s_up = new HashSet<KeyCode>(), s_once = new HashSet<KeyCode>();
+            s_once = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
@@ -107,14 +107,13 @@ namespace UnityEngine
         {
             s_once.Remove(key);
             if (held) { if (s_held.Add(key)) s_down.Add(key); }
-            else if (s_held.Remove(key)) s_up.Add(key);
+            else s_held.Remove(key);
         }
 
         internal static void EndFrame()
         {
             s_down.Clear();
-            s_up.Clear();
-            foreach (KeyCode k in s_once) { s_held.Remove(k); s_up.Add(k); }
+            foreach (KeyCode k in s_once) s_held.Remove(k);
             s_once.Clear();
         }
     }

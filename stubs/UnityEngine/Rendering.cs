@@ -174,11 +174,11 @@ namespace UnityEngine
         public AnimatorControllerParameterType type { get; set; }
     }
 
-    /// <summary>Keeps parameter values, IK goals and (stand-in) humanoid bones as set; plays nothing.</summary>
+    /// <summary>Keeps IK goals and (stand-in) humanoid bones as set; plays nothing.</summary>
     public partial class Animator : Behaviour
     {
         AnimatorControllerParameter[] m_parameters = new AnimatorControllerParameter[0];
-        KeyedValues m_values = new KeyedValues(), m_ik = new KeyedValues();
+        KeyedValues m_ik = new KeyedValues();
         List<int> m_boneIds = new List<int>();
         List<Transform> m_bones = new List<Transform>();
 
@@ -205,7 +205,7 @@ namespace UnityEngine
             return unchecked((int)~crc);
         }
 
-        public void SetBool(int id, bool value) => m_values.Set(id, value);
+        public void SetBool(int id, bool value) { }
 
         /// <summary>Stand-in (not Unity API): gives the transform GetBoneTransform answers for a bone.</summary>
         public void SetBoneTransform(HumanBodyBones humanBoneId, Transform bone)

@@ -1,12 +1,11 @@
 // Stand-in for UnityEngine (Unity engine): Transform (local state, parent/children tree, world maths). Not the real engine.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     /// <summary>Position, rotation and scale of a GameObject, relative to its parent; world values are computed through the parents.</summary>
-    public partial class Transform : Component, IEnumerable
+    public partial class Transform : Component
     {
         internal Vector3 m_localPosition = Vector3.zero;
         internal Quaternion m_localRotation = Quaternion.identity;
@@ -21,10 +20,8 @@ namespace UnityEngine
         public Vector3 localScale { get { return m_localScale; } set { m_localScale = value; } }
 
         public Transform parent { get { return m_parent; } set { SetParent(value, true); } }
-        public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
         public int childCount { get { return m_children.Count; } }
         public Transform GetChild(int index) { return m_children[index]; }
-        public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
@@ -81,22 +78,11 @@ namespace UnityEngine
             set { m_localRotation = Norm(m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value); }
         }
         public Vector3 lossyScale { get { return m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale); } }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value.x, value.y, value.z); } }
-        public Vector3 localEulerAngles
-        {
-            get { return m_localRotation.eulerAngles; }
-            set { localRotation = Quaternion.Euler(value.x, value.y, value.z); }
-        }
         public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value, Vector3.up); } }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } set { rotation = Quaternion.FromToRotation(Vector3.up, value); } }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            m_localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -113,24 +99,6 @@ namespace UnityEngine
             Vector3 r = m_localRotation * Vector3.Scale(m_localScale, v);
             return m_parent == null ? r : m_parent.TransformVector(r);
         }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            Vector3 local = m_parent == null ? v : m_parent.InverseTransformVector(v);
-            return InvScale(Quaternion.Inverse(m_localRotation) * local);
-        }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-
-        public void LookAt(Transform target) { LookAt(target.position, Vector3.up); }
-        public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-        public void Rotate(Vector3 eulers) { localRotation = m_localRotation * Quaternion.Euler(eulers.x, eulers.y, eulers.z); }
-        public void Rotate(float xAngle, float yAngle, float zAngle) { Rotate(new Vector3(xAngle, yAngle, zAngle)); }
-        public void Translate(Vector3 translation) { position = position + TransformDirection(translation); }
 
         // ---- helpers ----
         private static float Div(float a, float b) { return b == 0f ? 0f : a / b; }
