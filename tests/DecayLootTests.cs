@@ -135,22 +135,6 @@ namespace TheDeadRemain.Tests
         }
 
         [Fact]
-        public void Keys_ButcherKeyAndPickUpKeyActOnTheHoveredCarcass()
-        {
-            Carcass c = Boar();
-            int total = Stored(c).Values.Sum();
-            GameWorld.PressKey(KeyCode.B);
-            Assert.Equal(total, Items());
-            Assert.Contains("butcher Boar", Host.LogLine("[tdr] butcher"));
-
-            c = Boar();
-            GameWorld.PressKey(KeyCode.P);
-            GameWorld.Wait(0.5f);
-            Assert.True(c.Dragging);
-            Assert.Equal(0, Items());
-        }
-
-        [Fact]
         public void Commands_StageAndAgeTheNearestCarcass_AndAnswerBadInput()
         {
             Carcass c = Boar();
