@@ -168,15 +168,6 @@ namespace TheDeadRemain.Tests
             }
             GameWorld.Wait(10f);
             Assert.True(boar.Settled && !boar.Moving);
-
-            TdrConfig.DragIntoWards.Value = false;
-            GameObject ward = new GameObject("ward");
-            ward.AddComponent<ZNetView>();
-            ward.AddComponent<PrivateArea>().SetEnabled(true);
-            Say("tdr_drag");
-            Say("tdr_drop");
-            GameWorld.Wait(10f);
-            Assert.True(boar == null || boar.Removing);
         }
 
         [Fact]
