@@ -130,20 +130,21 @@ namespace TheDeadRemain.Tests
         // ---------------------------------------------------------------- 2. zone cap
 
         [Fact]
-        public void APastTheZoneCapCarcass_SendsTheOldestToGone_ItsLootFirst()
+        public void APastTheZoneCapCarcass_SendsTheEarliestDeathInThatZoneToGone_ItsLootFirst()
         {
             World();
             TdrConfig.MaxPerZone.Value = 2;
             int mark = Mark;
-            Carcass boar = Kill("Boar");
-            GameWorld.Wait(2f);
-            Kill("Deer");
-            GameWorld.Wait(2f);
+            ZDO elsewhere = Stored(new Vector3(200f, 32f, 0f), 0f); // the oldest, but in another zone
+            Carcass first = Kill("Boar");
+            Carcass second = Kill("Deer");
+            second.NView.GetZDO().Set(ZdoKeys.DeathDay, first.DeathDay - 0.5f); // died earlier than the first
             int items = Items;
             Kill("Wolf");
-            Assert.True(Logged(mark, "gone Boar " + boar.Id + " (cap-zone)"));
+            Assert.True(Logged(mark, "gone Deer " + second.Id + " (cap-zone)"));
             Assert.True(Items > items);
-            Assert.Equal(new[] { "Deer", "Wolf" }, CarcassRegistry.Loaded.Where(c => c != null).Select(c => c.Species).OrderBy(s => s));
+            Assert.Equal(new[] { "Boar", "Wolf" }, CarcassRegistry.Loaded.Where(c => c != null).Select(c => c.Species).OrderBy(s => s));
+            Assert.True(Alive(elsewhere));
         }
 
         [Fact]
@@ -160,22 +161,6 @@ namespace TheDeadRemain.Tests
             GameWorld.Wait(1f);
             Assert.Equal(2, CarcassRegistry.Count);
             Assert.StartsWith("Let go", GameWorld.RunConsole("tdr_drop")[0]);
-        }
-
-        [Fact]
-        public void TheZoneCapTakesTheEarliestDeathInThatZoneOnly()
-        {
-            World();
-            TdrConfig.MaxPerZone.Value = 2;
-            ZDO elsewhere = Stored(new Vector3(200f, 32f, 0f), 0f); // the oldest, but in another zone
-            Carcass first = Kill("Boar");
-            Carcass second = Kill("Deer");
-            second.NView.GetZDO().Set(ZdoKeys.DeathDay, first.DeathDay - 0.5f); // died earlier than the first
-            Kill("Wolf");
-            GameWorld.Wait(0.1f);
-            Assert.True(first != null && first.IsValid);
-            Assert.True(second == null);
-            Assert.True(Alive(elsewhere));
         }
 
         // ---------------------------------------------------------------- 3. settle, freeze or revert
