@@ -66,7 +66,9 @@ namespace TheDeadRemain.Tests
             CarcassEvents.StageChanged += onStage;
             try
             {
-                Days(1.0);
+                Days(0.99);
+                Assert.Equal(0, c.Stage);
+                Days(0.01);
                 ZDO zdo = c.NView.GetZDO();
                 Assert.Equal(1, c.Stage);
                 Assert.Equal(1, zdo.GetInt(ZdoKeys.Stage, 0));
