@@ -351,11 +351,12 @@ namespace TheDeadRemain.Tests
         public void TheCommandsShowSpawnClearAndReload()
         {
             World();
-            Kill("Boar");
+            Kill("Boar", 8f);
             GameWorld.Wait(3f);
             Assert.Contains("Counts: loaded 1, server index 1", Run("tdr_status"));
             Assert.Contains("Boar  Fresh  P=0.00  feeders 0  birds 0  owner yes  settled yes", Run("tdr_list"));
             Assert.StartsWith("Made a Deer carcass ", Run("tdr_spawn Deer"));
+            Assert.Matches("\nDeer .+  owner yes  settled no.*\nBoar ", Run("tdr_list")); // the nearest first
             Assert.Equal("Refused: unknown prefab Nothing.", Run("tdr_spawn Nothing"));
             Assert.Equal("Refused: Crow has no ragdoll.", Run("tdr_spawn Crow"));
             Assert.StartsWith("Usage: tdr_spawn", Run("tdr_spawn"));
