@@ -292,6 +292,8 @@ namespace TheDeadRemain.Tests
             Assert.InRange(Items("RawMeat"), 50, 51);
             Assert.Equal(20, Items("LeatherScraps"));
             Assert.Equal(1, zdo.GetInt(ZdoKeys.Looted, 0));
+            MethodInfo scale = typeof(CarcassLoot).GetMethod("Scale", Any);
+            Assert.InRange(Enumerable.Range(0, 1000).Sum(i => (int)scale.Invoke(null, new object[] { 1, 0.5f })), 450, 550); // the expected 1000 × 0.5
 
             Carcass bones = Boar();
             Console("tdr_stage 2");
