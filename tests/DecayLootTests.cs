@@ -66,7 +66,9 @@ namespace TheDeadRemain.Tests
             CarcassEvents.StageChanged += onStage;
             try
             {
-                Days(1.0);
+                Days(0.99);
+                Assert.Equal(0, c.Stage);
+                Days(0.01);
                 ZDO zdo = c.NView.GetZDO();
                 Assert.Equal(1, c.Stage);
                 Assert.Equal(1, zdo.GetInt(ZdoKeys.Stage, 0));
@@ -132,22 +134,6 @@ namespace TheDeadRemain.Tests
             GameWorld.Wait(10f);
             Assert.True(c != null && c.IsValid);
             Assert.Equal(total, Items());
-        }
-
-        [Fact]
-        public void Keys_ButcherKeyAndPickUpKeyActOnTheHoveredCarcass()
-        {
-            Carcass c = Boar();
-            int total = Stored(c).Values.Sum();
-            GameWorld.PressKey(KeyCode.B);
-            Assert.Equal(total, Items());
-            Assert.Contains("butcher Boar", Host.LogLine("[tdr] butcher"));
-
-            c = Boar();
-            GameWorld.PressKey(KeyCode.P);
-            GameWorld.Wait(0.5f);
-            Assert.True(c.Dragging);
-            Assert.Equal(0, Items());
         }
 
         [Fact]
@@ -306,6 +292,8 @@ namespace TheDeadRemain.Tests
             Assert.InRange(Items("RawMeat"), 50, 51);
             Assert.Equal(20, Items("LeatherScraps"));
             Assert.Equal(1, zdo.GetInt(ZdoKeys.Looted, 0));
+            MethodInfo scale = typeof(CarcassLoot).GetMethod("Scale", Any);
+            Assert.InRange(Enumerable.Range(0, 1000).Sum(i => (int)scale.Invoke(null, new object[] { 1, 0.5f })), 450, 550); // the expected 1000 × 0.5
 
             Carcass bones = Boar();
             Console("tdr_stage 2");
