@@ -66,8 +66,9 @@ namespace TheDeadRemain
         internal void SetFlapping(bool value)
         {
             int wanted = value ? 1 : 0;
-            // A landed bird's flying animator is inactive, so it is not driven.
-            if (flapping == wanted || landed || Animator == null)
+            // A landed bird's flying animator is inactive, so it is not driven; a kind without a
+            // landed shell keeps its flying body, and that body's flap is still set.
+            if (flapping == wanted || landed && Land != null || Animator == null)
             {
                 return;
             }

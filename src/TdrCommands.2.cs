@@ -294,6 +294,7 @@ namespace TheDeadRemain
                         // Targets are collected first and removed afterwards, because Gone may
                         // change Loaded while it is being walked.
                         List<Carcass> targets = new List<Carcass>();
+                        int others = 0;
                         IReadOnlyList<Carcass> loaded = CarcassRegistry.Loaded;
                         for (int i = 0; i < loaded.Count; i++)
                         {
@@ -302,14 +303,18 @@ namespace TheDeadRemain
                                 {
                                         targets.Add(c);
                                 }
+                                else if (c != null && !c.Removing)
+                                {
+                                        others++;
+                                }
                         }
                         for (int i = 0; i < targets.Count; i++)
                         {
                                 targets[i].Gone("console", false);
                         }
-                        // The "left alone" figure is Loaded's count read after removal, less the
-                        // removed ones, so it also counts carcasses already being removed.
-                        return "Removed " + targets.Count + " carcass(es) (" + (loaded.Count - targets.Count) + " owned by others left alone).";
+                        // The "left alone" figure is counted before removal, from the others' carcasses
+                        // that are not already being removed.
+                        return "Removed " + targets.Count + " carcass(es) (" + others + " owned by others left alone).";
                 }
 
                 /// <summary>

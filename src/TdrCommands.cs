@@ -363,6 +363,7 @@ internal static class TdrCommands
         // Owned carcasses are gathered first and removed in a second pass, so the loop over Loaded
         // is not affected if Gone changes that list.
         var owned = new List<Carcass>();
+        int others = 0;
         IReadOnlyList<Carcass> loaded = CarcassRegistry.Loaded;
         for (int i = 0; i < loaded.Count; i++)
         {
@@ -373,6 +374,10 @@ internal static class TdrCommands
             {
                 owned.Add(carcass);
             }
+            else if (carcass != null && !carcass.Removing)
+            {
+                others++;
+            }
         }
 
         for (int i = 0; i < owned.Count; i++)
@@ -381,8 +386,7 @@ internal static class TdrCommands
             owned[i].Gone("console", false);
         }
 
-        return "Removed " + owned.Count + " carcass(es) (" + (loaded.Count - owned.Count) +
-               " owned by others left alone).";
+        return "Removed " + owned.Count + " carcass(es) (" + others + " owned by others left alone).";
     }
 
     private static string Reload(Terminal.ConsoleEventArgs args)
