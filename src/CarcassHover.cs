@@ -1,98 +1,132 @@
-using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace TheDeadRemain
 {
-    internal sealed partial class Carcass
+    /// <summary>
+    /// Lets the player hover loose carcasses that the game's own hover cast does not reach.
+    ///
+    /// A loose carcass found along the camera ray within interact distance becomes the hover object, unless
+    /// something the normal interact cast stops at lies nearer.
+    /// </summary>
+    internal static class CarcassHover
     {
-        private static readonly List<Collider> GripColliders = new List<Collider>();
+        private const float RayLength = 50f;
+        private static readonly RaycastHit[] LooseHits = new RaycastHit[16];
+        private static readonly RaycastHit[] NearerHits = new RaycastHit[64];
 
         /// <summary>
-        /// Camera ray up to 50 m against this body's own enabled solid colliders, nearest hit;
-        /// colliders of other bodies below it are skipped.
+        /// The carcass last logged, so each appears in the log once rather than once a frame.
+        /// ZDOID.None when nothing has been logged yet.
         /// </summary>
-        internal bool RayGrip(Rigidbody body, out Vector3 point)
+        private static ZDOID lastLogged = ZDOID.None;
+
+        internal static void Find(Player player, ref GameObject hover, ref Character hoverCreature)
         {
-            point = Vector3.zero;
-            if (body == null || GameCamera.instance == null)
+            if (player == null || GameCamera.instance == null)
             {
-                return false;
+                return;
             }
-            Transform cam = GameCamera.instance.transform;
-            Ray ray = new Ray(cam.position, cam.forward);
-            float bestDistance = float.MaxValue;
-            bool found = false;
-            GripColliders.Clear();
-            body.GetComponentsInChildren<Collider>(false, GripColliders);
-            for (int i = 0; i < GripColliders.Count; i++)
+
+            int mask = CarcassRegistry.LooseHoverMask();
+            if (mask == 0)
             {
-                Collider col = GripColliders[i];
-                RaycastHit hit;
-                if (col == null || !col.enabled || col.isTrigger || col.attachedRigidbody != body)
+                return;
+            }
+
+            // The game already hovers a carcass, so nothing is replaced.
+            if (hover != null && hover.GetComponentInParent<Carcass>() != null)
+            {
+                return;
+            }
+
+            var camera = GameCamera.instance.transform;
+            var origin = camera.position;
+            var direction = camera.forward;
+
+            int count = Physics.RaycastNonAlloc(origin, direction, LooseHits, RayLength, mask,
+                QueryTriggerInteraction.Ignore);
+
+            Carcass nearest = null;
+            RaycastHit nearestHit = default(RaycastHit);
+            for (int i = 0; i < count; i++)
+            {
+                var collider = LooseHits[i].collider;
+                // Hits are not sorted by distance, so each one further than the best so far is
+                // skipped.
+                if (collider == null || nearest != null && LooseHits[i].distance >= nearestHit.distance)
                 {
                     continue;
                 }
-                if (!col.Raycast(ray, out hit, 50f) || hit.distance >= bestDistance)
+
+                var loose = collider.GetComponentInParent<Carcass>();
+                if (loose != null && loose.IsLoose)
                 {
-                    continue;
+                    nearest = loose;
+                    nearestHit = LooseHits[i];
                 }
-                bestDistance = hit.distance;
-                point = hit.point;
-                found = true;
             }
-            GripColliders.Clear();
-            return found;
+
+            if (nearest == null)
+            {
+                return;
+            }
+
+            // The distance is measured from the eye, not the camera, with the carcass's hover
+            // offset extending the reach.
+            if (Vector3.Distance(player.m_eye.position, nearestHit.point) >=
+                player.m_maxInteractDistance + nearest.GetHoverOffset())
+            {
+                return;
+            }
+
+            if (NearerHit(player, origin, direction, nearestHit.distance))
+            {
+                return;
+            }
+
+            hoverCreature = null;
+            var hitCollider = nearestHit.collider;
+            // Hover is the rigidbody's object when there is one, matching what the game's own
+            // hover picks.
+            hover = hitCollider.attachedRigidbody != null
+                ? hitCollider.attachedRigidbody.gameObject
+                : hitCollider.gameObject;
+
+            // lastLogged limits the log to one line per carcass instead of one per frame.
+            if (Plugin.LogEvents && nearest.Id != lastLogged)
+            {
+                lastLogged = nearest.Id;
+                Plugin.Event("hover " + nearest.Species + " " + nearest.Id + " before it settled, " +
+                    nearest.SecondsLoaded.ToString("0.00", CultureInfo.InvariantCulture) + " s after it was loaded");
+            }
         }
 
         /// <summary>
-        /// Nearest point on the colliders of live colliding bodies; a body without such colliders
-        /// is measured at its centre of mass.
+        /// Whether anything the interact cast stops at lies closer than the carcass, ignoring the player's own
+        /// colliders.
         /// </summary>
-        internal Rigidbody NearestBody(Vector3 from, out Vector3 point)
+        private static bool NearerHit(Player player, Vector3 origin, Vector3 direction, float distance)
         {
-            point = from;
-            Rigidbody nearest = null;
-            float bestSqr = float.MaxValue;
-            foreach (Rigidbody body in LiveBodies())
+            int count = Physics.RaycastNonAlloc(origin, direction, NearerHits, distance, Reflect.InteractMask(player));
+            for (int i = 0; i < count; i++)
             {
-                if (body == null || !body.detectCollisions)
+                var collider = NearerHits[i].collider;
+                if (collider == null)
                 {
                     continue;
                 }
-                GripColliders.Clear();
-                body.GetComponentsInChildren<Collider>(false, GripColliders);
-                bool hadCollider = false;
-                for (int i = 0; i < GripColliders.Count; i++)
+
+                var body = collider.attachedRigidbody;
+                // Colliders on the player's own rigidbody do not count as blocking; any other hit,
+                // including ones without a rigidbody, does.
+                if (body == null || body.gameObject != player.gameObject)
                 {
-                    Collider col = GripColliders[i];
-                    if (col == null || !col.enabled || col.isTrigger || col.attachedRigidbody != body)
-                    {
-                        continue;
-                    }
-                    hadCollider = true;
-                    Vector3 closest = col.ClosestPoint(from);
-                    float distanceSqr = (closest - from).sqrMagnitude;
-                    if (distanceSqr < bestSqr)
-                    {
-                        bestSqr = distanceSqr;
-                        nearest = body;
-                        point = closest;
-                    }
-                }
-                if (!hadCollider)
-                {
-                    Vector3 com = body.worldCenterOfMass;
-                    float distanceSqr = (com - from).sqrMagnitude;
-                    if (distanceSqr < bestSqr)
-                    {
-                        bestSqr = distanceSqr;
-                        nearest = body;
-                        point = com;
-                    }
+                    return true;
                 }
             }
-            GripColliders.Clear();
-            return nearest;
+
+            return false;
         }
     }
 }

@@ -4,61 +4,52 @@ using UnityEngine;
 
 namespace TheDeadRemain
 {
-    /// <summary>
-    /// All the birds over one carcass, and the day they have together. They leave
-    /// together, come back together, and scatter together.
-    /// </summary>
+    /// <summary>One flock of Valheim's own birds (crows, gulls or ash crows) around one carcass: the birds circle,
+    ///     land to feed, scatter from intruders and alarms, and leave when the flock is told to.</summary>
     internal sealed class Flock
     {
         private const float FlushCheckSeconds = 0.25f;
         private const float SpotSpacing = 0.7f;
         private const float AmbientCawMin = 25f;
         private const float AmbientCawMax = 60f;
-        private const float TwoPi = Mathf.PI * 2f;
-
-        /// <summary>How much further than ShowDistance a bird may still be before it gives up.</summary>
+        private const float TwoPi = 6.2831855f;
         internal const float VanishMargin = 40f;
 
         internal readonly ZDOID Id;
         internal readonly BirdKind Kind;
+        internal readonly int Dir;                    // +1/-1: the circling direction
+        internal readonly float ArrivalBearing;       // radians
+        internal readonly string SpeciesName;         // for log lines only
+        internal Carcass Carcass;                     // re-pointed when the carcass comes back (Rejoin)
         internal readonly List<Bird> Birds = new List<Bird>();
+        internal readonly Dictionary<ZDOID, int> SeenKills = new Dictionary<ZDOID, int>();
 
-        /// <summary>The carcass the flock is over.</summary>
-        internal Carcass Carcass;
+        // Where the carcass was last seen; not followed while the flock is leaving, re-taken on Rejoin.
         internal Vector3 Center;
         internal float Size;
-        /// <summary>Seconds this flock has existed, for the slow circling.</summary>
-        internal float Clock;
-        internal bool Leaving;
-        internal bool Visible;
 
-        /// <summary>How long the birds on the ground still have left to break cover and fly off.</summary>
-        internal float AlarmLeft;
-        /// <summary>0 when the circling birds fly the slow way, 1 when they are in a hurry. Eases between the two.</summary>
-        internal float AlarmBlend;
+        internal float Clock;                 // seconds since the flock was created
+        internal bool Leaving;
+
+        internal bool Visible;                // this flock's birds are drawn
+
+        internal float AlarmLeft;             // seconds the flock stays alarmed; no descending meanwhile
+        internal float AlarmBlend;            // eased 0..1 towards the alarm
+
+        internal int StartCount;
+        internal float CreatedAt;
 
         private readonly System.Random rng;
         private readonly float driftPhase;
 
         private bool intruderNear;
-        /// <summary>
-        /// Set once the flock has called for the current approach, so a creature standing nearby
-        /// gets one caw, not one every quarter second.
-        /// </summary>
         private bool cawedThisFlush;
         private float nextFlushCheck;
         private float nextAmbientCaw;
 
-        /// <summary>
-        /// Shared buffer for ground rays; only one lookup may use it at a time, and it holds at
-        /// most 16 hits.
-        /// </summary>
-        private static readonly RaycastHit[] Hits = new RaycastHit[16];
-        /// <summary>
-        /// -1 marks the masks as not yet built; they are looked up on first use.
-        /// </summary>
-        private static int groundMask = -1;
         private static int skyMask;
+        private static int groundMask = -1;
+        private static readonly RaycastHit[] Hits = new RaycastHit[16];
 
         internal Flock(Carcass carcass, BirdKind kind, uint seed, int count, bool arrive)
         {
@@ -68,180 +59,126 @@ namespace TheDeadRemain
             Center = carcass.Center;
             Size = carcass.Size;
             SpeciesName = carcass.Species;
-            // Seeded from the caller, so the same seed gives the same bearings, phases and landing
-            // choices every time the flock is built.
-            rng = new System.Random((int)seed);
-            // The lowest bit of the seed picks the direction, so neighbouring seeds circle
-            // opposite ways.
-            Dir = (seed & 1u) == 0 ? 1 : -1;
+            // Values are drawn from rng in a fixed order, so reordering or adding Range calls
+            // changes what a given seed produces.
+            rng = new System.Random(unchecked((int)seed));
+
+            // The lowest seed bit picks the circling direction.
+            Dir = (seed & 1u) == 0u ? 1 : -1;
             ArrivalBearing = Range(0f, TwoPi);
             driftPhase = Range(0f, TwoPi);
-            // Staggers the first check so flocks built in the same frame do not all search for
-            // characters on the same frame.
+            // A random first delay keeps flocks made in the same frame from all checking on the
+            // same frame.
             nextFlushCheck = Range(0f, FlushCheckSeconds);
             nextAmbientCaw = Range(8f, 30f);
 
-            float firstPhase = Range(0f, TwoPi);
+            float bearing = Range(0f, TwoPi);
             float delay = Range(2f, 5f);
-            int landedSoFar = 0;
+            int landed = 0;
             for (int i = 0; i < count; i++)
             {
                 Bird bird = new Bird(this);
                 Birds.Add(bird);
-                // Spreads the birds evenly round the circle with a little jitter, e.g. 4 birds sit
-                // about a quarter turn apart.
-                float phase = firstPhase + i * TwoPi / count + Range(-0.3f, 0.3f);
+
+                // Evenly fanned over the circle, each with a bearing of its own.
+                float ownBearing = bearing + i * TwoPi / count + Range(-0.3f, 0.3f);
                 if (arrive)
                 {
-                    // They come down one at a time, over what they are feeding on.
                     bird.State = BirdState.Waiting;
+                    // The first bird waits 2–5 s, and each later one 1.5–6 s more than the one
+                    // before.
                     bird.Delay = delay;
-                    // Each bird waits 1.5 to 6 seconds longer than the one before, so they arrive
-                    // one by one.
                     delay += Range(1.5f, 6f);
                 }
-                else if (landedSoFar * 2 + 2 <= count && Range(0f, 1f) < 0.5f && bird.PlaceLanded(this, phase))
-                    landedSoFar++;
+                else if ((landed + 1) * 2 <= count && Range(0f, 1f) < 0.5f && bird.PlaceLanded(this, ownBearing))
+                {
+                    // A flock met partway through may already have up to half of its birds down.
+                    landed++;
+                }
                 else
-                    bird.PlaceOnCircle(this, phase);
+                {
+                    bird.PlaceOnCircle(this, ownBearing);
+                }
             }
         }
 
-        /// <summary>Species name, cached off the carcass for the log line on a flush.</summary>
-        internal readonly string SpeciesName;
-        /// <summary>Which way round the flock circles: 1 or -1.</summary>
-        internal readonly int Dir;
-        /// <summary>The compass direction the flock comes in from, kept so a bird that leaves and comes
-        /// back arrives from the same direction.</summary>
-        internal readonly float ArrivalBearing;
+        internal float Range(float min, float max) { return min + (float)rng.NextDouble() * (max - min); }
 
-        #region Queries
+        /// <summary>
+        /// With the configured radius 10 and Size 8, the radius is 12.
+        /// </summary>
+        internal float BaseRadius { get { return Mathf.Max(TdrConfig.CircleRadius.Value, Size + 4f); } }
 
-        internal float Range(float min, float max)
-        {
-            return min + (float)rng.NextDouble() * (max - min);
-        }
+        internal float BaseHeight { get { return Mathf.Max(TdrConfig.CircleHeight.Value, Size + 4f); } }
 
-        internal float BaseRadius
-        {
-            // The circle never comes closer than 4 metres beyond the carcass size, whatever the
-            // setting says.
-            get { return Mathf.Max(TdrConfig.CircleRadius.Value, Size + 4f); }
-        }
-        internal float BaseHeight
-        {
-            get { return Mathf.Max(TdrConfig.CircleHeight.Value, Size + 4f); }
-        }
-
-        /// <summary>Where the circle is centred right now: the carcass, drifting a little.</summary>
+        /// <summary>The flock's orbit wanders slowly (2.5 m) around the carcass.</summary>
         internal Vector3 CircleCentre
         {
             get
             {
-                // Two slow, slightly different frequencies make the drift a wandering loop of up
-                // to 2.5 metres rather than a plain circle.
+                // The sine has a period of about 203 s and the cosine about 233 s, so the drift
+                // hardly repeats.
                 return Center + new Vector3(
-                    Mathf.Sin(Clock * 0.031f + driftPhase) * 2.5f,
-                    0f,
+                    Mathf.Sin(Clock * 0.031f + driftPhase) * 2.5f, 0f,
                     Mathf.Cos(Clock * 0.027f + driftPhase * 1.3f) * 2.5f);
             }
         }
 
-        /// <summary>How far down a bird drops between the circle and the ground, so it lands instead
-        /// of falling. Scales with the birds.</summary>
-        internal float TouchdownDrop
-        {
-            get { return Kind.FlyLift * TdrConfig.BirdScale.Value * 0.8f; }
-        }
+        internal float TouchdownDrop { get { return Kind.FlyLift * TdrConfig.BirdScale.Value * 0.8f; } }
 
-        /// <summary>How close to the carcass a bird may come down.</summary>
-        internal float MinLandRadius
-        {
-            // Never less than a metre; a carcass of size 2 gives 1.3 metres.
-            get { return Mathf.Max(1f, Size * 0.45f + 0.4f); }
-        }
+        /// <summary>The landing band around the carcass: never closer in than MinLandRadius, nor further out than
+        ///     MaxLandRadius.</summary>
+        internal float MinLandRadius { get { return Mathf.Max(1f, Size * 0.45f + 0.4f); } }
+        internal float MaxLandRadius { get { return Mathf.Max(2.5f, MinLandRadius + 1.2f); } }
 
-        /// <summary>The wedge close to the carcass a bird actually picks from.</summary>
-        internal float MaxLandRadius
-        {
-            // The landing ring is at least 1.2 metres wide and reaches out at least 2.5 metres.
-            get { return Mathf.Max(2.5f, MinLandRadius + 1.2f); }
-        }
+        /// <summary>A random radius in the landing band.</summary>
+        internal float LandingRadius() { return Range(MinLandRadius, MaxLandRadius); }
 
-        /// <summary>
-        /// How far out a bird picks its own spot, between <see cref="MinLandRadius"/> and
-        /// <see cref="MaxLandRadius"/>. Otherwise every bird computes the identical point going
-        /// down, and the whole flock drops on top of that one spot.
-        /// </summary>
-        internal float LandingRadius()
-        {
-            return Range(MinLandRadius, MaxLandRadius);
-        }
+        internal bool Finished { get { return Birds.Count == 0; } }
 
-        /// <summary>True once every bird has gone, so the flock itself may be dropped.</summary>
-        internal bool Finished
-        {
-            get { return Birds.Count == 0; }
-        }
-
-        /// <summary>True while <paramref name="cameraPos"/> is within <paramref name="distance"/> of the flock.</summary>
         internal bool WithinView(Vector3 cameraPos, float distance)
         {
-            // Measured from the carcass, not from the birds, which may be far off while leaving.
+            // Measured from the carcass centre, not from the birds.
             return (Center - cameraPos).sqrMagnitude < distance * distance;
         }
 
-        /// <summary>True if any bird in the flock is within <paramref name="distance"/> of the camera.</summary>
         internal bool AnyBirdWithin(Vector3 cameraPos, float distance)
         {
-            float threshold = distance * distance;
+            float r2 = distance * distance;
             for (int i = 0; i < Birds.Count; i++)
             {
-                Bird bird = Birds[i];
-                // Waiting and gone birds have no position worth counting.
-                if (bird.State == BirdState.Waiting || bird.State == BirdState.Gone)
-                    continue;
-                if ((bird.Pos - cameraPos).sqrMagnitude < threshold)
-                    return true;
+                Bird b = Birds[i];
+                // Waiting birds have not appeared yet, so their position is skipped.
+                if (b.State == BirdState.Gone || b.State == BirdState.Waiting) continue;
+                if ((b.Pos - cameraPos).sqrMagnitude < r2) return true;
             }
             return false;
         }
 
-        internal int LandedCount
-        {
-            get
-            {
-                int n = 0;
-                for (int i = 0; i < Birds.Count; i++)
-                    if (Birds[i].State == BirdState.Feeding) n++;
-                return n;
-            }
-        }
-        #endregion
+        internal int LandedCount { get { int n = 0; for (int i = 0; i < Birds.Count; i++) if (Birds[i].State == BirdState.Feeding) n++; return n; } }
+
+        internal int AliveCount { get { int n = 0; for (int i = 0; i < Birds.Count; i++) if (Birds[i].State != BirdState.Gone) n++; return n; } }
 
         internal void Update(float dt, Vector3 cameraPos, float showDistance)
         {
             Clock += dt;
-
-            // The carcass may move; the flock follows it while it is still valid.
-            if (!Leaving && Carcass != null && Carcass.IsValid)
-                Center = Carcass.Center;
-
-            // The alarm runs down, and the hurry eases toward it.
+            // While leaving, Center is frozen, so departing birds do not trail a moving carcass.
+            if (!Leaving && Carcass != null && Carcass.IsValid) Center = Carcass.Center;
             AlarmLeft = Mathf.Max(0f, AlarmLeft - dt);
-            // Takes five seconds to ease fully from calm to hurried or back.
+            // AlarmBlend takes 5 s to go from 0 to 1 and 5 s to fall back.
             AlarmBlend = Mathf.MoveTowards(AlarmBlend, AlarmLeft > 0f ? 1f : 0f, dt / 5f);
 
-            if (!Leaving)
+            if (!Leaving && Birds.Count > 0)
             {
                 nextFlushCheck -= dt;
                 if (nextFlushCheck <= 0f)
                 {
+                    // The timer is reset, not accumulated, so a long frame skips checks rather
+                    // than running several.
                     nextFlushCheck = FlushCheckSeconds;
                     CheckFlush();
                 }
 
-                // Every now and then somebody calls.
                 nextAmbientCaw -= dt;
                 if (nextAmbientCaw <= 0f)
                 {
@@ -250,283 +187,364 @@ namespace TheDeadRemain
                 }
             }
 
-            float cutOff = (showDistance + VanishMargin) * (showDistance + VanishMargin);
+            float despawnR = showDistance + VanishMargin;
+            float despawnR2 = despawnR * despawnR;
             bool kindReady = BirdKinds.IsReady(Kind);
 
-            // Runs backwards so removing a gone bird does not skip the next one.
+            // Backwards, because gone birds are removed by index inside the loop.
             for (int i = Birds.Count - 1; i >= 0; i--)
             {
-                Bird bird = Birds[i];
-                bird.Update(this, dt);
+                Bird b = Birds[i];
+                b.Update(this, dt);
 
-                // Going away for good, and gone too far for anyone to see: give the views back now.
-                if (bird.State == BirdState.Leaving && (bird.Pos - cameraPos).sqrMagnitude > cutOff)
-                    bird.Vanish();
+                // Leaving birds vanish only past the show distance plus the margin, out of the
+                // player's sight.
+                if (b.State == BirdState.Leaving && (b.Pos - cameraPos).sqrMagnitude > despawnR2) b.Vanish();
 
-                if (bird.State == BirdState.Gone)
+                if (b.State == BirdState.Gone)
                 {
-                    // The view goes back to the pool before the bird is dropped, so none leak.
-                    BirdKinds.Release(bird.View);
-                    bird.View = null;
+                    BirdKinds.Release(b.View);
+                    b.View = null;
                     Birds.RemoveAt(i);
-                    continue;
                 }
-                if (bird.State == BirdState.Waiting)
-                    continue;
-
-                if (bird.View == null)
+                else
                 {
-                    // Without ready views the bird keeps moving but is not drawn until they are.
-                    if (!kindReady)
-                        continue;
-                    bird.View = BirdKinds.Take(Kind);
+                    if (b.State == BirdState.Waiting) continue;
+                    if (b.View == null)
+                    {
+                        if (!kindReady) continue;   // the models are copied a couple of frames after the kind is built
+                        b.View = BirdKinds.Take(Kind);
+                        // Hitbox is null when the layer is missing or adding it threw.
+                        if (b.View.Hitbox != null) b.View.Hitbox.Bind(this, b);
+                    }
+                    b.ApplyView(this);
                 }
-                bird.ApplyView(this);
             }
         }
-
-        #region Leaving, coming back, going
 
         internal void SetVisible(bool visible)
         {
             Visible = visible;
-            // Hiding returns every view to the pool; Update takes them back once birds are drawn
-            // again.
-            if (!visible)
-                ReleaseAll();
+            // Birds keep their state; only their views go back to the pool.
+            if (!visible) ReleaseAll();
         }
 
         internal void ReleaseAll()
         {
             for (int i = 0; i < Birds.Count; i++)
             {
-                if (Birds[i].View != null)
-                {
-                    BirdKinds.Release(Birds[i].View);
-                    Birds[i].View = null;
-                }
+                if (Birds[i].View == null) continue;
+                BirdKinds.Release(Birds[i].View);
+                Birds[i].View = null;
             }
         }
 
         private void CheckFlush()
         {
-            Character intruder = NearestCharacter(Center, TdrConfig.FlushRange.Value);
+            Character intruder = NearestIntruder(Center);
             if (intruder == null)
             {
                 intruderNear = false;
                 return;
             }
+            // The caw flag resets only when an intruder newly appears, so one approach gives at
+            // most one caw.
             if (!intruderNear)
             {
                 intruderNear = true;
                 cawedThisFlush = false;
             }
 
-            Vector3 lookAt = intruder.transform.position;
-            int flushed = 0;
-            Vector3 caller = Center;
+            Vector3 where = intruder.transform.position;
+            int scattered = 0;
+            Vector3 cawAt = Center;
             for (int i = 0; i < Birds.Count; i++)
             {
-                Bird bird = Birds[i];
-                if (!bird.IsDown)
-                    continue;
-                // The first bird on the ground found is the one heard calling.
-                if (flushed == 0)
-                    caller = bird.State == BirdState.Feeding ? bird.Spot + Vector3.up * 0.3f : bird.Pos;
-                bird.BeginScatter(this, lookAt);
-                flushed++;
+                Bird b = Birds[i];
+                if (!b.IsDown) continue;
+                // The first scattered bird gives the caw spot; a feeding bird caws from its spot
+                // raised 0.3 m.
+                if (scattered == 0) cawAt = b.State == BirdState.Feeding ? b.Spot + Vector3.up * 0.3f : b.Pos;
+                b.BeginScatter(this, where);
+                scattered++;
             }
-            if (flushed == 0)
-                return;
+            // With nobody down there is no alarm, though intruderNear still keeps birds from
+            // descending.
+            if (scattered == 0) return;
 
-            // Anybody still back up has to know to get on with it too.
-            AlarmLeft = Mathf.Max(AlarmLeft, Range(20f, VanishMargin));
-
+            // Max keeps a longer alarm from being shortened.
+            AlarmLeft = Mathf.Max(AlarmLeft, Range(20f, 40f));
             if (!cawedThisFlush)
             {
                 cawedThisFlush = true;
-                BirdKinds.Caw(Kind, caller);
+                BirdKinds.Caw(Kind, cawAt);
             }
             if (Plugin.LogEvents)
-                Plugin.Event("birds flushed " + flushed + " at " + SpeciesName + " " + Id + " by " + Utils.GetPrefabName(intruder.gameObject));
+                Plugin.Event("birds flushed " + scattered + " at " + SpeciesName + " " + Id + " by " + Utils.GetPrefabName(intruder.gameObject));
         }
-        #endregion
 
-        private static Character NearestCharacter(Vector3 point, float range)
+        private const float SneakGraceSeconds = 2f;
+        private static readonly int BowAimZdoKey = 438569 + ZSyncAnimation.GetHash("bow_aim");
+        private static readonly Dictionary<int, float> SneakSeen = new Dictionary<int, float>();
+
+        /// <summary>The nearest living character within the flush range; a sneaking player only counts within the
+        ///     (shorter) sneak flush range.</summary>
+        private static Character NearestIntruder(Vector3 point)
         {
-            List<Character> all = Character.GetAllCharacters();
-            Character best = null;
-            // Starts at the range so only characters inside it can win.
-            float bestSqr = range * range;
+            float normal = TdrConfig.FlushRange.Value;
+            // Sneak range is capped at the normal range.
+            float sneak = Mathf.Min(TdrConfig.SneakFlushRange.Value, normal);
+            float now = Time.time;
+            var all = Character.GetAllCharacters();
+            Character nearest = null;
+            float nearestSqr = float.MaxValue;
             for (int i = 0; i < all.Count; i++)
             {
                 Character c = all[i];
-                // Any living character counts, players and creatures alike.
-                if (c == null || c.IsDead())
-                    continue;
-                float d = (c.transform.position - point).sqrMagnitude;
-                if (d < bestSqr)
-                {
-                    bestSqr = d;
-                    best = c;
-                }
+                if (c == null || c.IsDead()) continue;
+                float sqr = (c.transform.position - point).sqrMagnitude;
+                // Cheap distance pruning before the sneaking test.
+                if (sqr >= nearestSqr || sqr >= normal * normal) continue;
+                float range = c.IsPlayer() && Sneaking(c, now) ? sneak : normal;
+                if (sqr >= range * range) continue;
+                nearestSqr = sqr;
+                nearest = c;
             }
-            return best;
+            return nearest;
         }
 
-        // Another bird may come down only while fewer than half of the flock are on the ground.
-        internal bool MayDescend()
+        /// <summary>A crouching player, or one who stopped crouching less than SneakGraceSeconds ago; an attack or a
+        ///     drawn bow keeps that grace running.</summary>
+        private static bool Sneaking(Character player, float now)
         {
-            // No bird comes down during an alarm, while something is near, or while leaving.
-            if (Leaving || intruderNear || AlarmLeft > 0f)
-                return false;
-            if (Carcass == null || !Carcass.IsFeedable)
-                return false;
+            // Entries are keyed by instance id and cleared only by ClearSneakers.
+            int id = player.GetInstanceID();
+            if (player.IsCrouching())
+            {
+                SneakSeen[id] = now;
+                return true;
+            }
 
-            int alive = 0;
-            int onTheGround = 0;
+            float seen;
+            // Crouch released at t=10 counts as sneaking until t=12, longer if an attack or drawn
+            // bow refreshes it.
+            if (!SneakSeen.TryGetValue(id, out seen) || now - seen > SneakGraceSeconds) return false;
+            if (StillStriking(player)) SneakSeen[id] = now;
+            return true;
+        }
+
+        private static bool StillStriking(Character player)
+        {
+            if (player.InAttack() || player.IsDrawingBow()) return true;
+            ZNetView nview = Reflect.NView(player);
+            ZDO zdo = nview != null && nview.IsValid() ? nview.GetZDO() : null;
+            return zdo != null && zdo.GetInt(BowAimZdoKey, 0) != 0;
+        }
+
+        internal static void ClearSneakers()
+        {
+            SneakSeen.Clear();
+        }
+
+        /// <summary>Scatters every bird that is down, and those in the air within 15 m of the cause.</summary>
+        internal void Alarm(Vector3 from)
+        {
+            AlarmLeft = Mathf.Max(AlarmLeft, Range(45f, 75f));
             for (int i = 0; i < Birds.Count; i++)
             {
-                Bird bird = Birds[i];
-                if (bird.State == BirdState.Waiting || bird.State == BirdState.Gone)
-                    continue;
-                alive++;
-                if (bird.IsDown)
-                    onTheGround++;
+                Bird b = Birds[i];
+                if (b.State == BirdState.Waiting || b.State == BirdState.Gone || b.State == BirdState.Leaving) continue;
+                // 225 is 15 m squared.
+                if (!b.IsDown && (b.Pos - from).sqrMagnitude >= 225f) continue;
+                b.BeginScatter(this, from);
             }
-            // Strictly fewer than half: with 4 in the air or down, a third may not land while 2
-            // are already down.
-            return onTheGround * 2 < alive;
+            if (Visible) BirdKinds.Caw(Kind, from);
+        }
+
+        /// <summary>Removes birds killed elsewhere. A loud kill takes the birds nearest to where it happened and alarms
+        ///     the rest; a quiet one prefers birds not yet shown, then birds out of sight.</summary>
+        internal int ApplyRemoteKills(int count, Vector3 at, bool loud)
+        {
+            int removed = 0;
+            for (int k = 0; k < count; k++)
+            {
+                int best = -1;
+                float bestScore = float.MaxValue;
+                for (int i = 0; i < Birds.Count; i++)
+                {
+                    Bird b = Birds[i];
+                    if (b.State == BirdState.Gone) continue;
+                    float score;
+                    if (loud)
+                        score = b.State == BirdState.Waiting ? 1e12f : (b.Pos - at).sqrMagnitude;
+                    else
+                        score = b.State == BirdState.Waiting || b.View == null ? 0f : BirdFlocks.Unseen(b.Pos) ? 1f : 2f;
+                    if (score < bestScore)
+                    {
+                        bestScore = score;
+                        best = i;
+                    }
+                }
+                // Fewer birds than kills: stops early, and the return value says how many were
+                // removed.
+                if (best < 0) break;
+
+                Bird victim = Birds[best];
+                if (victim.View != null)
+                {
+                    if (loud && Visible && BirdKills.OwnPuff(victim.View.T.position, at))
+                        BirdKills.LocalPuff(Kind, victim.View.T);
+                    BirdKinds.Release(victim.View);
+                    victim.View = null;
+                }
+                victim.Vanish();
+                Birds.RemoveAt(best);
+                removed++;
+            }
+            // The alarm follows the removals, so it scatters only survivors.
+            if (loud && removed > 0) Alarm(at);
+            return removed;
+        }
+
+        /// <summary>A bird may land while nothing threatens the flock, the carcass can still be fed on and fewer than
+        ///     half of the birds are down.</summary>
+        internal bool MayDescend()
+        {
+            if (Leaving || intruderNear || AlarmLeft > 0f) return false;
+            if (Carcass == null || !Carcass.IsFeedable) return false;
+
+            int alive = 0;
+            int down = 0;
+            for (int i = 0; i < Birds.Count; i++)
+            {
+                Bird b = Birds[i];
+                if (b.State == BirdState.Waiting || b.State == BirdState.Gone) continue;
+                alive++;
+                if (b.IsDown) down++;
+            }
+            // With 6 alive, 2 down may add another but 3 may not. With none alive it is false.
+            return down * 2 < alive;
         }
 
         private void AmbientCaw()
         {
-            if (Birds.Count == 0)
-                return;
-            // Start at a random bird so it is not always the same one calling.
+            if (Birds.Count == 0) return;
+            // A random starting bird, so the same circling bird does not always caw.
             int start = rng.Next(Birds.Count);
             for (int i = 0; i < Birds.Count; i++)
             {
-                // Wraps round the list so every bird is tried once.
-                Bird bird = Birds[(start + i) % Birds.Count];
-                if (bird.State == BirdState.Circling)
+                Bird b = Birds[(start + i) % Birds.Count];
+                if (b.State == BirdState.Circling)
                 {
-                    BirdKinds.Caw(Kind, bird.Pos);
-                    break;
+                    BirdKinds.Caw(Kind, b.Pos);
+                    return;
                 }
             }
         }
 
-        #region Leaving together, coming back together
-
-        /// <summary>Every bird off for good, together, the way a flock goes, on a bearing taken
-        /// from the camera when there is one.</summary>
+        /// <summary>Sends every bird off, away from the camera when it is more than 5 m away.</summary>
         internal void Leave()
         {
-            if (Leaving)
-                return;
+            if (Leaving) return;
             Leaving = true;
             intruderNear = false;
 
-            float away = Range(0f, TwoPi);
+            float bearing = Range(0f, TwoPi);
             if (BirdFlocks.HaveCamera)
             {
-                Vector3 offset = Center - BirdFlocks.CameraPos;
-                // Reuses the caw minimum of 25 as a squared distance: within 5 metres of the
-                // camera the bearing stays random.
-                if (offset.x * offset.x + offset.z * offset.z > AmbientCawMin)
-                    away = Mathf.Atan2(offset.z, offset.x) + Range(-0.5f, 0.5f);
+                Vector3 away = Center - BirdFlocks.CameraPos;
+                // 25 is 5 m squared, measured in XZ only.
+                if (away.x * away.x + away.z * away.z > 25f)
+                    bearing = Mathf.Atan2(away.z, away.x) + Range(-0.5f, 0.5f);
             }
-            for (int i = 0; i < Birds.Count; i++)
-                Birds[i].BeginLeaving(this, away);
+            for (int i = 0; i < Birds.Count; i++) Birds[i].BeginLeaving(this, bearing);
         }
 
-        /// <summary>The carcass is back within view: the same flock flies back in.</summary>
         internal void Rejoin(Carcass carcass)
         {
+            // intruderNear stays false until the next flush check.
             Leaving = false;
             Carcass = carcass;
             Center = carcass.Center;
             Size = carcass.Size;
-            for (int i = 0; i < Birds.Count; i++)
-                Birds[i].Rejoin(this);
+            for (int i = 0; i < Birds.Count; i++) Birds[i].Rejoin(this);
         }
-        #endregion
 
-        #region Where a bird may come down
-
-        /// <summary>
-        /// Whether <paramref name="self"/> may come down near <paramref name="near"/>: ground it can
-        /// stand on, clear sky overhead, and not too close to another bird on the ground.
-        /// </summary>
+        /// <summary>A landing spot on open ground near the given point, under open sky and clear of the other birds'
+        ///     spots.</summary>
         internal bool FindSpot(Bird self, Vector3 near, out Vector3 spot)
         {
             spot = near;
             Vector3 ground;
-            if (!GroundAt(near, out ground))
-                return false;
-
-            // Anything within 18 metres above the ground, starting just clear of it, counts as a
-            // roof.
-            if (Physics.Raycast(ground + Vector3.up * 0.6f, Vector3.up, 18f, skyMask, QueryTriggerInteraction.Ignore))
-                return false;
+            if (!GroundAt(near, out ground)) return false;
+            // GroundAt must run first, since it sets skyMask. Anything within 18 m above the spot
+            // blocks landing.
+            if (Physics.Raycast(ground + Vector3.up * 0.6f, Vector3.up, 18f, skyMask, QueryTriggerInteraction.Ignore)) return false;
 
             for (int i = 0; i < Birds.Count; i++)
             {
-                Bird other = Birds[i];
-                if (other == self || !other.IsDown)
-                    continue;
-                // Only the distance across the ground is compared, so birds on uneven ground still
-                // keep 0.7 metres apart.
-                if (Utils.DistanceXZ(other.Spot, ground) < SpotSpacing)
-                    return false;
+                Bird b = Birds[i];
+                // Spacing is measured in XZ only, 0.7 m.
+                if (b != self && b.IsDown && Utils.DistanceXZ(b.Spot, ground) < SpotSpacing) return false;
             }
             spot = ground;
             return true;
         }
 
-        /// <summary>The ground (terrain, a floor, a rock) beneath <paramref name="near"/>, or false
-        /// over liquid, on steep ground, or where nothing is hit.</summary>
+        /// <summary>The nearest static ground below the point, if it is not too steep and not under liquid.</summary>
         internal bool GroundAt(Vector3 near, out Vector3 ground)
         {
             ground = near;
             EnsureMasks();
-            // Casts down from 2.5 metres above the carcass height over 6 metres, so only ground
-            // within 3.5 metres below the carcass is found.
-            int hits = Physics.RaycastNonAlloc(new Vector3(near.x, Center.y + 2.5f, near.z),
-                Vector3.down, Hits, 6f, groundMask, QueryTriggerInteraction.Ignore);
+            // The ray starts 2.5 m above the flock centre, not above the point, and covers down to
+            // 3.5 m below the centre.
+            int hits = Physics.RaycastNonAlloc(new Vector3(near.x, Center.y + 2.5f, near.z), Vector3.down, Hits, 6f, groundMask, QueryTriggerInteraction.Ignore);
 
-            float best = float.MaxValue;
+            float nearest = float.MaxValue;
             bool found = false;
-            Vector3 up = Vector3.up;
+            Vector3 normal = Vector3.up;
             for (int i = 0; i < hits; i++)
             {
                 Collider c = Hits[i].collider;
-                // Takes the nearest static hit; anything with a rigidbody, like a moving object,
-                // is skipped.
-                if (c == null || c.attachedRigidbody != null || Hits[i].distance >= best)
-                    continue;
-                best = Hits[i].distance;
+                // Hits are unsorted, so the nearest is kept. Colliders with a rigidbody are
+                // skipped.
+                if (c == null || c.attachedRigidbody != null || Hits[i].distance >= nearest) continue;
+                nearest = Hits[i].distance;
                 ground = Hits[i].point;
-                up = Hits[i].normal;
+                normal = Hits[i].normal;
                 found = true;
             }
-            // A normal with y under 0.6 is ground steeper than roughly 53 degrees.
-            if (!found || up.y < 0.6f)
-                return false;
-
-            // Dry land only: the ground has to sit above the liquid level.
-            return Floating.GetLiquidLevel(ground, 1f) <= ground.y - 0.05f;
+            // normal.y 0.6 allows slopes up to about 53°.
+            if (!found || normal.y < 0.6f) return false;
+            // Ground must lie at least 5 cm above any liquid.
+            return Floating.GetLiquidLevel(ground, 1f, LiquidType.All) <= ground.y - 0.05f;
         }
 
         private static void EnsureMasks()
         {
-            if (groundMask != -1)
-                return;
-            // Built once and kept for the life of the game.
+            if (groundMask != -1) return;
             groundMask = LayerMask.GetMask("terrain", "static_solid", "Default", "piece");
             skyMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
         }
-        #endregion
+    }
+
+    internal static class Stages
+    {
+        internal const int Fresh = 0;
+        internal const int Picked = 1;
+        internal const int Bones = 2;
+        internal const int Gone = 3;
+
+        internal static string Name(int stage)
+        {
+            switch (stage)
+            {
+                case Fresh: return "Fresh";
+                case Picked: return "Picked";
+                case Bones: return "Bones";
+                // Any other value, negatives included, is named "Gone".
+                default: return "Gone";
+            }
+        }
     }
 }
