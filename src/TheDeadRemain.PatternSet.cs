@@ -35,7 +35,7 @@ internal sealed class PatternSet
 
             // "Boar*" becomes a prefix, "*Boar" a suffix, "*Boar*" a contains test, and "Gr*ling"
             // a glob. Patterns made only of stars, such as "*", are dropped here.
-            var hasStar = pattern[0] == '*';
+            var leading = pattern[0] == '*';
             var trailing = pattern[pattern.Length - 1] == '*';
             var core = pattern.Trim('*');
             if (core.Length == 0)
@@ -49,7 +49,7 @@ internal sealed class PatternSet
                 // mark that end as unanchored in GlobMatch.
                 set.globs.Add(pattern);
             }
-            else if (hasStar && trailing)
+            else if (leading && trailing)
             {
                 set.contains.Add(core);
             }
@@ -57,7 +57,7 @@ internal sealed class PatternSet
             {
                 set.prefixes.Add(core);
             }
-            else if (hasStar)
+            else if (leading)
             {
                 set.suffixes.Add(core);
             }
