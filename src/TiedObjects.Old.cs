@@ -61,7 +61,7 @@ namespace TheDeadRemain
         {
             // Stage 2 and above count as no longer alive. Tick destroys a tied object once its
             // carcass reaches this stage.
-            return carcass.Stage < 2;
+            return carcass.Stage < Stages.Bones;
         }
 
         internal static void Tick()
@@ -79,7 +79,7 @@ namespace TheDeadRemain
                 if (link.Go == null) { Ties.RemoveAt(i); continue; }
                 // A carcass that is gone, being removed, or at stage 2 or above takes its tied
                 // object with it.
-                if (link.Carcass == null || link.Carcass.Removing || link.Carcass.Stage >= 2)
+                if (link.Carcass == null || link.Carcass.Removing || link.Carcass.Stage >= Stages.Bones)
                 {
                     Object.Destroy(link.Go);
                     Ties.RemoveAt(i);

@@ -21,7 +21,7 @@ namespace TheDeadRemain
         {
             if (go == null) return false;
             // Only carcasses below stage 2 are candidates.
-            return TieTo(go, CarcassRegistry.FindNearest(near, radius, delegate (Carcass c) { return IsAlive(c); }));
+            return TieTo(go, CarcassRegistry.FindNearest(near, radius, IsAlive));
         }
 
         // Ties the object to the carcass the source object belongs to.
@@ -69,7 +69,7 @@ namespace TheDeadRemain
         private static bool IsAlive(Carcass carcass)
         {
             // Stage 2 and above is treated as going away.
-            return carcass.Stage < 2;
+            return carcass.Stage < Stages.Bones;
         }
 
         internal static void Tick()
@@ -86,7 +86,7 @@ namespace TheDeadRemain
                 // The object was destroyed elsewhere; only the tie is dropped.
                 if (l.Go == null) { Ties.RemoveAt(i); continue; }
                 // A destroyed carcass compares equal to null here, so its objects go too.
-                if (l.Carcass == null || l.Carcass.Removing || l.Carcass.Stage >= 2)
+                if (l.Carcass == null || l.Carcass.Removing || l.Carcass.Stage >= Stages.Bones)
                 {
                     Object.Destroy(l.Go); // the carcass is going; the tied object goes with it
                     Ties.RemoveAt(i);
