@@ -82,13 +82,13 @@ namespace TheDeadRemain
             // Walked backwards so that RemoveAt does not skip the next entry.
             for (int i = Ties.Count - 1; i >= 0; i--)
             {
-                Link l = Ties[i];
+                Link link = Ties[i];
                 // The object was destroyed elsewhere; only the tie is dropped.
-                if (l.Go == null) { Ties.RemoveAt(i); continue; }
+                if (link.Go == null) { Ties.RemoveAt(i); continue; }
                 // A destroyed carcass compares equal to null here, so its objects go too.
-                if (l.Carcass == null || l.Carcass.Removing || l.Carcass.Stage >= Stages.Bones)
+                if (link.Carcass == null || link.Carcass.Removing || link.Carcass.Stage >= Stages.Bones)
                 {
-                    Object.Destroy(l.Go); // the carcass is going; the tied object goes with it
+                    Object.Destroy(link.Go); // the carcass is going; the tied object goes with it
                     Ties.RemoveAt(i);
                 }
             }
