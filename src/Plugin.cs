@@ -56,7 +56,7 @@ namespace TheDeadRemain
             Scavenging.Install(harmony);
             TdrCommands.Register();
             // The summary is built after every Install call, so it lists what actually took.
-            Logger.LogInfo("The Dead Remain " + Version + " loaded. Patches: " + TdrPatches.Summary());
+            Logger.LogInfo(Name + " " + Version + " loaded. Patches: " + TdrPatches.Summary());
         }
 
         private void OnDestroy()

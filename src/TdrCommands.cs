@@ -126,7 +126,7 @@ internal static class TdrCommands
     private static string Status(Terminal.ConsoleEventArgs args)
     {
         var text = new StringBuilder();
-        text.Append("The Dead Remain").Append(' ').Append("0.2.1")
+        text.Append(Plugin.Name).Append(' ').Append(Plugin.Version)
             .Append(TdrConfig.Enabled.Value ? " (enabled)" : " (new carcasses DISABLED)")
             .Append('\n');
 
@@ -241,7 +241,7 @@ internal static class TdrCommands
         // Only the integers 0 to 3 are accepted, parsed the same way in any culture, so "1.0" or
         // "4" show the usage line.
         if (args.Length < 2 || !int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture,
-            out int stage) || stage < 0 || stage > 3)
+            out int stage) || stage < Stages.Fresh || stage > Stages.Gone)
         {
             return "Usage: tdr_stage <0|1|2|3>  (0 Fresh, 1 Picked, 2 Bones, 3 Gone)";
         }
@@ -261,7 +261,7 @@ internal static class TdrCommands
         string who = target.Species + " " + target.Id;
         target.SetProgress(stage, "console");
 
-        return stage < 3 ? who + " set to " + Stages.Name(stage) + "." : who + " is Gone.";
+        return stage < Stages.Gone ? who + " set to " + Stages.Name(stage) + "." : who + " is Gone.";
     }
 
     private static string Age(Terminal.ConsoleEventArgs args)
