@@ -49,7 +49,7 @@ internal static class GameTime
             var lifespanDays = TdrConfig.LifespanDays != null ? TdrConfig.LifespanDays.Value : 3f;
             // Three units per lifespan. LifespanDays 3 gives 1 per day. The 0.05 floor caps the
             // rate at 60 per day and avoids dividing by zero.
-            return 3f / Math.Max(0.05f, lifespanDays);
+            return Stages.Gone / Math.Max(0.05f, lifespanDays);
         }
     }
 }
