@@ -301,13 +301,13 @@ namespace TheDeadRemain
             // PendingGone; with no owner, ourselves, or no routed RPC it is removed here at once.
             if (owner != 0 && owner != ZDOMan.GetSessionID() && ZRoutedRpc.instance != null)
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(owner, zdo.m_uid, "TDR_Gone", reason, dropLoot);
+                ZRoutedRpc.instance.InvokeRoutedRPC(owner, zdo.m_uid, Carcass.RpcGone, reason, dropLoot);
                 float now = Time.time;
                 // First re-check after 5 s (OwnerGraceSeconds); the owner gets 35 s before the
                 // removal is forced here.
                 PendingGone[zdo.m_uid] = new PendingRemoval
                 {
-                    Until = now + 5f,
+                    Until = now + OwnerGraceSeconds,
                     GiveUpAt = now + OwnerGiveUpSeconds,
                     Owner = owner,
                     Reason = reason,
@@ -398,10 +398,10 @@ namespace TheDeadRemain
                         entry.GiveUpAt = now + OwnerGiveUpSeconds;
                     }
 
-                    entry.Until = now + 5f;
+                    entry.Until = now + OwnerGraceSeconds;
                     if (ZRoutedRpc.instance != null)
                     {
-                        ZRoutedRpc.instance.InvokeRoutedRPC(owner, zdo.m_uid, "TDR_Gone", entry.Reason,
+                        ZRoutedRpc.instance.InvokeRoutedRPC(owner, zdo.m_uid, Carcass.RpcGone, entry.Reason,
                             entry.DropLoot);
                     }
 
