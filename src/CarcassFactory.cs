@@ -25,7 +25,7 @@ namespace TheDeadRemain
         private static readonly Dictionary<string, string> DisplayNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         private static readonly List<ZDO> SectorBuffer = new List<ZDO>();
-        private static readonly List<int> DeadInts = new List<int>();
+        private static readonly List<int> ExpiredDeaths = new List<int>();
         private static readonly List<ZDOID> DeadIds = new List<ZDOID>();
 
         private static float nextPendingCheck;
@@ -473,22 +473,22 @@ namespace TheDeadRemain
         {
             // A loaded instance is removed through the Carcass so its loot and effects run;
             // ownership is claimed first because only the owner may destroy it.
-            ZNetView close = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
-            if (close != null)
+            ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
+            if (view != null)
             {
-                if (!close.IsOwner())
+                if (!view.IsOwner())
                 {
-                    close.ClaimOwnership();
+                    view.ClaimOwnership();
                 }
 
-                Carcass carcass = close.GetComponent<Carcass>();
+                Carcass carcass = view.GetComponent<Carcass>();
                 if (carcass != null && !carcass.Removing)
                 {
                     carcass.Gone(reason, dropLoot);
                 }
                 else
                 {
-                    ZNetScene.instance.Destroy(close.gameObject);
+                    ZNetScene.instance.Destroy(view.gameObject);
                 }
             }
             else
@@ -686,21 +686,21 @@ namespace TheDeadRemain
         {
             float now = Time.time;
 
-            DeadInts.Clear();
+            ExpiredDeaths.Clear();
             foreach (var pair in RecentDeaths)
             {
                 if (now - pair.Value.Time > RecentDeathSeconds)
                 {
-                    DeadInts.Add(pair.Key);
+                    ExpiredDeaths.Add(pair.Key);
                 }
             }
 
-            for (int i = 0; i < DeadInts.Count; i++)
+            for (int i = 0; i < ExpiredDeaths.Count; i++)
             {
-                RecentDeaths.Remove(DeadInts[i]);
+                RecentDeaths.Remove(ExpiredDeaths[i]);
             }
 
-            DeadInts.Clear();
+            ExpiredDeaths.Clear();
 
             DeadIds.Clear();
             foreach (var pair in Going)

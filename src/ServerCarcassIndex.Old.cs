@@ -46,7 +46,7 @@ namespace TheDeadRemain
 
         private static readonly System.Comparison<Swept> OldestFirst = (a, b) => a.DeathDay.CompareTo(b.DeathDay);
 
-        private static ZRoutedRpc rpcOwner; // so Register is re-done for a reloaded ZRoutedRpc
+        private static ZRoutedRpc registeredRpc; // so Register is re-done for a reloaded ZRoutedRpc
         private static bool firstScanDone;
         private static int scanCursor = -1;
         private static bool timersStarted;
@@ -70,8 +70,8 @@ namespace TheDeadRemain
             ZRoutedRpc rpc = ZRoutedRpc.instance;
             // The same ZRoutedRpc instance is skipped, so the handler is registered once per
             // instance; a new instance after a reload gets registered again.
-            if (rpc == null || rpc == rpcOwner) return;
-            rpcOwner = rpc;
+            if (rpc == null || rpc == registeredRpc) return;
+            registeredRpc = rpc;
             try
             {
                 rpc.Register<ZDOID>(RpcRegister, RPC_Register);
@@ -375,9 +375,9 @@ namespace TheDeadRemain
             Keys.Clear();
             Alive.Clear();
             ZoneCounts.Clear();
-            // Clearing rpcOwner makes the next EnsureRpc register again, even if the instance is
+            // Clearing registeredRpc makes the next EnsureRpc register again, even if the instance is
             // the same one.
-            rpcOwner = null;
+            registeredRpc = null;
             scanCursor = -1;
             firstScanDone = false;
             timersStarted = false;

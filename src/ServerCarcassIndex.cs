@@ -41,7 +41,7 @@ namespace TheDeadRemain
         /// Compared by reference: a different ZRoutedRpc instance means the method is registered
         /// again.
         /// </summary>
-        private static ZRoutedRpc rpcOwner;
+        private static ZRoutedRpc registeredRpc;
         private static bool firstScanDone;
         private static bool timersStarted;
         private static float nextRescan;
@@ -76,8 +76,8 @@ namespace TheDeadRemain
         internal static void EnsureRpc()
         {
             ZRoutedRpc rpc = ZRoutedRpc.instance;
-            if (rpc == null || rpc == rpcOwner) return;
-            rpcOwner = rpc;
+            if (rpc == null || rpc == registeredRpc) return;
+            registeredRpc = rpc;
             try
             {
                 rpc.Register<ZDOID>(RpcRegister, RPC_Register);
@@ -209,8 +209,8 @@ namespace TheDeadRemain
             SweepsRun++;
             double day = GameTime.NowDay;
             int budget = MaxDestroysPerSweep;
-            // Decay removals are quiet only in vanilla loot mode; cap removals always pass true.
-            bool quiet = TdrConfig.Loot.Value == LootMode.Vanilla;
+            // Decay removals drop loot only in vanilla loot mode; cap removals always pass true.
+            bool vanillaLoot = TdrConfig.Loot.Value == LootMode.Vanilla;
 
             Alive.Clear();
             Keys.Clear();
@@ -226,7 +226,7 @@ namespace TheDeadRemain
                     // It is also not counted as alive for the caps.
                     if (budget > 0)
                     {
-                        if (CarcassFactory.ForceGone(zdo, "decayed", quiet)) { budget--; RemovedBySweep++; }
+                        if (CarcassFactory.ForceGone(zdo, "decayed", vanillaLoot)) { budget--; RemovedBySweep++; }
                         // The entry is dropped even when ForceGone returned false; the next scan
                         // adds the body back if it is still there.
                         Index.Remove(id);
@@ -352,7 +352,7 @@ namespace TheDeadRemain
             Alive.Clear();
             ZoneCounts.Clear();
             // Cleared so the next session's ZRoutedRpc gets the method registered.
-            rpcOwner = null;
+            registeredRpc = null;
             scanCursor = -1;
             firstScanDone = false;
             timersStarted = false;
