@@ -166,9 +166,9 @@ namespace TheDeadRemain {
       // The vanilla despawn timer is cancelled; removal is managed here.
       ragdoll.CancelInvoke("DestroyNow");
 
-      view.Register(RpcButcher, new Action<long>(RPC_Butcher));
-      view.Register(RpcContest, new Action<long>(RPC_Contest));
-      view.Register<string, bool>(RpcGone, new Action<long, string, bool>(RPC_Gone));
+      view.Register(RpcButcher, RPC_Butcher);
+      view.Register(RpcContest, RPC_Contest);
+      view.Register<string, bool>(RpcGone, RPC_Gone);
 
       CarcassRegistry.Add(this);
       visualsPending = true;

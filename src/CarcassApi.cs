@@ -210,7 +210,7 @@ namespace TheDeadRemain
             {
                 return false;
             }
-            NView.InvokeRPC(RpcButcher, Array.Empty<object>());
+            NView.InvokeRPC(RpcButcher);
             return true;
         }
 

@@ -89,7 +89,7 @@ namespace TheDeadRemain
         {
             if (Active) AddById(id);
             else if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC(RpcRegister, new object[] { id });
+                ZRoutedRpc.instance.InvokeRoutedRPC(RpcRegister, id);
         }
 
         private static void RPC_Register(long sender, ZDOID id)

@@ -96,7 +96,7 @@ namespace TheDeadRemain
             // announce is lost, but the next full scan finds the body anyway.
             if (Active) { AddById(id); return; }
             if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC(RpcRegister, new object[] { id });
+                ZRoutedRpc.instance.InvokeRoutedRPC(RpcRegister, id);
         }
 
         private static void RPC_Register(long sender, ZDOID id)
