@@ -1,8 +1,0 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-
-namespace TheDeadRemain
-{
-}
