@@ -188,23 +188,23 @@ namespace TheDeadRemain
 		internal void PlaceOnCircle(Flock flock, float angle)
 		{
 			Vector3 circleCentre = flock.CircleCentre;
-			float num = CircleRadius(flock);
-			Pos = new Vector3(circleCentre.x + Mathf.Cos(angle) * num, CircleY(flock), circleCentre.z + Mathf.Sin(angle) * num);
+			float radius = CircleRadius(flock);
+			Pos = new Vector3(circleCentre.x + Mathf.Cos(angle) * radius, CircleY(flock), circleCentre.z + Mathf.Sin(angle) * radius);
 			Yaw = TangentYaw(flock, angle);
 			speed = 8f * speedFactor;
 			vy = 0f;
 			// Starts already turning at the steady circle rate, so a bird placed on the circle
 			// does not wobble on the first frame.
-			yawRate = (0f - (float)flock.Dir) * (speed / num) * 57.29578f;
+			yawRate = (0f - (float)flock.Dir) * (speed / radius) * 57.29578f;
 			SetState(BirdState.Circling);
 			nextDescent = flock.Range(2f, 20f);
 		}
 
 		internal bool PlaceLanded(Flock flock, float angle)
 		{
-			float num = flock.LandingRadius();
+			float radius = flock.LandingRadius();
 			Vector3 center = flock.Center;
-			if (!flock.FindSpot(this, new Vector3(center.x + Mathf.Cos(angle) * num, center.y, center.z + Mathf.Sin(angle) * num), out var spot))
+			if (!flock.FindSpot(this, new Vector3(center.x + Mathf.Cos(angle) * radius, center.y, center.z + Mathf.Sin(angle) * radius), out var spot))
 			{
 				return false;
 			}
@@ -219,30 +219,30 @@ namespace TheDeadRemain
 		internal void BeginArriving(Flock flock)
 		{
 			Vector3 center = flock.Center;
-			float num = flock.ArrivalBearing + flock.Range(-0.7f, 0.7f);
+			float bearing = flock.ArrivalBearing + flock.Range(-0.7f, 0.7f);
 			float distance = flock.Range(90f, 120f);
 			float height = center.y + flock.BaseHeight + flock.Range(6f, 16f);
-			Pos = ArrivalPoint(center, num, distance, height);
+			Pos = ArrivalPoint(center, bearing, distance, height);
 			if (!BirdFlocks.Unseen(Pos))
 			{
-				Vector3 vector = ArrivalPoint(center, num + 3.1415927f, distance, height);
-				if (BirdFlocks.Unseen(vector))
+				Vector3 opposite = ArrivalPoint(center, bearing + 3.1415927f, distance, height);
+				if (BirdFlocks.Unseen(opposite))
 				{
-					Pos = vector;
+					Pos = opposite;
 				}
 				else
 				{
-					float num2 = DistancePastView(center, num, distance);
-					float num3 = DistancePastView(center, num + 3.1415927f, distance);
-					if (num3 < num2)
+					float pastView = DistancePastView(center, bearing, distance);
+					float oppositePastView = DistancePastView(center, bearing + 3.1415927f, distance);
+					if (oppositePastView < pastView)
 					{
-						num += 3.1415927f;
-						num2 = num3;
+						bearing += 3.1415927f;
+						pastView = oppositePastView;
 					}
 					// Neither bearing is out of view, so the bird starts on the bearing whose
 					// unseen crossing is nearer. The distance is capped at MaxArriveDistance
 					// (400).
-					Pos = ArrivalPoint(center, num, Mathf.Min(num2, 400f), height);
+					Pos = ArrivalPoint(center, bearing, Mathf.Min(pastView, 400f), height);
 				}
 			}
 			Yaw = YawTo(Pos, center);
@@ -264,20 +264,20 @@ namespace TheDeadRemain
 		private static float DistancePastView(Vector3 c, float bearing, float distance)
 		{
 			Vector3 cameraPos = BirdFlocks.CameraPos;
-			float num = cameraPos.x - c.x;
-			float num2 = cameraPos.z - c.z;
-			float num3 = num * Mathf.Cos(bearing) + num2 * Mathf.Sin(bearing);
+			float dx = cameraPos.x - c.x;
+			float dz = cameraPos.z - c.z;
+			float along = dx * Mathf.Cos(bearing) + dz * Mathf.Sin(bearing);
 			// Perpendicular distance² from the camera to the bearing ray. If it is at least
 			// UnseenDistance², the ray never enters the view radius and the distance is kept.
-			float num4 = num * num + num2 * num2 - num3 * num3;
+			float offRaySqr = dx * dx + dz * dz - along * along;
 			float unseenDistance = BirdFlocks.UnseenDistance;
-			if (num4 >= unseenDistance * unseenDistance)
+			if (offRaySqr >= unseenDistance * unseenDistance)
 			{
 				return distance;
 			}
 			// Distance along the ray to where it leaves the view circle, plus a 1 m margin. It is
 			// never less than the requested distance.
-			return Mathf.Max(distance, num3 + Mathf.Sqrt(unseenDistance * unseenDistance - num4) + 1f);
+			return Mathf.Max(distance, along + Mathf.Sqrt(unseenDistance * unseenDistance - offRaySqr) + 1f);
 		}
 
 		internal void Update(Flock flock, float dt)
@@ -335,12 +335,12 @@ namespace TheDeadRemain
 					Vector3 position = Spot;
 					if (hopTime >= 0f)
 					{
-						float num = Mathf.Clamp01(hopTime / 0.32f);
+						float hopU = Mathf.Clamp01(hopTime / 0.32f);
 						// Parabolic arc peaks at 0.72·0.25 = 0.18 m (HopHeight) at mid-hop.
-						position = Vector3.Lerp(hopFrom, hopTo, num) + Vector3.up * (0.72f * num * (1f - num));
+						position = Vector3.Lerp(hopFrom, hopTo, hopU) + Vector3.up * (0.72f * hopU * (1f - hopU));
 					}
-					float x = ((peckTime >= 0f) ? (Mathf.Sin(Mathf.Clamp01(peckTime / 0.38f) * (float)Math.PI) * 30f) : 0f);
-					View.T.SetPositionAndRotation(position, Quaternion.Euler(x, Yaw, 0f));
+					float peckPitch = ((peckTime >= 0f) ? (Mathf.Sin(Mathf.Clamp01(peckTime / 0.38f) * (float)Math.PI) * 30f) : 0f);
+					View.T.SetPositionAndRotation(position, Quaternion.Euler(peckPitch, Yaw, 0f));
 				}
 				else
 				{
@@ -357,9 +357,9 @@ namespace TheDeadRemain
 			FlyCircle(flock, 11f * speedFactor, 3f, 3f, 3f, dt);
 			Flap(flock, vy > 1.2f, dt);
 			animSpeed = 1f;
-			Vector3 vector = Pos - flock.CircleCentre;
-			vector.y = 0f;
-			if (Mathf.Abs(vector.magnitude - CircleRadius(flock)) < 5f && Mathf.Abs(Pos.y - FlightY(flock)) < 5f)
+			Vector3 offset = Pos - flock.CircleCentre;
+			offset.y = 0f;
+			if (Mathf.Abs(offset.magnitude - CircleRadius(flock)) < 5f && Mathf.Abs(Pos.y - FlightY(flock)) < 5f)
 			{
 				SetState(BirdState.Circling);
 				nextDescent = flock.Range(6f, 20f);
@@ -400,23 +400,23 @@ namespace TheDeadRemain
 		{
 			SampleGround(dt);
 			Vector3 circleCentre = flock.CircleCentre;
-			float num = CircleRadius(flock);
+			float radius = CircleRadius(flock);
 			float targetY = FlightY(flock);
-			Vector3 vector = Pos - circleCentre;
-			vector.y = 0f;
-			float magnitude = vector.magnitude;
-			Vector3 vector2 = ((magnitude > 0.01f) ? (vector / magnitude) : Vector3.right);
-			Vector3 vector3 = ((flock.Dir > 0) ? new Vector3(0f - vector2.z, 0f, vector2.x) : new Vector3(vector2.z, 0f, 0f - vector2.x));
+			Vector3 offset = Pos - circleCentre;
+			offset.y = 0f;
+			float distance = offset.magnitude;
+			Vector3 outward = ((distance > 0.01f) ? (offset / distance) : Vector3.right);
+			Vector3 tangent = ((flock.Dir > 0) ? new Vector3(0f - outward.z, 0f, outward.x) : new Vector3(outward.z, 0f, 0f - outward.x));
 			// Radial correction steers inward when outside the radius and outward when inside, up
 			// to 1.5× the tangent. For example, 9 m out gives a 1.5 pull, with the bird at about
 			// 56° toward the centre.
-			float num2 = Mathf.Clamp((magnitude - num) / 6f, -1.5f, 1.5f);
-			Vector3 desired = vector3 - vector2 * num2;
-			float num3 = 1f - Mathf.Clamp01(Mathf.Abs(magnitude - num) / 12f);
+			float pull = Mathf.Clamp((distance - radius) / 6f, -1.5f, 1.5f);
+			Vector3 desired = tangent - outward * pull;
+			float onCircle = 1f - Mathf.Clamp01(Mathf.Abs(distance - radius) / 12f);
 			// Feed-forward yaw rate is v/r in °/s for a steady circle. It fades to 0 when the bird
 			// is 12 m or more off the radius, so the steering term dominates while joining. r is
 			// floored at 3 to bound the rate.
-			float feedForward = (0f - (float)flock.Dir) * (speed / Mathf.Max(magnitude, 3f)) * 57.29578f * num3;
+			float feedForward = (0f - (float)flock.Dir) * (speed / Mathf.Max(distance, 3f)) * 57.29578f * onCircle;
 			SteerHeading(desired, feedForward, dt);
 			speed = Mathf.MoveTowards(speed, cruise, accel * dt);
 			SteerClimb(targetY, climbMax, sinkMax, dt);
@@ -444,40 +444,40 @@ namespace TheDeadRemain
 
 		private static float TangentYaw(Flock flock, float angle)
 		{
-			Vector3 normalized = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-			Vector3 vector = ((flock.Dir > 0) ? new Vector3(0f - normalized.z, 0f, normalized.x) : new Vector3(normalized.z, 0f, 0f - normalized.x));
-			return Mathf.Atan2(vector.x, vector.z) * 57.29578f;
+			Vector3 outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+			Vector3 tangent = ((flock.Dir > 0) ? new Vector3(0f - outward.z, 0f, outward.x) : new Vector3(outward.z, 0f, 0f - outward.x));
+			return Mathf.Atan2(tangent.x, tangent.z) * 57.29578f;
 		}
 
 		private bool TryStartDescent(Flock flock)
 		{
 			Vector3 center = flock.Center;
-			Vector3 vector = Pos - center;
-			vector.y = 0f;
-			float num = Mathf.Max(vector.magnitude, 3f);
-			float num2 = Mathf.Atan2(vector.z, vector.x);
+			Vector3 offset = Pos - center;
+			offset.y = 0f;
+			float radius = Mathf.Max(offset.magnitude, 3f);
+			float bearing = Mathf.Atan2(offset.z, offset.x);
 			float dir = flock.Dir;
-			float num3 = Mathf.Max(0f, Pos.y - (center.y + 2.2f));
+			float aboveApproach = Mathf.Max(0f, Pos.y - (center.y + 2.2f));
 			// Spiral sweep angle grows with height above the approach height: π·(0.8 + h/22). For
 			// example, h=22 gives 1.8π ≈ 5.65 rad. It is clamped to 135°–396° so that high birds
 			// circle more before landing.
-			float num4 = Mathf.Clamp((float)Math.PI * (0.8f + num3 / 22f), 2.3561945f, 6.911504f);
+			float sweep = Mathf.Clamp((float)Math.PI * (0.8f + aboveApproach / 22f), 2.3561945f, 6.911504f);
 			for (int i = 0; i < 6; i++)
 			{
-				float num5 = num4 * flock.Range(0.8f, 1.25f);
+				float turn = sweep * flock.Range(0.8f, 1.25f);
 				// The landing spot sits ApproachAngle (0.75 rad) further round than the spiral's
 				// end. This leaves room for the Bézier segment to curve in.
-				float num6 = num2 + dir * (num5 + 0.75f);
-				float num7 = flock.LandingRadius();
-				Vector3 candidate = new Vector3(center.x + Mathf.Cos(num6) * num7, center.y, center.z + Mathf.Sin(num6) * num7);
+				float spotBearing = bearing + dir * (turn + 0.75f);
+				float landRadius = flock.LandingRadius();
+				Vector3 candidate = new Vector3(center.x + Mathf.Cos(spotBearing) * landRadius, center.y, center.z + Mathf.Sin(spotBearing) * landRadius);
 				if (flock.FindSpot(this, candidate, out var spot))
 				{
 					pathCenter = center;
-					a0 = num2;
-					r0 = num;
+					a0 = bearing;
+					r0 = radius;
 					y0 = Pos.y;
-					aA = num2 + dir * num5;
-					rA = num7 + 4.5f;
+					aA = bearing + dir * turn;
+					rA = landRadius + 4.5f;
 					yA = spot.y + 2.2f;
 					// If the ground under the spiral's end is within 1 m of the approach height,
 					// the end is raised to 1.5 m above that ground so the spiral does not clip
@@ -488,25 +488,25 @@ namespace TheDeadRemain
 					}
 					// Touchdown target is TouchdownDrop below the spot. TakeOff uses the same
 					// offset, so landing and takeoff start from the same height.
-					Vector3 vector2 = spot - Vector3.up * flock.TouchdownDrop;
-					Vector3 vector3 = SpiralPoint(1f);
-					Vector3 d = new Vector3(Mathf.Cos(aA), 0f, Mathf.Sin(aA));
-					Vector3 d2 = ((dir > 0f) ? new Vector3(0f - d.z, 0f, d.x) : new Vector3(d.z, 0f, 0f - d.x));
-					Vector3 vector4 = vector2 - vector3;
-					vector4.y = 0f;
-					float num8 = Mathf.Max(vector4.magnitude, 1f);
-					b0 = vector3;
+					Vector3 touchdown = spot - Vector3.up * flock.TouchdownDrop;
+					Vector3 spiralEnd = SpiralPoint(1f);
+					Vector3 outward = new Vector3(Mathf.Cos(aA), 0f, Mathf.Sin(aA));
+					Vector3 tangent = ((dir > 0f) ? new Vector3(0f - outward.z, 0f, outward.x) : new Vector3(outward.z, 0f, 0f - outward.x));
+					Vector3 span = touchdown - spiralEnd;
+					span.y = 0f;
+					float gap = Mathf.Max(span.magnitude, 1f);
+					b0 = spiralEnd;
 					// b1 lies on the tangent at the spiral end, so the Bézier starts in the bird's
 					// current flight direction. The 0.45 and 0.3 fractions of the horizontal gap
 					// shape the curve.
-					b1 = vector3 + d2 * (num8 * 0.45f);
-					Vector3 vector5 = vector2 - b1;
-					vector5.y = 0f;
-					vector5 = ((vector5.sqrMagnitude > 0.0001f) ? vector5.normalized : d2);
+					b1 = spiralEnd + tangent * (gap * 0.45f);
+					Vector3 inward = touchdown - b1;
+					inward.y = 0f;
+					inward = ((inward.sqrMagnitude > 0.0001f) ? inward.normalized : tangent);
 					// b2 approaches along the line from b1 and sits 0.5 m high, so the last part
 					// of the curve flattens into the landing.
-					b2 = vector2 - vector5 * (num8 * 0.3f) + Vector3.up * 0.5f;
-					b3 = vector2;
+					b2 = touchdown - inward * (gap * 0.3f) + Vector3.up * 0.5f;
+					b3 = touchdown;
 					Spot = spot;
 					segment = 0;
 					pathU = 0f;
@@ -521,21 +521,21 @@ namespace TheDeadRemain
 
 		private void UpdateDescending(Flock flock, float dt)
 		{
-			float num;
+			float pathSpeed;
 			if (segment == 0)
 			{
 				// Segment 0 speed eases from the entry speed to GlideSpeed over the first 30% of
 				// u. It then eases to ApproachSpeed over the last 30%, so it matches segment 1's
 				// start of 6.5.
-				num = Mathf.Lerp(startSpeed, 9.5f, Smooth01(pathU / 0.3f));
-				num = Mathf.Lerp(num, 6.5f, Smooth01((pathU - 0.7f) / 0.3f));
+				pathSpeed = Mathf.Lerp(startSpeed, 9.5f, Smooth01(pathU / 0.3f));
+				pathSpeed = Mathf.Lerp(pathSpeed, 6.5f, Smooth01((pathU - 0.7f) / 0.3f));
 			}
 			else
 			{
-				num = Mathf.Lerp(6.5f, 1f, Smooth01(pathU));
+				pathSpeed = Mathf.Lerp(6.5f, 1f, Smooth01(pathU));
 			}
 			// Speed is floored at 0.6 m/s so that u always reaches 1 and Land is called.
-			Vector3 next = AdvancePath(Mathf.Max(num, 0.6f), dt);
+			Vector3 next = AdvancePath(Mathf.Max(pathSpeed, 0.6f), dt);
 			FollowPath(next, dt);
 			if (segment == 0)
 			{
@@ -569,53 +569,53 @@ namespace TheDeadRemain
 			{
 				return SpiralPoint(u);
 			}
-			float num = 1f - u;
+			float rest = 1f - u;
 			// Cubic Bézier from b0 (spiral end) to b3 (touchdown point). At u=0 it equals b0, so
 			// the switch from segment 0 is seamless.
-			return num * num * num * b0 + 3f * num * num * u * b1 + 3f * num * u * u * b2 + u * u * u * b3;
+			return rest * rest * rest * b0 + 3f * rest * rest * u * b1 + 3f * rest * u * u * b2 + u * u * u * b3;
 		}
 
 		private Vector3 SpiralPoint(float u)
 		{
-			float num = Smooth01(u);
-			float num2 = Mathf.Lerp(a0, aA, u);
-			float d = Mathf.Lerp(r0, rA, num);
-			return new Vector3(pathCenter.x + Mathf.Cos(num2) * d, Mathf.Lerp(y0, yA, num), pathCenter.z + Mathf.Sin(num2) * d);
+			float eased = Smooth01(u);
+			float angle = Mathf.Lerp(a0, aA, u);
+			float radius = Mathf.Lerp(r0, rA, eased);
+			return new Vector3(pathCenter.x + Mathf.Cos(angle) * radius, Mathf.Lerp(y0, yA, eased), pathCenter.z + Mathf.Sin(angle) * radius);
 		}
 
 		private Vector3 AdvancePath(float metresPerSecond, float dt)
 		{
-			float u = Mathf.Max(0f, pathU - 0.01f);
-			float u2 = Mathf.Min(1f, pathU + 0.01f);
+			float behind = Mathf.Max(0f, pathU - 0.01f);
+			float ahead = Mathf.Min(1f, pathU + 0.01f);
 			// Estimates the path's length per unit u with a central difference of width 0.02. This
 			// is clamped at the ends, and the 0.0001 floor avoids division by zero.
-			float num = (PathPoint(u2) - PathPoint(u)).magnitude / Mathf.Max(u2 - u, 0.0001f);
+			float lengthPerU = (PathPoint(ahead) - PathPoint(behind)).magnitude / Mathf.Max(ahead - behind, 0.0001f);
 			// Advances u so that the bird moves about metresPerSecond in world space. This holds
 			// even where the spiral and Bézier are unevenly parameterised. u never exceeds 1.
-			pathU = Mathf.Min(1f, pathU + metresPerSecond * dt / Mathf.Max(num, 0.05f));
+			pathU = Mathf.Min(1f, pathU + metresPerSecond * dt / Mathf.Max(lengthPerU, 0.05f));
 			return PathPoint(pathU);
 		}
 
 		private void FollowPath(Vector3 next, float dt)
 		{
-			Vector3 vector = next - Pos;
+			Vector3 step = next - Pos;
 			Pos = next;
 			// Skips derivation for near-zero dt to avoid dividing by it.
 			if (!(dt <= 1E-05f))
 			{
-				Vector3 vector2 = new Vector3(vector.x, 0f, vector.z);
-				float magnitude = vector2.magnitude;
+				Vector3 flat = new Vector3(step.x, 0f, step.z);
+				float moved = flat.magnitude;
 				// Frame-rate-independent smoothing. Speed, vy and yaw are derived from the path
 				// step itself, so Orient sees consistent motion while the position is set
 				// directly.
 				float t = 1f - Mathf.Exp(-10f * dt);
-				speed = Mathf.Lerp(speed, magnitude / dt, t);
-				vy = Mathf.Lerp(vy, vector.y / dt, t);
-				if (!(magnitude < 0.0001f))
+				speed = Mathf.Lerp(speed, moved / dt, t);
+				vy = Mathf.Lerp(vy, step.y / dt, t);
+				if (!(moved < 0.0001f))
 				{
-					float yaw = Yaw;
-					Yaw = Mathf.LerpAngle(Yaw, Mathf.Atan2(vector2.x, vector2.z) * 57.29578f, t);
-					yawRate = Mathf.Lerp(yawRate, Mathf.DeltaAngle(yaw, Yaw) / dt, 1f - Mathf.Exp(-6f * dt));
+					float lastYaw = Yaw;
+					Yaw = Mathf.LerpAngle(Yaw, Mathf.Atan2(flat.x, flat.z) * 57.29578f, t);
+					yawRate = Mathf.Lerp(yawRate, Mathf.DeltaAngle(lastYaw, Yaw) / dt, 1f - Mathf.Exp(-6f * dt));
 				}
 			}
 		}
@@ -693,22 +693,22 @@ namespace TheDeadRemain
 		private void TryHop(Flock flock)
 		{
 			float yaw = flock.Range(0f, 360f);
-			float num = flock.Range(0.25f, 0.55f);
+			float length = flock.Range(0.25f, 0.55f);
 			// Tries the chosen direction and then its opposite. If both fail the bird simply does
 			// not hop.
 			for (int i = 0; i < 2; i++)
 			{
-				Vector3 vector = Quaternion.Euler(0f, yaw + (float)i * 180f, 0f) * Vector3.forward * num;
-				Vector3 candidate = Spot + vector;
-				float num2 = Utils.DistanceXZ(candidate, flock.Center);
+				Vector3 step = Quaternion.Euler(0f, yaw + (float)i * 180f, 0f) * Vector3.forward * length;
+				Vector3 candidate = Spot + step;
+				float fromCenter = Utils.DistanceXZ(candidate, flock.Center);
 				// A hop target must stay inside the landing ring (with 0.6 m slack outward) and
 				// within 0.6 m of the current height.
-				if (!(num2 < flock.MinLandRadius) && !(num2 > flock.MaxLandRadius + 0.6f) && flock.GroundAt(candidate, out var ground) && !(Mathf.Abs(ground.y - Spot.y) > 0.6f))
+				if (!(fromCenter < flock.MinLandRadius) && !(fromCenter > flock.MaxLandRadius + 0.6f) && flock.GroundAt(candidate, out var ground) && !(Mathf.Abs(ground.y - Spot.y) > 0.6f))
 				{
 					hopFrom = Spot;
 					hopTo = ground;
 					hopTime = 0f;
-					lookYaw = Mathf.Atan2(vector.x, vector.z) * 57.29578f;
+					lookYaw = Mathf.Atan2(step.x, step.z) * 57.29578f;
 					break;
 				}
 			}
@@ -747,24 +747,24 @@ namespace TheDeadRemain
 				vy = Mathf.Max(vy, 2.5f);
 			}
 			Vector3 center = flock.Center;
-			Vector3 vector = Pos - center;
-			vector.y = 0f;
-			if (vector.sqrMagnitude < 0.01f)
+			Vector3 outward = Pos - center;
+			outward.y = 0f;
+			if (outward.sqrMagnitude < 0.01f)
 			{
-				vector = Quaternion.Euler(0f, flock.Range(0f, 360f), 0f) * Vector3.forward;
+				outward = Quaternion.Euler(0f, flock.Range(0f, 360f), 0f) * Vector3.forward;
 			}
-			Vector3 vector2 = Pos - from;
-			vector2.y = 0f;
+			Vector3 away = Pos - from;
+			away.y = 0f;
 			// Scatter direction is away from the flock centre, plus 0.8 of the direction away from
 			// the disturbance. If the two cancel, it falls back to the outward direction.
-			Vector3 vector3 = vector.normalized + ((vector2.sqrMagnitude > 0.01f) ? (vector2.normalized * 0.8f) : Vector3.zero);
-			if (vector3.sqrMagnitude < 0.01f)
+			Vector3 heading = outward.normalized + ((away.sqrMagnitude > 0.01f) ? (away.normalized * 0.8f) : Vector3.zero);
+			if (heading.sqrMagnitude < 0.01f)
 			{
-				vector3 = vector;
+				heading = outward;
 			}
-			vector3.Normalize();
+			heading.Normalize();
 			scatterWide = flock.BaseRadius * 1.6f + 6f + flock.Range(0f, 6f);
-			target = center + vector3 * scatterWide;
+			target = center + heading * scatterWide;
 			target.y = center.y + flock.BaseHeight + 10f + heightOffset;
 			flare = 0f;
 			SetState(BirdState.Scatter);
@@ -801,8 +801,8 @@ namespace TheDeadRemain
 			{
 				TakeOff(flock, panic: false);
 			}
-			float max = bearing + flock.Range(-0.9f, 0.9f);
-			leaveDir = new Vector3(Mathf.Cos(max), 0f, Mathf.Sin(max));
+			float heading = bearing + flock.Range(-0.9f, 0.9f);
+			leaveDir = new Vector3(Mathf.Cos(heading), 0f, Mathf.Sin(heading));
 			leaveY = flock.Center.y + flock.BaseHeight + flock.Range(25f, 40f);
 			flare = 0f;
 			animSpeed = 1f;
@@ -844,26 +844,26 @@ namespace TheDeadRemain
 			desired.y = 0f;
 			if (!(desired.sqrMagnitude < 1E-06f))
 			{
-				float num = Mathf.Atan2(desired.x, desired.z) * 57.29578f;
+				float wantedYaw = Mathf.Atan2(desired.x, desired.z) * 57.29578f;
 				// Turn-rate limit shrinks from 300°/s when slow to 75°/s at cruise speed, so fast
 				// birds make wide turns.
-				float num2 = Mathf.Lerp(300f, 75f, Mathf.Clamp01(speed / 8f));
-				float num3 = Mathf.Clamp(feedForward + Mathf.DeltaAngle(Yaw, num) * 2.5f, 0f - num2, num2);
-				yawRate = Mathf.Lerp(yawRate, num3, 1f - Mathf.Exp(-4f * dt));
+				float maxRate = Mathf.Lerp(300f, 75f, Mathf.Clamp01(speed / 8f));
+				float rate = Mathf.Clamp(feedForward + Mathf.DeltaAngle(Yaw, wantedYaw) * 2.5f, 0f - maxRate, maxRate);
+				yawRate = Mathf.Lerp(yawRate, rate, 1f - Mathf.Exp(-4f * dt));
 				Yaw = Mathf.Repeat(Yaw + yawRate * dt, 360f);
 			}
 		}
 
 		private void SteerClimb(float targetY, float climbMax, float sinkMax, float dt)
 		{
-			float num = Mathf.Clamp((targetY - Pos.y) * 0.7f, 0f - sinkMax, climbMax);
-			vy = Mathf.Lerp(vy, num, 1f - Mathf.Exp(-2.5f * dt));
+			float wantedVy = Mathf.Clamp((targetY - Pos.y) * 0.7f, 0f - sinkMax, climbMax);
+			vy = Mathf.Lerp(vy, wantedVy, 1f - Mathf.Exp(-2.5f * dt));
 		}
 
 		private void Integrate(float dt)
 		{
-			float num = Yaw * ((float)Math.PI / 180f);
-			Pos += new Vector3(Mathf.Sin(num) * speed * dt, vy * dt, Mathf.Cos(num) * speed * dt);
+			float radians = Yaw * ((float)Math.PI / 180f);
+			Pos += new Vector3(Mathf.Sin(radians) * speed * dt, vy * dt, Mathf.Cos(radians) * speed * dt);
 		}
 
 		private void SampleGround(float dt)
@@ -918,21 +918,21 @@ namespace TheDeadRemain
 			// Bank angle for a level turn is atan(v·ω/g), with ω in rad/s. For example, 8 m/s at
 			// 20°/s gives atan(8·0.349/9.81) ≈ 16°. The sign is flipped so the bird banks into the
 			// turn.
-			float num = (0f - Mathf.Atan(speed * yawRate * ((float)Math.PI / 180f) / 9.81f)) * 57.29578f;
-			num = Mathf.Clamp(num, -55f, 55f);
+			float bankTo = (0f - Mathf.Atan(speed * yawRate * ((float)Math.PI / 180f) / 9.81f)) * 57.29578f;
+			bankTo = Mathf.Clamp(bankTo, -55f, 55f);
 			// Speed is floored at 1 so that near-zero speed after takeoff does not give a pitch
 			// near ±90°.
-			float num2 = (0f - Mathf.Atan2(vy, Mathf.Max(speed, 1f))) * 57.29578f * 0.8f;
+			float pitchTo = (0f - Mathf.Atan2(vy, Mathf.Max(speed, 1f))) * 57.29578f * 0.8f;
 			// As flare goes from 0 to 1, the flight-path pitch fades out and is replaced by the
 			// fixed nose-up FlarePitch (38°). A full flare therefore pitches -38° whatever the
 			// sink rate.
-			num2 = Mathf.Clamp(num2, -55f, 45f) * (1f - flare) - flare * 38f;
-			float num3 = flock.Clock * 0.35f;
-			num += (Mathf.PerlinNoise(noiseSeed, num3) - 0.5f) * 10f;
-			num2 += (Mathf.PerlinNoise(num3, noiseSeed) - 0.5f) * 5f;
+			pitchTo = Mathf.Clamp(pitchTo, -55f, 45f) * (1f - flare) - flare * 38f;
+			float noiseTime = flock.Clock * 0.35f;
+			bankTo += (Mathf.PerlinNoise(noiseSeed, noiseTime) - 0.5f) * 10f;
+			pitchTo += (Mathf.PerlinNoise(noiseTime, noiseSeed) - 0.5f) * 5f;
 			float t = 1f - Mathf.Exp(-3.5f * dt);
-			roll = Mathf.Lerp(roll, num, t);
-			pitch = Mathf.Lerp(pitch, num2, t);
+			roll = Mathf.Lerp(roll, bankTo, t);
+			pitch = Mathf.Lerp(pitch, pitchTo, t);
 		}
 
 		private static float YawTo(Vector3 from, Vector3 to)
