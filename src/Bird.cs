@@ -1,7 +1,3 @@
-using HarmonyLib;
-using System;
-using System.Linq;
-using System.Reflection.Emit;
 using UnityEngine;
 
 namespace TheDeadRemain
@@ -191,11 +187,11 @@ namespace TheDeadRemain
 			float radius = CircleRadius(flock);
 			Pos = new Vector3(circleCentre.x + Mathf.Cos(angle) * radius, CircleY(flock), circleCentre.z + Mathf.Sin(angle) * radius);
 			Yaw = TangentYaw(flock, angle);
-			speed = 8f * speedFactor;
+			speed = CruiseSpeed * speedFactor;
 			vy = 0f;
 			// Starts already turning at the steady circle rate, so a bird placed on the circle
 			// does not wobble on the first frame.
-			yawRate = (0f - (float)flock.Dir) * (speed / radius) * 57.29578f;
+			yawRate = -flock.Dir * (speed / radius) * Mathf.Rad2Deg;
 			SetState(BirdState.Circling);
 			nextDescent = flock.Range(2f, 20f);
 		}
@@ -225,7 +221,7 @@ namespace TheDeadRemain
 			Pos = ArrivalPoint(center, bearing, distance, height);
 			if (!BirdFlocks.Unseen(Pos))
 			{
-				Vector3 opposite = ArrivalPoint(center, bearing + 3.1415927f, distance, height);
+				Vector3 opposite = ArrivalPoint(center, bearing + Mathf.PI, distance, height);
 				if (BirdFlocks.Unseen(opposite))
 				{
 					Pos = opposite;
@@ -233,20 +229,20 @@ namespace TheDeadRemain
 				else
 				{
 					float pastView = DistancePastView(center, bearing, distance);
-					float oppositePastView = DistancePastView(center, bearing + 3.1415927f, distance);
+					float oppositePastView = DistancePastView(center, bearing + Mathf.PI, distance);
 					if (oppositePastView < pastView)
 					{
-						bearing += 3.1415927f;
+						bearing += Mathf.PI;
 						pastView = oppositePastView;
 					}
 					// Neither bearing is out of view, so the bird starts on the bearing whose
 					// unseen crossing is nearer. The distance is capped at MaxArriveDistance
 					// (400).
-					Pos = ArrivalPoint(center, bearing, Mathf.Min(pastView, 400f), height);
+					Pos = ArrivalPoint(center, bearing, Mathf.Min(pastView, MaxArriveDistance), height);
 				}
 			}
 			Yaw = YawTo(Pos, center);
-			speed = 11f * speedFactor;
+			speed = ArriveSpeed * speedFactor;
 			vy = 0f;
 			yawRate = 0f;
 			SetState(BirdState.Arriving);
@@ -257,7 +253,7 @@ namespace TheDeadRemain
 			Vector3 result = new Vector3(c.x + Mathf.Cos(bearing) * distance, height, c.z + Mathf.Sin(bearing) * distance);
 			// Arrival point is lifted to at least Clearance + TreeAllowance (6+8) above solid
 			// height. This matters when the start point is far out, where terrain may be high.
-			result.y = Mathf.Max(result.y, SolidHeight(result) + 6f + 8f);
+			result.y = Mathf.Max(result.y, SolidHeight(result) + Clearance + 8f);
 			return result;
 		}
 
@@ -335,11 +331,11 @@ namespace TheDeadRemain
 					Vector3 position = Spot;
 					if (hopTime >= 0f)
 					{
-						float hopU = Mathf.Clamp01(hopTime / 0.32f);
+						float hopU = Mathf.Clamp01(hopTime / HopSeconds);
 						// Parabolic arc peaks at 0.72·0.25 = 0.18 m (HopHeight) at mid-hop.
 						position = Vector3.Lerp(hopFrom, hopTo, hopU) + Vector3.up * (0.72f * hopU * (1f - hopU));
 					}
-					float peckPitch = ((peckTime >= 0f) ? (Mathf.Sin(Mathf.Clamp01(peckTime / 0.38f) * (float)Math.PI) * 30f) : 0f);
+					float peckPitch = ((peckTime >= 0f) ? (Mathf.Sin(Mathf.Clamp01(peckTime / PeckSeconds) * Mathf.PI) * 30f) : 0f);
 					View.T.SetPositionAndRotation(position, Quaternion.Euler(peckPitch, Yaw, 0f));
 				}
 				else
@@ -354,7 +350,7 @@ namespace TheDeadRemain
 
 		private void UpdateArriving(Flock flock, float dt)
 		{
-			FlyCircle(flock, 11f * speedFactor, 3f, 3f, 3f, dt);
+			FlyCircle(flock, ArriveSpeed * speedFactor, 3f, 3f, 3f, dt);
 			Flap(flock, vy > 1.2f, dt);
 			animSpeed = 1f;
 			Vector3 offset = Pos - flock.CircleCentre;
@@ -368,7 +364,7 @@ namespace TheDeadRemain
 
 		private void UpdateCircling(Flock flock, float dt)
 		{
-			FlyCircle(flock, 8f * speedFactor, 3f, 3f, 2.5f, dt);
+			FlyCircle(flock, CruiseSpeed * speedFactor, 3f, 3f, 2.5f, dt);
 			Flap(flock, vy > 1.2f, dt);
 			animSpeed = 1f;
 			nextDescent -= dt;
@@ -385,7 +381,7 @@ namespace TheDeadRemain
 		private void UpdateAscending(Flock flock, float dt)
 		{
 			float climbMax = ((stateTime < 0.4f) ? 2f : 3.5f);
-			FlyCircle(flock, 8f * speedFactor, 4.5f, climbMax, 1.5f, dt);
+			FlyCircle(flock, CruiseSpeed * speedFactor, 4.5f, climbMax, 1.5f, dt);
 			Flap(flock, force: true, dt);
 			animSpeed = ((stateTime < 1.5f) ? 1.25f : 1f);
 			if (!(stateTime <= 2f) && !(Mathf.Abs(Pos.y - FlightY(flock)) >= 2.5f))
@@ -406,7 +402,7 @@ namespace TheDeadRemain
 			offset.y = 0f;
 			float distance = offset.magnitude;
 			Vector3 outward = ((distance > 0.01f) ? (offset / distance) : Vector3.right);
-			Vector3 tangent = ((flock.Dir > 0) ? new Vector3(0f - outward.z, 0f, outward.x) : new Vector3(outward.z, 0f, 0f - outward.x));
+			Vector3 tangent = ((flock.Dir > 0) ? new Vector3(-outward.z, 0f, outward.x) : new Vector3(outward.z, 0f, -outward.x));
 			// Radial correction steers inward when outside the radius and outward when inside, up
 			// to 1.5× the tangent. For example, 9 m out gives a 1.5 pull, with the bird at about
 			// 56° toward the centre.
@@ -416,7 +412,7 @@ namespace TheDeadRemain
 			// Feed-forward yaw rate is v/r in °/s for a steady circle. It fades to 0 when the bird
 			// is 12 m or more off the radius, so the steering term dominates while joining. r is
 			// floored at 3 to bound the rate.
-			float feedForward = (0f - (float)flock.Dir) * (speed / Mathf.Max(distance, 3f)) * 57.29578f * onCircle;
+			float feedForward = -flock.Dir * (speed / Mathf.Max(distance, 3f)) * Mathf.Rad2Deg * onCircle;
 			SteerHeading(desired, feedForward, dt);
 			speed = Mathf.MoveTowards(speed, cruise, accel * dt);
 			SteerClimb(targetY, climbMax, sinkMax, dt);
@@ -439,14 +435,14 @@ namespace TheDeadRemain
 		{
 			// Flight height stays at least Clearance (6 m) above the last sampled solid height.
 			// groundY is NoGround until sampled, so it has no effect then.
-			return Mathf.Max(CircleY(flock), groundY + 6f);
+			return Mathf.Max(CircleY(flock), groundY + Clearance);
 		}
 
 		private static float TangentYaw(Flock flock, float angle)
 		{
 			Vector3 outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-			Vector3 tangent = ((flock.Dir > 0) ? new Vector3(0f - outward.z, 0f, outward.x) : new Vector3(outward.z, 0f, 0f - outward.x));
-			return Mathf.Atan2(tangent.x, tangent.z) * 57.29578f;
+			Vector3 tangent = ((flock.Dir > 0) ? new Vector3(-outward.z, 0f, outward.x) : new Vector3(outward.z, 0f, -outward.x));
+			return Mathf.Atan2(tangent.x, tangent.z) * Mathf.Rad2Deg;
 		}
 
 		private bool TryStartDescent(Flock flock)
@@ -457,17 +453,17 @@ namespace TheDeadRemain
 			float radius = Mathf.Max(offset.magnitude, 3f);
 			float bearing = Mathf.Atan2(offset.z, offset.x);
 			float dir = flock.Dir;
-			float aboveApproach = Mathf.Max(0f, Pos.y - (center.y + 2.2f));
+			float aboveApproach = Mathf.Max(0f, Pos.y - (center.y + ApproachHeight));
 			// Spiral sweep angle grows with height above the approach height: π·(0.8 + h/22). For
 			// example, h=22 gives 1.8π ≈ 5.65 rad. It is clamped to 135°–396° so that high birds
 			// circle more before landing.
-			float sweep = Mathf.Clamp((float)Math.PI * (0.8f + aboveApproach / 22f), 2.3561945f, 6.911504f);
+			float sweep = Mathf.Clamp(Mathf.PI * (0.8f + aboveApproach / 22f), 2.3561945f, 6.911504f);
 			for (int i = 0; i < 6; i++)
 			{
 				float turn = sweep * flock.Range(0.8f, 1.25f);
 				// The landing spot sits ApproachAngle (0.75 rad) further round than the spiral's
 				// end. This leaves room for the Bézier segment to curve in.
-				float spotBearing = bearing + dir * (turn + 0.75f);
+				float spotBearing = bearing + dir * (turn + ApproachAngle);
 				float landRadius = flock.LandingRadius();
 				Vector3 candidate = new Vector3(center.x + Mathf.Cos(spotBearing) * landRadius, center.y, center.z + Mathf.Sin(spotBearing) * landRadius);
 				if (flock.FindSpot(this, candidate, out var spot))
@@ -477,8 +473,8 @@ namespace TheDeadRemain
 					r0 = radius;
 					y0 = Pos.y;
 					aA = bearing + dir * turn;
-					rA = landRadius + 4.5f;
-					yA = spot.y + 2.2f;
+					rA = landRadius + ApproachRadius;
+					yA = spot.y + ApproachHeight;
 					// If the ground under the spiral's end is within 1 m of the approach height,
 					// the end is raised to 1.5 m above that ground so the spiral does not clip
 					// terrain.
@@ -491,7 +487,7 @@ namespace TheDeadRemain
 					Vector3 touchdown = spot - Vector3.up * flock.TouchdownDrop;
 					Vector3 spiralEnd = SpiralPoint(1f);
 					Vector3 outward = new Vector3(Mathf.Cos(aA), 0f, Mathf.Sin(aA));
-					Vector3 tangent = ((dir > 0f) ? new Vector3(0f - outward.z, 0f, outward.x) : new Vector3(outward.z, 0f, 0f - outward.x));
+					Vector3 tangent = ((dir > 0f) ? new Vector3(-outward.z, 0f, outward.x) : new Vector3(outward.z, 0f, -outward.x));
 					Vector3 span = touchdown - spiralEnd;
 					span.y = 0f;
 					float gap = Mathf.Max(span.magnitude, 1f);
@@ -527,12 +523,12 @@ namespace TheDeadRemain
 				// Segment 0 speed eases from the entry speed to GlideSpeed over the first 30% of
 				// u. It then eases to ApproachSpeed over the last 30%, so it matches segment 1's
 				// start of 6.5.
-				pathSpeed = Mathf.Lerp(startSpeed, 9.5f, Smooth01(pathU / 0.3f));
-				pathSpeed = Mathf.Lerp(pathSpeed, 6.5f, Smooth01((pathU - 0.7f) / 0.3f));
+				pathSpeed = Mathf.Lerp(startSpeed, GlideSpeed, Smooth01(pathU / 0.3f));
+				pathSpeed = Mathf.Lerp(pathSpeed, ApproachSpeed, Smooth01((pathU - 0.7f) / 0.3f));
 			}
 			else
 			{
-				pathSpeed = Mathf.Lerp(6.5f, 1f, Smooth01(pathU));
+				pathSpeed = Mathf.Lerp(ApproachSpeed, TouchdownSpeed, Smooth01(pathU));
 			}
 			// Speed is floored at 0.6 m/s so that u always reaches 1 and Land is called.
 			Vector3 next = AdvancePath(Mathf.Max(pathSpeed, 0.6f), dt);
@@ -553,9 +549,8 @@ namespace TheDeadRemain
 				// Flare ramps from u 0.35 to 0.8, then eases back by 60% over the final 15% so the
 				// bird levels out just before Land resets it.
 				flare = Smooth01((pathU - 0.35f) / 0.45f) * (1f - 0.6f * Smooth01((pathU - 0.85f) / 0.15f));
-				bool flag = pathU > 0.4f;
-				flapping = flag;
-				animSpeed = (flag ? 1.25f : 1f);
+				flapping = pathU > 0.4f;
+				animSpeed = (flapping ? 1.25f : 1f);
 				if (pathU >= 1f)
 				{
 					Land(flock);
@@ -614,7 +609,7 @@ namespace TheDeadRemain
 				if (!(moved < 0.0001f))
 				{
 					float lastYaw = Yaw;
-					Yaw = Mathf.LerpAngle(Yaw, Mathf.Atan2(flat.x, flat.z) * 57.29578f, t);
+					Yaw = Mathf.LerpAngle(Yaw, Mathf.Atan2(flat.x, flat.z) * Mathf.Rad2Deg, t);
 					yawRate = Mathf.Lerp(yawRate, Mathf.DeltaAngle(lastYaw, Yaw) / dt, 1f - Mathf.Exp(-6f * dt));
 				}
 			}
@@ -653,7 +648,7 @@ namespace TheDeadRemain
 			if (hopTime >= 0f)
 			{
 				hopTime += dt;
-				if (hopTime >= 0.32f)
+				if (hopTime >= HopSeconds)
 				{
 					hopTime = -1f;
 					Spot = hopTo;
@@ -662,7 +657,7 @@ namespace TheDeadRemain
 			if (peckTime >= 0f)
 			{
 				peckTime += dt;
-				if (peckTime >= 0.38f)
+				if (peckTime >= PeckSeconds)
 				{
 					peckTime = -1f;
 				}
@@ -698,7 +693,7 @@ namespace TheDeadRemain
 			// not hop.
 			for (int i = 0; i < 2; i++)
 			{
-				Vector3 step = Quaternion.Euler(0f, yaw + (float)i * 180f, 0f) * Vector3.forward * length;
+				Vector3 step = Quaternion.Euler(0f, yaw + i * 180f, 0f) * Vector3.forward * length;
 				Vector3 candidate = Spot + step;
 				float fromCenter = Utils.DistanceXZ(candidate, flock.Center);
 				// A hop target must stay inside the landing ring (with 0.6 m slack outward) and
@@ -708,7 +703,7 @@ namespace TheDeadRemain
 					hopFrom = Spot;
 					hopTo = ground;
 					hopTime = 0f;
-					lookYaw = Mathf.Atan2(step.x, step.z) * 57.29578f;
+					lookYaw = Mathf.Atan2(step.x, step.z) * Mathf.Rad2Deg;
 					break;
 				}
 			}
@@ -732,7 +727,7 @@ namespace TheDeadRemain
 			pitch = -20f;
 			flapping = true;
 			flapLeft = flock.Range(1f, 1.6f);
-			groundY = -10000f;
+			groundY = NoGround;
 			nextGround = 0f;
 		}
 
@@ -774,8 +769,8 @@ namespace TheDeadRemain
 		{
 			SampleGround(dt);
 			SteerHeading(target - Pos, 0f, dt);
-			speed = Mathf.MoveTowards(speed, 10f * speedFactor, 6f * dt);
-			SteerClimb(Mathf.Max(target.y, groundY + 6f), 7f, 2f, dt);
+			speed = Mathf.MoveTowards(speed, ScatterSpeed * speedFactor, 6f * dt);
+			SteerClimb(Mathf.Max(target.y, groundY + Clearance), 7f, 2f, dt);
 			Integrate(dt);
 			flapping = true;
 			animSpeed = 1.35f;
@@ -827,13 +822,13 @@ namespace TheDeadRemain
 		{
 			SampleGround(dt);
 			SteerHeading(leaveDir, 0f, dt);
-			speed = Mathf.MoveTowards(speed, 11f * speedFactor, 3f * dt);
-			SteerClimb(Mathf.Max(leaveY, groundY + 6f), 4f, 2f, dt);
+			speed = Mathf.MoveTowards(speed, LeaveSpeed * speedFactor, 3f * dt);
+			SteerClimb(Mathf.Max(leaveY, groundY + Clearance), 4f, 2f, dt);
 			Integrate(dt);
 			Flap(flock, vy > 1.2f || stateTime < 1.5f, dt);
 			// Time to cover twice the visible distance plus 120 m at LeaveSpeed. For example, 200
 			// m gives 520/11 ≈ 47 s before the bird is removed.
-			if (stateTime > (2f * TdrConfig.BirdsVisibleDistance.Value + 120f) / 11f)
+			if (stateTime > (2f * TdrConfig.BirdsVisibleDistance.Value + 120f) / LeaveSpeed)
 			{
 				SetState(BirdState.Gone);
 			}
@@ -844,11 +839,11 @@ namespace TheDeadRemain
 			desired.y = 0f;
 			if (!(desired.sqrMagnitude < 1E-06f))
 			{
-				float wantedYaw = Mathf.Atan2(desired.x, desired.z) * 57.29578f;
+				float wantedYaw = Mathf.Atan2(desired.x, desired.z) * Mathf.Rad2Deg;
 				// Turn-rate limit shrinks from 300°/s when slow to 75°/s at cruise speed, so fast
 				// birds make wide turns.
-				float maxRate = Mathf.Lerp(300f, 75f, Mathf.Clamp01(speed / 8f));
-				float rate = Mathf.Clamp(feedForward + Mathf.DeltaAngle(Yaw, wantedYaw) * 2.5f, 0f - maxRate, maxRate);
+				float maxRate = Mathf.Lerp(300f, 75f, Mathf.Clamp01(speed / CruiseSpeed));
+				float rate = Mathf.Clamp(feedForward + Mathf.DeltaAngle(Yaw, wantedYaw) * 2.5f, -maxRate, maxRate);
 				yawRate = Mathf.Lerp(yawRate, rate, 1f - Mathf.Exp(-4f * dt));
 				Yaw = Mathf.Repeat(Yaw + yawRate * dt, 360f);
 			}
@@ -856,13 +851,13 @@ namespace TheDeadRemain
 
 		private void SteerClimb(float targetY, float climbMax, float sinkMax, float dt)
 		{
-			float wantedVy = Mathf.Clamp((targetY - Pos.y) * 0.7f, 0f - sinkMax, climbMax);
+			float wantedVy = Mathf.Clamp((targetY - Pos.y) * 0.7f, -sinkMax, climbMax);
 			vy = Mathf.Lerp(vy, wantedVy, 1f - Mathf.Exp(-2.5f * dt));
 		}
 
 		private void Integrate(float dt)
 		{
-			float radians = Yaw * ((float)Math.PI / 180f);
+			float radians = Yaw * Mathf.Deg2Rad;
 			Pos += new Vector3(Mathf.Sin(radians) * speed * dt, vy * dt, Mathf.Cos(radians) * speed * dt);
 		}
 
@@ -886,9 +881,9 @@ namespace TheDeadRemain
 			}
 			if (WorldGenerator.instance != null)
 			{
-				return WorldGenerator.instance.GetHeight(point.x, point.z) + 20f;
+				return WorldGenerator.instance.GetHeight(point.x, point.z) + TreeAllowance;
 			}
-			return -10000f;
+			return NoGround;
 		}
 
 		private void Flap(Flock flock, bool force, float dt)
@@ -918,15 +913,15 @@ namespace TheDeadRemain
 			// Bank angle for a level turn is atan(v·ω/g), with ω in rad/s. For example, 8 m/s at
 			// 20°/s gives atan(8·0.349/9.81) ≈ 16°. The sign is flipped so the bird banks into the
 			// turn.
-			float bankTo = (0f - Mathf.Atan(speed * yawRate * ((float)Math.PI / 180f) / 9.81f)) * 57.29578f;
+			float bankTo = -Mathf.Atan(speed * yawRate * Mathf.Deg2Rad / Gravity) * Mathf.Rad2Deg;
 			bankTo = Mathf.Clamp(bankTo, -55f, 55f);
 			// Speed is floored at 1 so that near-zero speed after takeoff does not give a pitch
 			// near ±90°.
-			float pitchTo = (0f - Mathf.Atan2(vy, Mathf.Max(speed, 1f))) * 57.29578f * 0.8f;
+			float pitchTo = -Mathf.Atan2(vy, Mathf.Max(speed, 1f)) * Mathf.Rad2Deg * 0.8f;
 			// As flare goes from 0 to 1, the flight-path pitch fades out and is replaced by the
 			// fixed nose-up FlarePitch (38°). A full flare therefore pitches -38° whatever the
 			// sink rate.
-			pitchTo = Mathf.Clamp(pitchTo, -55f, 45f) * (1f - flare) - flare * 38f;
+			pitchTo = Mathf.Clamp(pitchTo, -55f, 45f) * (1f - flare) - flare * FlarePitch;
 			float noiseTime = flock.Clock * 0.35f;
 			bankTo += (Mathf.PerlinNoise(noiseSeed, noiseTime) - 0.5f) * 10f;
 			pitchTo += (Mathf.PerlinNoise(noiseTime, noiseSeed) - 0.5f) * 5f;
@@ -937,7 +932,7 @@ namespace TheDeadRemain
 
 		private static float YawTo(Vector3 from, Vector3 to)
 		{
-			return Mathf.Atan2(to.x - from.x, to.z - from.z) * 57.29578f;
+			return Mathf.Atan2(to.x - from.x, to.z - from.z) * Mathf.Rad2Deg;
 		}
 
 		private static float Smooth01(float x)
