@@ -302,12 +302,12 @@ internal static class BirdFlocks
     private static bool CoveredByFlock(Vector3 center)
     {
         // The same 15 m as the cluster radius; leaving flocks cover nothing.
-        const float far = 15f * 15f;
+        const float farSq = ClusterRadius * ClusterRadius;
         for (int i = 0; i < Flocks.Count; i++)
         {
             var flock = Flocks[i];
             if (flock.Leaving) continue;
-            if ((flock.Center - center).sqrMagnitude < far) return true;
+            if ((flock.Center - center).sqrMagnitude < farSq) return true;
         }
         return false;
     }
@@ -463,8 +463,8 @@ internal static class BirdFlocks
                 flock.SeenKills[carcass.Id] = killed;
 
                 // A carcass first seen with kills already on it takes them off the flock quietly.
-                float heldFor = now - carcass.SecondsLoaded;
-                if (killed > 0 && heldFor >= flock.CreatedAt && carcass.SecondsLoaded <= 10f)
+                float loadedAt = now - carcass.SecondsLoaded;
+                if (killed > 0 && loadedAt >= flock.CreatedAt && carcass.SecondsLoaded <= LateMemberSeconds)
                 {
                     int applied = flock.ApplyRemoteKills(killed, flock.Center, loud: false);
                     if (applied > 0 && Plugin.LogEvents)
@@ -481,15 +481,15 @@ internal static class BirdFlocks
 
             // Only the rise since the last look is applied, placed at the recorded kill spot, or
             // at the flock's centre when none is stored.
-            int applied2 = flock.ApplyRemoteKills(killed - seen,
+            int lost = flock.ApplyRemoteKills(killed - seen,
                 zdo.GetVec3(ZdoKeys.BirdKillAt, flock.Center), loud: true);
-            if (applied2 <= 0) continue;
+            if (lost <= 0) continue;
 
             // Counts only the birds the flock actually lost, which can be fewer than the rise.
-            BirdKills.KilledElsewhere += applied2;
+            BirdKills.KilledElsewhere += lost;
 
             if (Plugin.LogEvents)
-                Plugin.Event("bird(s) killed elsewhere: " + applied2 + " off " + flock.Kind.Name
+                Plugin.Event("bird(s) killed elsewhere: " + lost + " off " + flock.Kind.Name
                     + " flock over " + flock.SpeciesName + " " + flock.Id
                     + ", " + flock.AliveCount + " left here");
         }

@@ -285,7 +285,7 @@ namespace TheDeadRemain
                 sphere.center = kind.HitCenter;
                 // In flight the sphere is never smaller than 0.75 m. LandedRadius keeps the
                 // prefab's own radius, unclamped.
-                sphere.radius = Mathf.Max(kind.HitRadius, 0.75f);
+                sphere.radius = Mathf.Max(kind.HitRadius, BirdHitbox.FlyingRadius);
                 // Every layer is excluded from contacts, so the sphere pushes nothing, while
                 // queries such as weapon sweeps still find it.
                 sphere.excludeLayers = ~0;
