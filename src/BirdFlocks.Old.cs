@@ -321,7 +321,7 @@ namespace TheDeadRemain
         // Still a flock's business: the birds stop at stage 2, and at anything being removed or not yet settled.
         private static bool StillWanted(Carcass carcass)
         {
-            return carcass != null && carcass.IsValid && !carcass.Removing && carcass.Settled && carcass.Stage < 2;
+            return carcass != null && carcass.IsValid && !carcass.Removing && carcass.Settled && carcass.Stage < Stages.Bones;
         }
 
         private static void Create(Carcass carcass, float now)
@@ -546,7 +546,7 @@ namespace TheDeadRemain
 
         private static void OnStageChanged(Carcass carcass)
         {
-            if (carcass == null || carcass.Stage < 2 || !ById.TryGetValue(carcass.Id, out Flock flock))
+            if (carcass == null || carcass.Stage < Stages.Bones || !ById.TryGetValue(carcass.Id, out Flock flock))
             {
                 return;
             }

@@ -340,7 +340,7 @@ namespace TheDeadRemain
                 return;
 
             // Anybody still back up has to know to get on with it too.
-            AlarmLeft = Mathf.Max(AlarmLeft, Range(20f, VanishMargin));
+            AlarmLeft = Mathf.Max(AlarmLeft, Range(20f, 40f));
 
             if (!cawedThisFlush)
             {
@@ -432,9 +432,9 @@ namespace TheDeadRemain
             if (BirdFlocks.HaveCamera)
             {
                 Vector3 offset = Center - BirdFlocks.CameraPos;
-                // Reuses the caw minimum of 25 as a squared distance: within 5 metres of the
+                // 25 is 5 metres squared: within 5 metres of the
                 // camera the bearing stays random.
-                if (offset.x * offset.x + offset.z * offset.z > AmbientCawMin)
+                if (offset.x * offset.x + offset.z * offset.z > 25f)
                     away = Mathf.Atan2(offset.z, offset.x) + Range(-0.5f, 0.5f);
             }
             for (int i = 0; i < Birds.Count; i++)
