@@ -139,7 +139,7 @@ namespace TheDeadRemain
                 else if (flock.Leaving && flock.Visible)
                 {
                     // A leaving flock stays shown while any of its birds is still near.
-                    shown = flock.AnyBirdWithin(cameraPos, visibleDistance + 40f);
+                    shown = flock.AnyBirdWithin(cameraPos, visibleDistance + Flock.VanishMargin);
                 }
                 else
                 {

@@ -157,7 +157,7 @@ internal static class BirdFlocks
             else
             {
                 visible = flock.Leaving && flock.Visible
-                    ? flock.AnyBirdWithin(cameraPos, visibleDistance + 40f)
+                    ? flock.AnyBirdWithin(cameraPos, visibleDistance + Flock.VanishMargin)
                     : flock.WithinView(cameraPos, visibleDistance + (flock.Visible ? HideMargin : 0f));
             }
 
