@@ -7,8 +7,6 @@ namespace TheDeadRemain
 {
     internal static class ScavengerAi
     {
-        // Positioning at the carcass is stored and counted as feeding.
-        internal const int PhaseIdle = FeedStates.None, PhaseApproaching = FeedStates.Approaching, PhasePositioning = FeedStates.Feeding, PhaseWaiting = FeedStates.Waiting, PhaseFighting = FeedStates.Fighting;
         private const float IgnoreSeconds = 300f;
         private const float UnreachableIgnoreSeconds = 60f;
         private const float GuardSlack = 4f;

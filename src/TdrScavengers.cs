@@ -264,7 +264,7 @@ namespace TheDeadRemain
             {
                 ScavengerState state;
                 // A creature already fighting answers every hit as vanilla.
-                if (!States.TryGetValue(__instance.GetInstanceID(), out state) || state.Phase == ScavengerAi.PhaseFighting) return;
+                if (!States.TryGetValue(__instance.GetInstanceID(), out state) || state.Phase == Fighting) return;
                 // Only the latest opponent's late hits within the bound are suppressed; any
                 // other attacker is answered as vanilla.
                 if (!state.InGrace(attacker, Time.time)) return;
@@ -477,7 +477,7 @@ namespace TheDeadRemain
             }
             if (state.FleeSuppressed && now >= state.FleeRestoreAt) ScavengerAi.RestoreFlee(state);
 
-            if (state.Phase == ScavengerAi.PhaseIdle) return true;
+            if (state.Phase == Idle) return true;
 
             if (!enabled)
             {
@@ -485,7 +485,7 @@ namespace TheDeadRemain
                 return true;
             }
 
-            if (state.Phase == ScavengerAi.PhaseFighting)
+            if (state.Phase == Fighting)
             {
                 ScavengerAi.FightTick(state, now);
                 return true;
@@ -530,7 +530,7 @@ namespace TheDeadRemain
                     if (state.Ai == null) continue;
                     // Only the owner may end a phase, because ending it writes shared state. Local
                     // effects are released either way.
-                    if (state.Phase != ScavengerAi.PhaseIdle && state.IsOwner) ScavengerAi.End(state, now, false, "reset");
+                    if (state.Phase != Idle && state.IsOwner) ScavengerAi.End(state, now, false, "reset");
                     ScavengerAi.ReleaseLocal(state);
                 }
                 catch (Exception ex)
@@ -564,12 +564,11 @@ namespace TheDeadRemain
                 owned++;
                 switch (state.Phase)
                 {
-                    case ScavengerAi.PhaseApproaching: approaching++; break;
-                    // Positioning is reported as feeding. Idle states count as owned but fall in
-                    // no bucket.
-                    case ScavengerAi.PhasePositioning: feeding++; break;
-                    case ScavengerAi.PhaseWaiting: pausing++; break;
-                    case ScavengerAi.PhaseFighting: fighting++; break;
+                    case Approach: approaching++; break;
+                    // Idle states count as owned but fall in no bucket.
+                    case Feeding: feeding++; break;
+                    case Waiting: pausing++; break;
+                    case Fighting: fighting++; break;
                 }
             }
             return owned + " owned here: " + approaching + " approaching, " + feeding + " feeding, "
