@@ -67,7 +67,7 @@ namespace TheDeadRemain
             }
             ZDO zdo = view.GetZDO();
             // Feed state 2 marks an active claim; a Feed id alone does not count.
-            return zdo.GetInt(ZdoKeys.FeedState, 0) == 2 &&
+            return zdo.GetInt(ZdoKeys.FeedState, FeedStates.None) == FeedStates.Feeding &&
                    zdo.GetZDOID(ZdoKeys.Feed) == carcassId;
         }
 
@@ -101,7 +101,7 @@ namespace TheDeadRemain
             }
             ZDO zdo = view.GetZDO();
             zdo.Set(ZdoKeys.Feed, carcass.Id);
-            zdo.Set(ZdoKeys.FeedState, 2);
+            zdo.Set(ZdoKeys.FeedState, FeedStates.Feeding);
             // Adjusts the cached count so local claims are seen before the cache runs out.
             Bump(carcass.Id, 1);
             if (Plugin.LogEvents)
@@ -138,9 +138,9 @@ namespace TheDeadRemain
             {
                 return;
             }
-            bool rewarded = zdo.GetInt(ZdoKeys.FeedState, 0) == 2;
+            bool rewarded = zdo.GetInt(ZdoKeys.FeedState, FeedStates.None) == FeedStates.Feeding;
             zdo.Set(ZdoKeys.Feed, ZDOID.None);
-            zdo.Set(ZdoKeys.FeedState, 0);
+            zdo.Set(ZdoKeys.FeedState, FeedStates.None);
             // Only a claim in feed state 2 took a slot, so only that one gives one back.
             if (rewarded)
             {

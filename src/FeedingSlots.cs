@@ -66,7 +66,7 @@ namespace TheDeadRemain
             ZDO zdo = view.GetZDO();
             // Both fields must agree. A creature whose Feed holds this id but whose state is not 2
             // is not counted.
-            return zdo.GetInt(ZdoKeys.FeedState, 0) == 2
+            return zdo.GetInt(ZdoKeys.FeedState, FeedStates.None) == FeedStates.Feeding
                 && zdo.GetZDOID(ZdoKeys.Feed) == carcassId;
         }
 
@@ -89,7 +89,7 @@ namespace TheDeadRemain
 
             ZDO zdo = view.GetZDO();
             zdo.Set(ZdoKeys.Feed, carcass.Id);
-            zdo.Set(ZdoKeys.FeedState, 2, false);
+            zdo.Set(ZdoKeys.FeedState, FeedStates.Feeding, false);
             Bump(carcass.Id, +1);
             if (Plugin.LogEvents) Plugin.Event("feed " + Species.PrefabName(character)
                 + " at " + carcass.Species + " " + carcass.Id);
@@ -115,9 +115,9 @@ namespace TheDeadRemain
             if (zdo.GetZDOID(ZdoKeys.Feed) != carcassId) return;
             // Read before the fields are cleared. Only a creature that was counted as feeding
             // takes one off the count.
-            bool feeding = zdo.GetInt(ZdoKeys.FeedState, 0) == 2;
+            bool feeding = zdo.GetInt(ZdoKeys.FeedState, FeedStates.None) == FeedStates.Feeding;
             zdo.Set(ZdoKeys.Feed, ZDOID.None);
-            zdo.Set(ZdoKeys.FeedState, 0, false);
+            zdo.Set(ZdoKeys.FeedState, FeedStates.None, false);
             if (feeding)
             {
                 Bump(carcassId, -1);

@@ -140,7 +140,7 @@ namespace TheDeadRemain
                 if (aNv == null || !aNv.IsValid()) continue;
                 ZDO aZdo = aNv.GetZDO();
                 // Only creatures whose FeedState key is exactly 4 start a pair.
-                if (aZdo.GetInt(ZdoKeys.FeedState, 0) != 4) continue;
+                if (aZdo.GetInt(ZdoKeys.FeedState, FeedStates.None) != FeedStates.Fighting) continue;
                 long end = aZdo.GetLong(ZdoKeys.FightEnd, 0L);
                 if (end <= now) continue;
                 ZDOID oppId = aZdo.GetZDOID(ZdoKeys.FightOpponent);
