@@ -1523,25 +1523,25 @@ namespace TheDeadRemain
                 return;
             }
 
-            Vector3 outward2 = toward - bite;
-            outward2.y = 0f;
+            Vector3 away = toward - bite;
+            away.y = 0f;
             // The mark sits on a collider surface, so the direction from bite to mark is
             // undefined. It falls back to the slot direction so that Normalize does not act on a
             // zero vector.
-            if (outward2.sqrMagnitude < 0.0001f)
+            if (away.sqrMagnitude < 0.0001f)
             {
-                outward2 = outward;
+                away = outward;
             }
-            outward2.Normalize();
+            away.Normalize();
 
             // One reach out from the bite, but never inside the creature's own radius.
             float strike = Mathf.Max(state.Reach, state.Radius + 0.05f);
 
             state.BitePoint = bite;
             state.StandPoint = new Vector3(
-                bite.x + outward2.x * strike,
+                bite.x + away.x * strike,
                 bite.y,
-                bite.z + outward2.z * strike);
+                bite.z + away.z * strike);
         }
 
         private static void StepToSpot(ScavengerState state, float dt, float toBite)
@@ -1570,11 +1570,11 @@ namespace TheDeadRemain
 
         private static Vector3 RingPoint(Carcass carcass, float angle, float radius)
         {
-            Vector3 stone = carcass.Center;
+            Vector3 center = carcass.Center;
             return new Vector3(
-                stone.x + Mathf.Cos(angle) * radius,
-                stone.y,
-                stone.z + Mathf.Sin(angle) * radius);
+                center.x + Mathf.Cos(angle) * radius,
+                center.y,
+                center.z + Mathf.Sin(angle) * radius);
         }
 
         /// <summary>Drops records that can no longer matter.</summary>
