@@ -138,11 +138,11 @@ namespace TheDeadRemain
             {
                 return;
             }
-            bool rewarded = zdo.GetInt(ZdoKeys.FeedState, FeedStates.None) == FeedStates.Feeding;
+            bool feeding = zdo.GetInt(ZdoKeys.FeedState, FeedStates.None) == FeedStates.Feeding;
             zdo.Set(ZdoKeys.Feed, ZDOID.None);
             zdo.Set(ZdoKeys.FeedState, FeedStates.None);
             // Only a claim in feed state 2 took a slot, so only that one gives one back.
-            if (rewarded)
+            if (feeding)
             {
                 Bump(carcassId, -1);
                 if (Plugin.LogEvents)

@@ -136,20 +136,20 @@ namespace TheDeadRemain
             {
                 Character attacker = all[n];
                 if (attacker == null || attacker.IsPlayer() || attacker.IsDead()) continue;
-                ZNetView aNv = Reflect.NView(attacker);
-                if (aNv == null || !aNv.IsValid()) continue;
-                ZDO aZdo = aNv.GetZDO();
+                ZNetView attackerView = Reflect.NView(attacker);
+                if (attackerView == null || !attackerView.IsValid()) continue;
+                ZDO attackerZdo = attackerView.GetZDO();
                 // Only creatures whose FeedState key is exactly 4 start a pair.
-                if (aZdo.GetInt(ZdoKeys.FeedState, FeedStates.None) != FeedStates.Fighting) continue;
-                long end = aZdo.GetLong(ZdoKeys.FightEnd, 0L);
+                if (attackerZdo.GetInt(ZdoKeys.FeedState, FeedStates.None) != FeedStates.Fighting) continue;
+                long end = attackerZdo.GetLong(ZdoKeys.FightEnd, 0L);
                 if (end <= now) continue;
-                ZDOID oppId = aZdo.GetZDOID(ZdoKeys.FightOpponent);
-                if (oppId.IsNone()) continue;
+                ZDOID defenderId = attackerZdo.GetZDOID(ZdoKeys.FightOpponent);
+                if (defenderId.IsNone()) continue;
                 // Skipped if the defender already declined this attacker for this same window.
-                if (Declines.Count > 0 && IsDeclined(oppId, aZdo.m_uid, end)) continue;
-                GameObject oppObj = ZNetScene.instance.FindInstance(oppId);
-                if (oppObj == null) continue;
-                Character defender = oppObj.GetComponent<Character>();
+                if (Declines.Count > 0 && IsDeclined(defenderId, attackerZdo.m_uid, end)) continue;
+                GameObject defenderObject = ZNetScene.instance.FindInstance(defenderId);
+                if (defenderObject == null) continue;
+                Character defender = defenderObject.GetComponent<Character>();
                 if (defender == null || defender.IsDead()) continue;
 
                 int aId = attacker.GetInstanceID();
@@ -158,12 +158,12 @@ namespace TheDeadRemain
                 // the attacker's record.
                 Partner[aId] = new FightPairs.Record { Opponent = dId, End = end };
 
-                ZNetView dNv = Reflect.NView(defender);
+                ZNetView defenderView = Reflect.NView(defender);
                 // Only the peer that owns the defender receives the pair, so one peer acts on each
                 // defender.
-                if (dNv != null && dNv.IsValid() && dNv.IsOwner())
+                if (defenderView != null && defenderView.IsValid() && defenderView.IsOwner())
                 {
-                    IncomingBuffer.Add(new FightPairs.Incoming { Attacker = attacker, Defender = defender, AttackerZdo = aZdo });
+                    IncomingBuffer.Add(new FightPairs.Incoming { Attacker = attacker, Defender = defender, AttackerZdo = attackerZdo });
                 }
             }
             return IncomingBuffer;

@@ -556,7 +556,7 @@ namespace TheDeadRemain
             var owned = 0;
             var approaching = 0;
             var feeding = 0;
-            var pausing = 0;
+            var waiting = 0;
             var fighting = 0;
             foreach (var state in States.Values)
             {
@@ -567,12 +567,12 @@ namespace TheDeadRemain
                     case Approach: approaching++; break;
                     // Idle states count as owned but fall in no bucket.
                     case Feeding: feeding++; break;
-                    case Waiting: pausing++; break;
+                    case Waiting: waiting++; break;
                     case Fighting: fighting++; break;
                 }
             }
             return owned + " owned here: " + approaching + " approaching, " + feeding + " feeding, "
-                + pausing + " waiting, " + fighting + " fighting; contest pairs " + FightPairs.Count
+                + waiting + " waiting, " + fighting + " fighting; contest pairs " + FightPairs.Count
                 + (contestsHooked ? "" : " (contests off: hook missing)");
         }
     }
