@@ -156,14 +156,14 @@ namespace TheDeadRemain
                 int dId = defender.GetInstanceID();
                 // The defender gets no record of its own here; AreFighting finds the pair through
                 // the attacker's record.
-                Partner[aId] = new FightPairs.Record { Opponent = dId, End = end };
+                Partner[aId] = new Record { Opponent = dId, End = end };
 
                 ZNetView defenderView = Reflect.NView(defender);
                 // Only the peer that owns the defender receives the pair, so one peer acts on each
                 // defender.
                 if (defenderView != null && defenderView.IsValid() && defenderView.IsOwner())
                 {
-                    IncomingBuffer.Add(new FightPairs.Incoming { Attacker = attacker, Defender = defender, AttackerZdo = attackerZdo });
+                    IncomingBuffer.Add(new Incoming { Attacker = attacker, Defender = defender, AttackerZdo = attackerZdo });
                 }
             }
             return IncomingBuffer;

@@ -269,7 +269,7 @@ namespace TheDeadRemain
                 // other attacker is answered as vanilla.
                 if (!state.InGrace(attacker, Time.time)) return;
                 __state.Watched = true;
-                __state.WasAlerted = ((BaseAI)__instance).IsAlerted();
+                __state.WasAlerted = __instance.IsAlerted();
                 __state.SinceHurt = ScavengerAccess.TimeSinceHurt(__instance);
             }
             catch (Exception ex)
@@ -494,7 +494,7 @@ namespace TheDeadRemain
             // Provoked while at the carcass: once the calm ends, the attacker is answered.
             var ai = state.Ai;
             var byCreature = ScavengerAccess.TargetCreature(ai);
-            if (now >= state.CalmUntil && ((BaseAI)ai).IsAlerted()
+            if (now >= state.CalmUntil && ai.IsAlerted()
                 && (byCreature != null || ScavengerAccess.TargetStatic(ai) != null))
             {
                 ScavengerAi.Interrupt(state, byCreature, "attacked", now);
