@@ -533,9 +533,8 @@ namespace TheDeadRemain
         {
             state.Phase = Scavenging.Feeding;
             state.Contender = false;
-            // The feeding time is random, between 60 and 120 seconds. UnreachableIgnoreSeconds
-            // serves here as the lower bound.
-            state.PhaseUntil = now + UnityEngine.Random.Range(UnreachableIgnoreSeconds, 120f);
+            // The feeding time is random, between 60 and 120 seconds.
+            state.PhaseUntil = now + UnityEngine.Random.Range(60f, 120f);
             state.NextConsume = now + UnityEngine.Random.Range(0.5f, 2f);
             state.NextDecision = now + DecisionInterval;
             state.SpotLogged = false;
@@ -1079,7 +1078,7 @@ namespace TheDeadRemain
                 WriteFeed(state, ZDOID.None, Scavenging.Idle);
                 state.CarcassId = ZDOID.None;
                 state.WaitDeadline = 0f;
-                state.NextSearch = now + UnityEngine.Random.Range(5f, FleeHoldSeconds);
+                state.NextSearch = now + UnityEngine.Random.Range(5f, 10f);
             }
         }
 
