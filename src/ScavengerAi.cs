@@ -775,10 +775,10 @@ namespace TheDeadRemain
             }
 
             float cooldown = TdrConfig.ContestCooldown.Value;
-            float local;
+            float startedAt;
             // This check stops this machine from starting a second contest at the same carcass
             // within the cooldown, even before the carcass's shared day stamp catches up.
-            if (LocalContests.TryGetValue(carcass.Id, out local) && now - local < cooldown)
+            if (LocalContests.TryGetValue(carcass.Id, out startedAt) && now - startedAt < cooldown)
             {
                 return false;
             }
