@@ -7,8 +7,6 @@ namespace TheDeadRemain
 {
     internal static class ScavengerAi
     {
-        // Positioning at the carcass is stored and counted as feeding.
-        internal const int PhaseIdle = FeedStates.None, PhaseApproaching = FeedStates.Approaching, PhasePositioning = FeedStates.Feeding, PhaseWaiting = FeedStates.Waiting, PhaseFighting = FeedStates.Fighting;
         private const float IgnoreSeconds = 300f;
         private const float UnreachableIgnoreSeconds = 60f;
         private const float GuardSlack = 4f;
@@ -535,9 +533,8 @@ namespace TheDeadRemain
         {
             state.Phase = Scavenging.Feeding;
             state.Contender = false;
-            // The feeding time is random, between 60 and 120 seconds. UnreachableIgnoreSeconds
-            // serves here as the lower bound.
-            state.PhaseUntil = now + UnityEngine.Random.Range(UnreachableIgnoreSeconds, 120f);
+            // The feeding time is random, between 60 and 120 seconds.
+            state.PhaseUntil = now + UnityEngine.Random.Range(60f, 120f);
             state.NextConsume = now + UnityEngine.Random.Range(0.5f, 2f);
             state.NextDecision = now + DecisionInterval;
             state.SpotLogged = false;
@@ -778,10 +775,10 @@ namespace TheDeadRemain
             }
 
             float cooldown = TdrConfig.ContestCooldown.Value;
-            float local;
+            float startedAt;
             // This check stops this machine from starting a second contest at the same carcass
             // within the cooldown, even before the carcass's shared day stamp catches up.
-            if (LocalContests.TryGetValue(carcass.Id, out local) && now - local < cooldown)
+            if (LocalContests.TryGetValue(carcass.Id, out startedAt) && now - startedAt < cooldown)
             {
                 return false;
             }
@@ -1081,7 +1078,7 @@ namespace TheDeadRemain
                 WriteFeed(state, ZDOID.None, Scavenging.Idle);
                 state.CarcassId = ZDOID.None;
                 state.WaitDeadline = 0f;
-                state.NextSearch = now + UnityEngine.Random.Range(5f, FleeHoldSeconds);
+                state.NextSearch = now + UnityEngine.Random.Range(5f, 10f);
             }
         }
 
@@ -1525,25 +1522,25 @@ namespace TheDeadRemain
                 return;
             }
 
-            Vector3 outward2 = toward - bite;
-            outward2.y = 0f;
+            Vector3 away = toward - bite;
+            away.y = 0f;
             // The mark sits on a collider surface, so the direction from bite to mark is
             // undefined. It falls back to the slot direction so that Normalize does not act on a
             // zero vector.
-            if (outward2.sqrMagnitude < 0.0001f)
+            if (away.sqrMagnitude < 0.0001f)
             {
-                outward2 = outward;
+                away = outward;
             }
-            outward2.Normalize();
+            away.Normalize();
 
             // One reach out from the bite, but never inside the creature's own radius.
             float strike = Mathf.Max(state.Reach, state.Radius + 0.05f);
 
             state.BitePoint = bite;
             state.StandPoint = new Vector3(
-                bite.x + outward2.x * strike,
+                bite.x + away.x * strike,
                 bite.y,
-                bite.z + outward2.z * strike);
+                bite.z + away.z * strike);
         }
 
         private static void StepToSpot(ScavengerState state, float dt, float toBite)
@@ -1572,11 +1569,11 @@ namespace TheDeadRemain
 
         private static Vector3 RingPoint(Carcass carcass, float angle, float radius)
         {
-            Vector3 stone = carcass.Center;
+            Vector3 center = carcass.Center;
             return new Vector3(
-                stone.x + Mathf.Cos(angle) * radius,
-                stone.y,
-                stone.z + Mathf.Sin(angle) * radius);
+                center.x + Mathf.Cos(angle) * radius,
+                center.y,
+                center.z + Mathf.Sin(angle) * radius);
         }
 
         /// <summary>Drops records that can no longer matter.</summary>

@@ -264,12 +264,12 @@ namespace TheDeadRemain
             {
                 ScavengerState state;
                 // A creature already fighting answers every hit as vanilla.
-                if (!States.TryGetValue(__instance.GetInstanceID(), out state) || state.Phase == ScavengerAi.PhaseFighting) return;
+                if (!States.TryGetValue(__instance.GetInstanceID(), out state) || state.Phase == Fighting) return;
                 // Only the latest opponent's late hits within the bound are suppressed; any
                 // other attacker is answered as vanilla.
                 if (!state.InGrace(attacker, Time.time)) return;
                 __state.Watched = true;
-                __state.WasAlerted = ((BaseAI)__instance).IsAlerted();
+                __state.WasAlerted = __instance.IsAlerted();
                 __state.SinceHurt = ScavengerAccess.TimeSinceHurt(__instance);
             }
             catch (Exception ex)
@@ -477,7 +477,7 @@ namespace TheDeadRemain
             }
             if (state.FleeSuppressed && now >= state.FleeRestoreAt) ScavengerAi.RestoreFlee(state);
 
-            if (state.Phase == ScavengerAi.PhaseIdle) return true;
+            if (state.Phase == Idle) return true;
 
             if (!enabled)
             {
@@ -485,7 +485,7 @@ namespace TheDeadRemain
                 return true;
             }
 
-            if (state.Phase == ScavengerAi.PhaseFighting)
+            if (state.Phase == Fighting)
             {
                 ScavengerAi.FightTick(state, now);
                 return true;
@@ -494,7 +494,7 @@ namespace TheDeadRemain
             // Provoked while at the carcass: once the calm ends, the attacker is answered.
             var ai = state.Ai;
             var byCreature = ScavengerAccess.TargetCreature(ai);
-            if (now >= state.CalmUntil && ((BaseAI)ai).IsAlerted()
+            if (now >= state.CalmUntil && ai.IsAlerted()
                 && (byCreature != null || ScavengerAccess.TargetStatic(ai) != null))
             {
                 ScavengerAi.Interrupt(state, byCreature, "attacked", now);
@@ -530,7 +530,7 @@ namespace TheDeadRemain
                     if (state.Ai == null) continue;
                     // Only the owner may end a phase, because ending it writes shared state. Local
                     // effects are released either way.
-                    if (state.Phase != ScavengerAi.PhaseIdle && state.IsOwner) ScavengerAi.End(state, now, false, "reset");
+                    if (state.Phase != Idle && state.IsOwner) ScavengerAi.End(state, now, false, "reset");
                     ScavengerAi.ReleaseLocal(state);
                 }
                 catch (Exception ex)
@@ -556,7 +556,7 @@ namespace TheDeadRemain
             var owned = 0;
             var approaching = 0;
             var feeding = 0;
-            var pausing = 0;
+            var waiting = 0;
             var fighting = 0;
             foreach (var state in States.Values)
             {
@@ -564,16 +564,15 @@ namespace TheDeadRemain
                 owned++;
                 switch (state.Phase)
                 {
-                    case ScavengerAi.PhaseApproaching: approaching++; break;
-                    // Positioning is reported as feeding. Idle states count as owned but fall in
-                    // no bucket.
-                    case ScavengerAi.PhasePositioning: feeding++; break;
-                    case ScavengerAi.PhaseWaiting: pausing++; break;
-                    case ScavengerAi.PhaseFighting: fighting++; break;
+                    case Approach: approaching++; break;
+                    // Idle states count as owned but fall in no bucket.
+                    case Feeding: feeding++; break;
+                    case Waiting: waiting++; break;
+                    case Fighting: fighting++; break;
                 }
             }
             return owned + " owned here: " + approaching + " approaching, " + feeding + " feeding, "
-                + pausing + " waiting, " + fighting + " fighting; contest pairs " + FightPairs.Count
+                + waiting + " waiting, " + fighting + " fighting; contest pairs " + FightPairs.Count
                 + (contestsHooked ? "" : " (contests off: hook missing)");
         }
     }
