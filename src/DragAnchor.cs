@@ -23,10 +23,10 @@ namespace TheDeadRemain
                 {
                     return;
                 }
-                Vector3 grip = DragSession.HandTarget(Player);
+                Vector3 hand = DragSession.HandTarget(Player);
                 // The step is AnchorSpeed × fixedDeltaTime; at 3 m/s and a 0.02 s step the anchor
                 // moves at most 0.06 m per physics step.
-                Body.MovePosition(Vector3.MoveTowards(Body.position, grip,
+                Body.MovePosition(Vector3.MoveTowards(Body.position, hand,
                     DragSession.AnchorSpeed * Time.fixedDeltaTime));
                 // The gap is measured only when events are logged, since it feeds only the
                 // end-of-drag line.

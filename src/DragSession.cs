@@ -42,7 +42,7 @@ namespace TheDeadRemain
             /// Index into carcass.AllBodies; -1 when the body was not found there, which Begin
             /// replaces with the nearest body.
             /// </summary>
-            internal int Body;
+            internal int BodyIndex;
             /// <summary>
             /// Body-local, so the point still lands on the same spot if the body moves before the
             /// owner answers.
@@ -136,9 +136,9 @@ namespace TheDeadRemain
             // DragMaxSize 2 and share 0.5: 1.5 × 0.8 = 1.2, which sits 0.2 of the way from 1 to 2,
             // so the cap is 20% of the way from DragSpeedSmall to DragSpeedLarge. The 1.01 floor
             // keeps the range non-empty when DragMaxSize is 1 or less.
-            float shown = Mathf.InverseLerp(1f, Mathf.Max(1.01f, TdrConfig.DragMaxSize.Value), size
+            float along = Mathf.InverseLerp(1f, Mathf.Max(1.01f, TdrConfig.DragMaxSize.Value), size
                 * Mathf.Lerp(0.6f, 1f, Mathf.Clamp01(share)));
-            return Mathf.Lerp(TdrConfig.DragSpeedSmall.Value, TdrConfig.DragSpeedLarge.Value, shown);
+            return Mathf.Lerp(TdrConfig.DragSpeedSmall.Value, TdrConfig.DragSpeedLarge.Value, along);
         }
 
         // ---------------------------------------------------------------
@@ -260,10 +260,10 @@ namespace TheDeadRemain
                 Refuse(carcass, player, refusal);
                 return false;
             }
-            Rigidbody byRays;
-            Vector3 rayGrip;
-            PickGrip(carcass, player, nearestIfMissed, out byRays, out rayGrip);
-            if (byRays == null)
+            Rigidbody picked;
+            Vector3 pickedGrip;
+            PickGrip(carcass, player, nearestIfMissed, out picked, out pickedGrip);
+            if (picked == null)
             {
                 Refuse(carcass, player, "nothing to hold on to");
                 return false;
@@ -273,8 +273,8 @@ namespace TheDeadRemain
             // Id matches pending.
             pending = new Request
             {
-                Carcass = carcass, Id = carcass.Id, Body = Array.IndexOf(carcass.AllBodies, byRays),
-                Grip = byRays.transform.InverseTransformPoint(rayGrip), Source = source,
+                Carcass = carcass, Id = carcass.Id, BodyIndex = Array.IndexOf(carcass.AllBodies, picked),
+                Grip = picked.transform.InverseTransformPoint(pickedGrip), Source = source,
                 Until = now + AnswerSeconds, NextResend = now + ResendSeconds,
                 Frame = Time.frameCount,
             };
@@ -465,7 +465,7 @@ namespace TheDeadRemain
             // refusal below, or OnGranted's catch).
             carcass.BeginOwnerMove();
             Rigidbody[] bodies = carcass.AllBodies;
-            Rigidbody body = request.Body >= 0 && request.Body < bodies.Length ? bodies[request.Body] : null;
+            Rigidbody body = request.BodyIndex >= 0 && request.BodyIndex < bodies.Length ? bodies[request.BodyIndex] : null;
             Vector3 grip = request.Grip;
             // The body list may change while the request waits.
             if (!carcass.IsLiveBody(body))
