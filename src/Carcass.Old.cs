@@ -427,7 +427,7 @@ namespace TheDeadRemain {
       int previousStage = Stage;
       ReadPredicted(zdo);
       // The prediction fell just short of a stage already shown: keep that stage.
-      if (Stage < previousStage && progress > previousStage - 0.01f) {
+      if (Stage < previousStage && progress > previousStage - SkewMargin) {
         Stage = previousStage;
         FeedProgress = 0f;
         progress = previousStage;

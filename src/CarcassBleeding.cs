@@ -34,7 +34,7 @@ namespace TheDeadRemain
                 return;
             }
             nextBloodCheck = now + BloodCheckInterval;
-            if (!TdrConfig.DragBloodTrail.Value || CarcassVisuals.Headless || Stage >= 2 || Visual.Bones)
+            if (!TdrConfig.DragBloodTrail.Value || CarcassVisuals.Headless || Stage >= Stages.Bones || Visual.Bones)
             {
                 return;
             }

@@ -332,7 +332,7 @@ namespace TheDeadRemain
                 return;
             }
             healAfterStart = false;
-            if (!frozen || !Settled || Moving || puppet || Stage >= 2)
+            if (!frozen || !Settled || Moving || puppet || Stage >= Stages.Bones)
             {
                 return;
             }

@@ -127,7 +127,7 @@ namespace TheDeadRemain
         /// </summary>
         internal bool CanBeDragged
         {
-            get { return IsValid && !Removing && TdrConfig.EnableDragging.Value && Stage < 2 && !Visual.Bones && Size <= TdrConfig.DragMaxSize.Value; }
+            get { return IsValid && !Removing && TdrConfig.EnableDragging.Value && Stage < Stages.Bones && !Visual.Bones && Size <= TdrConfig.DragMaxSize.Value; }
         }
 
         /// <summary>
@@ -633,7 +633,7 @@ namespace TheDeadRemain
             {
                 return "it is going";
             }
-            if (Stage >= 2 || Visual.Bones)
+            if (Stage >= Stages.Bones || Visual.Bones)
             {
                 return "nothing left but bones";
             }

@@ -32,7 +32,7 @@ namespace TheDeadRemain
             lastTickDay = day;
             int feeders = 0;
             int birds = 0;
-            if (Settled && Stage < 2)
+            if (Settled && Stage < Stages.Bones)
             {
                 feeders = FeedingSlots.CountFeeders(this);
                 birds = BirdFlocks.LandedBirdCount(this);
@@ -75,7 +75,7 @@ namespace TheDeadRemain
         /// </summary>
         private void ApplyProgress(ZDO zdo, float now, double nowDay, bool forceWrite)
         {
-            if (progress >= 3f)
+            if (progress >= Stages.Gone)
             {
                 Gone("decayed", TdrConfig.Loot.Value == LootMode.Vanilla);
                 return;
@@ -84,7 +84,7 @@ namespace TheDeadRemain
             {
                 progress = 0f;
             }
-            int newStage = Mathf.Clamp((int)Math.Floor(progress), 0, 2);
+            int newStage = Mathf.Clamp((int)Math.Floor(progress), Stages.Fresh, Stages.Bones);
             bool stageChanged = newStage != Stage;
             Stage = newStage;
             FeedProgress = Mathf.Clamp01(progress - newStage);
@@ -111,7 +111,7 @@ namespace TheDeadRemain
             ZDO zdo = NView.GetZDO();
             int oldStage = Stage;
             ReadPredicted(zdo);
-            if (Stage < oldStage && progress > oldStage - 0.01f)
+            if (Stage < oldStage && progress > oldStage - SkewMargin)
             {
                 Stage = oldStage;
                 FeedProgress = 0f;
@@ -126,7 +126,7 @@ namespace TheDeadRemain
 
         private void ReadStage(ZDO zdo)
         {
-            Stage = Mathf.Clamp(zdo.GetInt(ZdoKeys.Stage, 0), 0, 2);
+            Stage = Mathf.Clamp(zdo.GetInt(ZdoKeys.Stage, 0), Stages.Fresh, Stages.Bones);
             FeedProgress = Mathf.Clamp01(zdo.GetFloat(ZdoKeys.FeedProgress, 0f));
         }
 
@@ -134,7 +134,7 @@ namespace TheDeadRemain
         {
             // Capped at 2.999 so a non-owner never predicts the removal itself.
             float predicted = Mathf.Clamp(CarcassRegistry.ProgressFromZdo(zdo, GameTime.NowDay), 0f, MaxShownProgress);
-            Stage = Mathf.Clamp((int)Math.Floor(predicted), 0, 2);
+            Stage = Mathf.Clamp((int)Math.Floor(predicted), Stages.Fresh, Stages.Bones);
             FeedProgress = Mathf.Clamp01(predicted - Stage);
             progress = predicted;
         }
@@ -162,7 +162,7 @@ namespace TheDeadRemain
             {
                 return false;
             }
-            if (value >= 3f)
+            if (value >= Stages.Gone)
             {
                 Gone(reason, TdrConfig.Loot.Value == LootMode.Vanilla);
                 return true;

@@ -123,7 +123,7 @@ namespace TheDeadRemain
         // The carry pose is forced while a drag runs.
         internal static bool ForcesEncumbered;
         internal static ZSyncAnimation LocalZanim;
-        internal static float AnchorSpeed = 3f;
+        internal static float AnchorSpeed = AnchorMinSpeed;
         private static Func<bool> dismembermentCarrying;
         private static bool dismembermentBound;
 
@@ -331,7 +331,7 @@ namespace TheDeadRemain
                 return "your hands are full";
             }
             // Stage 2 and later counts as bones here, as in UpdateActive.
-            if (carcass.Stage >= 2 || carcass.Visual.Bones)
+            if (carcass.Stage >= Stages.Bones || carcass.Visual.Bones)
             {
                 return "nothing left but bones";
             }
@@ -345,7 +345,7 @@ namespace TheDeadRemain
             }
             // A carcass that is neither settled nor moving is refused until it has been loaded for
             // 2 seconds.
-            if (!carcass.Settled && !carcass.Moving && carcass.SecondsLoaded < 2f)
+            if (!carcass.Settled && !carcass.Moving && carcass.SecondsLoaded < Carcass.MinSecondsLoadedToDrag)
             {
                 return "wait until it lies still";
             }
@@ -570,7 +570,7 @@ namespace TheDeadRemain
             SpeedCap = speedCap;
             // The anchor runs a little ahead of the speed cap so it does not trail the player. A
             // cap of 2 m/s gives 3 m/s; a cap of 4 m/s gives 4.6 m/s.
-            AnchorSpeed = Mathf.Max(3f, speedCap + 0.6f);
+            AnchorSpeed = Mathf.Max(AnchorMinSpeed, speedCap + 0.6f);
             LocalSEMan = player.GetSEMan();
             LocalZanim = player.GetZAnim();
             Capping = true;
@@ -728,7 +728,7 @@ namespace TheDeadRemain
             else if (!carcass.Dragging)
             {
                 // Stage 2 and later counts as bones, as in LocalRefusal.
-                away = carcass.Stage >= 2 ? "bones" : "frozen";
+                away = carcass.Stage >= Stages.Bones ? "bones" : "frozen";
             }
             else if (hold.Joint == null || hold.Body == null || hold.Anchor == null)
             {
@@ -859,7 +859,7 @@ namespace TheDeadRemain
             Capping = false;
             ForcesEncumbered = false;
             SpeedCap = float.MaxValue;
-            AnchorSpeed = 3f;
+            AnchorSpeed = AnchorMinSpeed;
             // Each cleanup step has its own try, so one failure does not leave the others undone.
             try
             {
