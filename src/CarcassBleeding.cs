@@ -93,10 +93,10 @@ namespace TheDeadRemain
                 bloodAnchorSet[slot] = true;
                 return;
             }
-            Vector3 heal = center - bloodLast[slot];
-            heal.y = 0f;
+            Vector3 step = center - bloodLast[slot];
+            step.y = 0f;
             bloodLast[slot] = center;
-            if (heal.sqrMagnitude > BloodJumpSqr)
+            if (step.sqrMagnitude > BloodJumpSqr)
             {
                 bloodAnchor[slot] = center;
                 return;

@@ -40,14 +40,14 @@ namespace TheDeadRemain
         /// First-seen settings of every tuned body and joint, put back by RestoreMoveTuning when
         /// the carcass freezes.
         /// </summary>
-        private readonly List<BodyTuning> moveTuning = new List<BodyTuning>();
+        private readonly List<BodyTuning> bodyTuning = new List<BodyTuning>();
         private readonly List<JointTuning> jointTuning = new List<JointTuning>();
 
         private struct BodyTuning
         {
             internal Rigidbody Body;
             internal RigidbodyInterpolation Interpolation;
-            internal CollisionDetectionMode Mode;
+            internal CollisionDetectionMode CollisionMode;
             internal int SolverIterations;
             internal int SolverVelocityIterations;
             internal float LinearDamping;
@@ -822,13 +822,13 @@ namespace TheDeadRemain
             {
                 return;
             }
-            if (!HasTuning(body))
+            if (!HasBodyTuning(body))
             {
-                moveTuning.Add(new BodyTuning
+                bodyTuning.Add(new BodyTuning
                 {
                     Body = body,
                     Interpolation = body.interpolation,
-                    Mode = body.collisionDetectionMode,
+                    CollisionMode = body.collisionDetectionMode,
                     SolverIterations = body.solverIterations,
                     SolverVelocityIterations = body.solverVelocityIterations,
                     LinearDamping = body.linearDamping,
@@ -878,11 +878,11 @@ namespace TheDeadRemain
             }
         }
 
-        private bool HasTuning(Rigidbody body)
+        private bool HasBodyTuning(Rigidbody body)
         {
-            for (int i = 0; i < moveTuning.Count; i++)
+            for (int i = 0; i < bodyTuning.Count; i++)
             {
-                if (ReferenceEquals(moveTuning[i].Body, body))
+                if (ReferenceEquals(bodyTuning[i].Body, body))
                 {
                     return true;
                 }
@@ -907,23 +907,23 @@ namespace TheDeadRemain
         /// </summary>
         private void RestoreMoveTuning()
         {
-            for (int i = 0; i < moveTuning.Count; i++)
+            for (int i = 0; i < bodyTuning.Count; i++)
             {
-                BodyTuning saved = moveTuning[i];
+                BodyTuning saved = bodyTuning[i];
                 Rigidbody body = saved.Body;
                 if (body == null)
                 {
                     continue;
                 }
                 body.interpolation = saved.Interpolation;
-                body.collisionDetectionMode = saved.Mode;
+                body.collisionDetectionMode = saved.CollisionMode;
                 body.solverIterations = saved.SolverIterations;
                 body.solverVelocityIterations = saved.SolverVelocityIterations;
                 body.linearDamping = saved.LinearDamping;
                 body.angularDamping = saved.AngularDamping;
                 body.maxDepenetrationVelocity = saved.MaxDepenetration;
             }
-            moveTuning.Clear();
+            bodyTuning.Clear();
             for (int i = 0; i < jointTuning.Count; i++)
             {
                 JointTuning saved = jointTuning[i];

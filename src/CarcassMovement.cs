@@ -43,11 +43,11 @@ namespace TheDeadRemain
                 Feeders = feeders;
                 zdo.Set(ZdoKeys.FeederCount, feeders, false);
             }
-            float processes = TdrConfig.FeedRatePerFeeder.Value;
-            float feedRate = feeders * processes;
+            float perFeeder = TdrConfig.FeedRatePerFeeder.Value;
+            float feedRate = feeders * perFeeder;
             if (TdrConfig.BirdsAffectDecay.Value)
             {
-                feedRate += birds * TdrConfig.BirdFeedWeight.Value * processes;
+                feedRate += birds * TdrConfig.BirdFeedWeight.Value * perFeeder;
             }
             double feedSeconds = Math.Min(elapsed, GameTime.RealSecondsToDays(FeedSecondsCap));
             // Time decay uses the full elapsed days, feeding only the capped part: two feeders at
