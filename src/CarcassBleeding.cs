@@ -46,13 +46,13 @@ namespace TheDeadRemain
                 return;
             }
             // sqrt(Size / 1.5) kept within 0.7-1.6: Size 1 gives 0.82, Size 6 gives 1.6.
-            float mass = Mathf.Clamp(Mathf.Sqrt(Size / BloodSpacingGrowth), 0.7f, 1.6f);
+            float mass = Mathf.Clamp(Mathf.Sqrt(Size / 1.5f), 0.7f, 1.6f);
             if (bloodBudget < 0)
             {
                 int cap = TdrConfig.DragBloodMaxDrops.Value;
                 // Once per move: cap * wet^1.5 * mass, never more than 2 * cap minus drops this
                 // carcass already left. Cap 40, wet 1, mass 1 gives 40.
-                bloodBudget = Mathf.Clamp(Mathf.RoundToInt(cap * Mathf.Pow(wet, BloodSpacingGrowth) * mass), 0, Mathf.Max(0, 2 * cap - bloodTotal));
+                bloodBudget = Mathf.Clamp(Mathf.RoundToInt(cap * Mathf.Pow(wet, 1.5f) * mass), 0, Mathf.Max(0, 2 * cap - bloodTotal));
             }
             // One slot per piece root; a single piece uses slot 0.
             int slots = islandOf != null && islandOf.Length == bodies.Length ? islandCount : 0;
@@ -145,7 +145,7 @@ namespace TheDeadRemain
             Vector3 across = new Vector3(-travel.z, 0f, travel.x);
             Vector3 at = center + across * (UnityEngine.Random.Range(-0.12f, 0.12f) * mass) + travel * UnityEngine.Random.Range(-0.1f, 0.1f) + Vector3.up * 0.5f;
             RaycastHit hit;
-            if (!BloodGround(at, 0.5f + Mathf.Max(BloodSpacingGrowth, Size), out hit) || hit.normal.y < 0.55f)
+            if (!BloodGround(at, 0.5f + Mathf.Max(1.5f, Size), out hit) || hit.normal.y < 0.55f)
             {
                 return false;
             }
