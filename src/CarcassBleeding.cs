@@ -104,7 +104,7 @@ namespace TheDeadRemain
             Vector3 travel = center - bloodAnchor[slot];
             travel.y = 0f;
             float distanceSqr = travel.sqrMagnitude;
-            float needed = Mathf.Lerp(1.2f, 0.4f, wet) * (CrimsonBloodLink.DripDistance / 1.2f) * (1f + BloodSpacingGrowth * bloodDrops / Mathf.Max(1f, (float)bloodBudget));
+            float needed = Mathf.Lerp(1.2f, 0.4f, wet) * (CrimsonBloodLink.DripDistance / 1.2f) * (1f + BloodSpacingGrowth * bloodDrops / Mathf.Max(1f, bloodBudget));
             if (distanceSqr < needed * needed)
             {
                 return;

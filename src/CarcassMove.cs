@@ -172,7 +172,7 @@ namespace TheDeadRemain
         /// </summary>
         private bool TryRestoreLivePose(ZDO zdo)
         {
-            byte[] data = zdo.GetByteArray(ZdoKeys.LivePose, (byte[])null);
+            byte[] data = zdo.GetByteArray(ZdoKeys.LivePose, null);
             if (data == null || data.Length < 8)
             {
                 return false;
@@ -317,7 +317,7 @@ namespace TheDeadRemain
 
         private static bool HasLivePose(ZDO zdo)
         {
-            byte[] data = zdo.GetByteArray(ZdoKeys.LivePose, (byte[])null);
+            byte[] data = zdo.GetByteArray(ZdoKeys.LivePose, null);
             return data != null && data.Length >= 8;
         }
 
@@ -333,7 +333,7 @@ namespace TheDeadRemain
             }
             if (!Moving)
             {
-                byte[] data = zdo.GetByteArray(ZdoKeys.LivePose, (byte[])null);
+                byte[] data = zdo.GetByteArray(ZdoKeys.LivePose, null);
                 if (data == null || data.Length < 8 || !ReadPose(data, PoseBufferPositions(), PoseBufferRotations()))
                 {
                     return;
@@ -418,8 +418,8 @@ namespace TheDeadRemain
             bool revised = zdo.GetInt(ZdoKeys.PoseRev, 0) != poseRev;
             if (frozen || revised)
             {
-                byte[] live = zdo.GetByteArray(ZdoKeys.LivePose, (byte[])null);
-                byte[] data = live != null && live.Length >= 8 ? live : zdo.GetByteArray(ZdoKeys.Pose, (byte[])null);
+                byte[] live = zdo.GetByteArray(ZdoKeys.LivePose, null);
+                byte[] data = live != null && live.Length >= 8 ? live : zdo.GetByteArray(ZdoKeys.Pose, null);
                 if (ReadPose(data, PoseBufferPositions(), PoseBufferRotations()))
                 {
                     SetBodies(poseBufferPositions, poseBufferRotations);

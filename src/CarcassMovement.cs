@@ -264,7 +264,7 @@ namespace TheDeadRemain
 
         private bool TryRestorePose(ZDO zdo)
         {
-            return ApplyPose(zdo.GetByteArray(ZdoKeys.Pose, (byte[])null));
+            return ApplyPose(zdo.GetByteArray(ZdoKeys.Pose, null));
         }
 
         private bool ApplyPose(byte[] data)

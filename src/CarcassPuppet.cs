@@ -49,9 +49,9 @@ namespace TheDeadRemain
         /// </summary>
         private void OnPoseRevision(ZDO zdo, float now)
         {
-            byte[] live = zdo.GetByteArray(ZdoKeys.LivePose, (byte[])null);
+            byte[] live = zdo.GetByteArray(ZdoKeys.LivePose, null);
             bool final = live == null || live.Length < 8;
-            byte[] data = final ? zdo.GetByteArray(ZdoKeys.Pose, (byte[])null) : live;
+            byte[] data = final ? zdo.GetByteArray(ZdoKeys.Pose, null) : live;
             EnsurePuppetBuffers();
             if (!ReadPose(data, PoseBufferPositions(), PoseBufferRotations()))
             {
@@ -153,7 +153,7 @@ namespace TheDeadRemain
         private void TakeOverMove(ZDO zdo, float now)
         {
             puppet = false;
-            byte[] live = zdo.GetByteArray(ZdoKeys.LivePose, (byte[])null);
+            byte[] live = zdo.GetByteArray(ZdoKeys.LivePose, null);
             if (live != null && live.Length >= 8 && ReadPose(live, PoseBufferPositions(), PoseBufferRotations()))
             {
                 SetBodies(poseBufferPositions, poseBufferRotations);
@@ -176,7 +176,7 @@ namespace TheDeadRemain
                 }
                 return;
             }
-            if (puppetPositions != null && ReadPose(zdo.GetByteArray(ZdoKeys.Pose, (byte[])null), puppetPositions, puppetRotations))
+            if (puppetPositions != null && ReadPose(zdo.GetByteArray(ZdoKeys.Pose, null), puppetPositions, puppetRotations))
             {
                 FinishPuppet(zdo);
                 return;

@@ -109,11 +109,11 @@ namespace TheDeadRemain
                 Vector3 reach = lastPoint - shoulder.position;
                 // Reach scales with height, floored at 0.1. At scale 1 the hand reaches 0.62 from
                 // the shoulder; at scale 1.5 it reaches 0.93.
-                float maxReach = Reach * Mathf.Max(0.1f, base.transform.lossyScale.y);
+                float maxReach = Reach * Mathf.Max(0.1f, transform.lossyScale.y);
                 float distance = reach.magnitude;
                 // With the grip on the shoulder there is no direction to divide out, so the body's
                 // forward is used.
-                Vector3 dir = distance > 0.0001f ? reach / distance : base.transform.forward;
+                Vector3 dir = distance > 0.0001f ? reach / distance : transform.forward;
                 // Past the reach the hand stops at the end of the arm, pointed at the grip.
                 Vector3 point = distance > maxReach ? shoulder.position + dir * maxReach : lastPoint;
 
@@ -123,11 +123,11 @@ namespace TheDeadRemain
                 // The rotation follows at 40% of the position weight, so the wrist only partly
                 // turns toward the grip.
                 animator.SetIKRotationWeight(AvatarIKGoal.RightHand, weight * 0.4f);
-                animator.SetIKRotation(AvatarIKGoal.RightHand, Quaternion.LookRotation(dir, base.transform.up));
+                animator.SetIKRotation(AvatarIKGoal.RightHand, Quaternion.LookRotation(dir, transform.up));
                 // the elbow is hinted out to the side and slightly back of the line from shoulder to hand
                 animator.SetIKHintPositionWeight(AvatarIKHint.RightElbow, weight * 0.5f);
                 animator.SetIKHintPosition(AvatarIKHint.RightElbow, (shoulder.position + point) * 0.5f
-                    + base.transform.right * 0.2f - base.transform.forward * 0.1f);
+                    + transform.right * 0.2f - transform.forward * 0.1f);
             }
             catch (Exception e)
             {
