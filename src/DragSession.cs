@@ -416,8 +416,7 @@ namespace TheDeadRemain
             }
             // Cleared before Refuse so the carcass is not left waiting for an answer.
             pending = null;
-            string text = string.IsNullOrEmpty(reason) ? "refused" : reason;
-            Refuse(carcass, Player.m_localPlayer, text);
+            Refuse(carcass, Player.m_localPlayer, string.IsNullOrEmpty(reason) ? "refused" : reason);
         }
 
         internal static bool OnGranted(Carcass carcass)
@@ -508,10 +507,10 @@ namespace TheDeadRemain
                 anchor.useGravity = false;
                 anchor.interpolation = RigidbodyInterpolation.Interpolate;
                 anchor.position = point;
-                DragAnchor drag = anchorObject.AddComponent<DragAnchor>();
-                drag.Player = player;
-                drag.Body = anchor;
-                drag.Carcass = carcass;
+                DragAnchor driver = anchorObject.AddComponent<DragAnchor>();
+                driver.Player = player;
+                driver.Body = anchor;
+                driver.Carcass = carcass;
 
                 // A plain ConfigurableJoint between the body and the anchor,
                 // free on every axis and pulled by drives sized to the
@@ -548,7 +547,7 @@ namespace TheDeadRemain
                 hold = new Hold
                 {
                     Carcass = carcass, Player = player, Body = body, BodyIndex = Array.IndexOf(bodies, body),
-                    Grip = grip, Joint = joint, AnchorObject = anchorObject, Anchor = anchor, Driver = drag,
+                    Grip = grip, Joint = joint, AnchorObject = anchorObject, Anchor = anchor, Driver = driver,
                     Source = request.Source, StartFrame = Time.frameCount, From = point, Since = Time.time,
                 };
             }
