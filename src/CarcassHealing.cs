@@ -36,13 +36,13 @@ namespace TheDeadRemain
         /// Scratch arrays for CloseJointGapsNow, indexed like bodies and reallocated only when the
         /// body count changes.
         /// </summary>
-        private int[] hParent;
-        private int[] hOrder;
-        private int[] hKid;
-        private bool[] hLive;
-        private CharacterJoint[] hJoint;
-        private Vector3[] hPos;
-        private Quaternion[] hRot;
+        private int[] healParent;
+        private int[] healOrder;
+        private int[] healChildren;
+        private bool[] healLive;
+        private CharacterJoint[] healJoint;
+        private Vector3[] healChildPositions;
+        private Quaternion[] healChildRotations;
 
         /// <summary>
         /// Set when a heal is asked for before afterStart; HealAfterLoad consumes it once.

@@ -40,15 +40,15 @@ namespace TheDeadRemain
         /// </summary>
         private float CloseJointGapsNow(string where, int n, bool record)
         {
-            if (hParent == null || hParent.Length != n)
+            if (healParent == null || healParent.Length != n)
             {
-                hParent = new int[n];
-                hOrder = new int[n];
-                hKid = new int[n];
-                hLive = new bool[n];
-                hJoint = new CharacterJoint[n];
-                hPos = new Vector3[n];
-                hRot = new Quaternion[n];
+                healParent = new int[n];
+                healOrder = new int[n];
+                healChildren = new int[n];
+                healLive = new bool[n];
+                healJoint = new CharacterJoint[n];
+                healChildPositions = new Vector3[n];
+                healChildRotations = new Quaternion[n];
             }
             Rigidbody[] live = LiveBodies();
             JointRest rest = JointRest.For(gameObject, bodies);
@@ -56,13 +56,13 @@ namespace TheDeadRemain
             {
                 Rigidbody body = bodies[i];
                 // A body takes part only when colliding, active and in the ragdoll's live list.
-                hLive[i] = body != null && body.detectCollisions && body.gameObject.activeInHierarchy && Array.IndexOf(live, body) >= 0;
-                hParent[i] = -1;
-                hJoint[i] = null;
+                healLive[i] = body != null && body.detectCollisions && body.gameObject.activeInHierarchy && Array.IndexOf(live, body) >= 0;
+                healParent[i] = -1;
+                healJoint[i] = null;
             }
             for (int i = 0; i < n; i++)
             {
-                if (!hLive[i])
+                if (!healLive[i])
                 {
                     continue;
                 }
@@ -74,10 +74,10 @@ namespace TheDeadRemain
                     // The first joint to another live body sets the parent; any further joints on
                     // the body are ignored.
                     int parent = joint != null && joint.connectedBody != null ? Array.IndexOf(bodies, joint.connectedBody) : -1;
-                    if (parent >= 0 && parent != i && hLive[parent])
+                    if (parent >= 0 && parent != i && healLive[parent])
                     {
-                        hParent[i] = parent;
-                        hJoint[i] = joint;
+                        healParent[i] = parent;
+                        healJoint[i] = joint;
                         break;
                     }
                 }
@@ -86,22 +86,22 @@ namespace TheDeadRemain
 
             // Breadth-first order from the roots, so every parent is healed before its children
             // measure against it. Bodies whose parents loop without reaching a root are never
-            // ordered; ordered < n keeps hOrder in range.
+            // ordered; ordered < n keeps healOrder in range.
             int ordered = 0;
             for (int i = 0; i < n; i++)
             {
-                if (hLive[i] && hParent[i] < 0)
+                if (healLive[i] && healParent[i] < 0)
                 {
-                    hOrder[ordered++] = i;
+                    healOrder[ordered++] = i;
                 }
             }
             for (int k = 0; k < ordered; k++)
             {
                 for (int i = 0; i < n; i++)
                 {
-                    if (hParent[i] == hOrder[k] && ordered < n)
+                    if (healParent[i] == healOrder[k] && ordered < n)
                     {
-                        hOrder[ordered++] = i;
+                        healOrder[ordered++] = i;
                     }
                 }
             }
@@ -111,8 +111,8 @@ namespace TheDeadRemain
             int healed = 0;
             for (int k = 0; k < ordered; k++)
             {
-                int i = hOrder[k];
-                int parent = hParent[i];
+                int i = healOrder[k];
+                int parent = healParent[i];
                 if (parent < 0)
                 {
                     continue;
@@ -121,8 +121,8 @@ namespace TheDeadRemain
                 Vector3 connected;
                 if (rest == null || !rest.TryGet(i, parent, out anchor, out connected))
                 {
-                    anchor = hJoint[i].anchor;
-                    connected = hJoint[i].connectedAnchor;
+                    anchor = healJoint[i].anchor;
+                    connected = healJoint[i].connectedAnchor;
                 }
                 // The gap is the parent's connected anchor minus this body's anchor, both in world
                 // space; moving by it makes them meet.
@@ -148,13 +148,13 @@ namespace TheDeadRemain
                 float limit = InertRepairSizes * Mathf.Max(1f, Size);
                 for (int i = 0; i < n; i++)
                 {
-                    if (hLive[i] || bodies[i] == null)
+                    if (healLive[i] || bodies[i] == null)
                     {
                         continue;
                     }
                     // Inert bodies have no live joint, so their parent comes from the rest table.
                     int parent = rest.Parent[i];
-                    if (parent < 0 || parent >= n || !hLive[parent])
+                    if (parent < 0 || parent >= n || !healLive[parent])
                     {
                         continue;
                     }
@@ -222,19 +222,19 @@ namespace TheDeadRemain
             int kids = 0;
             for (int i = 0; i < n; i++)
             {
-                if (i == index || !hLive[i] || bodies[i] == null || !bodies[i].transform.IsChildOf(moved))
+                if (i == index || !healLive[i] || bodies[i] == null || !bodies[i].transform.IsChildOf(moved))
                 {
                     continue;
                 }
-                hKid[kids] = i;
-                hPos[kids] = bodies[i].transform.position;
-                hRot[kids] = bodies[i].transform.rotation;
+                healChildren[kids] = i;
+                healChildPositions[kids] = bodies[i].transform.position;
+                healChildRotations[kids] = bodies[i].transform.rotation;
                 kids++;
             }
             moved.position += gap;
             for (int k = 0; k < kids; k++)
             {
-                bodies[hKid[k]].transform.SetPositionAndRotation(hPos[k], hRot[k]);
+                bodies[healChildren[k]].transform.SetPositionAndRotation(healChildPositions[k], healChildRotations[k]);
             }
             return distance;
         }
