@@ -1,8 +1,0 @@
-using UnityEngine;
-
-namespace TheDeadRemain
-{
-    internal sealed partial class Carcass
-    {
-    }
-}
