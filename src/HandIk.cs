@@ -45,8 +45,8 @@ namespace TheDeadRemain
 
             int index = zdo.GetInt(ZdoKeys.DragBody, -1);
             Rigidbody[] bodies = carcass.AllBodies;
-            Rigidbody rb = bodies != null && index >= 0 && index < bodies.Length ? bodies[index] : null;
-            target = rb != null ? rb.transform : null;
+            Rigidbody body = bodies != null && index >= 0 && index < bodies.Length ? bodies[index] : null;
+            target = body != null ? body.transform : null;
             grip = zdo.GetVec3(ZdoKeys.DragGrip, Vector3.zero);
         }
 
@@ -106,14 +106,14 @@ namespace TheDeadRemain
                 // lastPoint keeps the grip's last world position, so the hand fades out from where
                 // it was after the target is lost.
                 if (target != null) lastPoint = target.TransformPoint(grip);
-                Vector3 reach = lastPoint - shoulder.position;
+                Vector3 toGrip = lastPoint - shoulder.position;
                 // Reach scales with height, floored at 0.1. At scale 1 the hand reaches 0.62 from
                 // the shoulder; at scale 1.5 it reaches 0.93.
                 float maxReach = Reach * Mathf.Max(0.1f, transform.lossyScale.y);
-                float distance = reach.magnitude;
+                float distance = toGrip.magnitude;
                 // With the grip on the shoulder there is no direction to divide out, so the body's
                 // forward is used.
-                Vector3 dir = distance > 0.0001f ? reach / distance : transform.forward;
+                Vector3 dir = distance > 0.0001f ? toGrip / distance : transform.forward;
                 // Past the reach the hand stops at the end of the arm, pointed at the grip.
                 Vector3 point = distance > maxReach ? shoulder.position + dir * maxReach : lastPoint;
 
