@@ -107,11 +107,11 @@ namespace TheDeadRemain
                 {
                     CharacterJoint joint = JointBuffer[k];
                     if (joint == null || joint.connectedBody == null) continue;
-                    int p;
-                    if (!index.TryGetValue(joint.connectedBody, out p)) continue;
+                    int parent;
+                    if (!index.TryGetValue(joint.connectedBody, out parent)) continue;
                     // A joint connected to its own body gives no neighbour gap and is skipped.
-                    if (p == i) continue;
-                    rest.Parent[i] = p;
+                    if (parent == i) continue;
+                    rest.Parent[i] = parent;
                     rest.Anchor[i] = joint.anchor;
                     // with autoConfigureConnectedAnchor the authored connectedAnchor is not used, so
                     // resolve it the way the solver does: where the mass sits, carried into the
@@ -140,17 +140,17 @@ namespace TheDeadRemain
             return true;
         }
 
-        // Bone b's measurements, when its parent is p under the SAME joint the prefab authored, else
+        // The bone's measurements, when parent is its parent under the SAME joint the prefab authored, else
         // false.
-        internal bool TryGet(int b, int p, out Vector3 anchor, out Vector3 connected)
+        internal bool TryGet(int bone, int parent, out Vector3 anchor, out Vector3 connected)
         {
             anchor = Vector3.zero;
             connected = Vector3.zero;
-            // The parent must be exactly the authored one. p = -1 matches a bone whose joint
+            // The parent must be exactly the authored one. parent = -1 matches a bone whose joint
             // points outside, and it yields zero vectors.
-            if (b < 0 || b >= Parent.Length || Parent[b] != p) return false;
-            anchor = Anchor[b];
-            connected = Rest[b];
+            if (bone < 0 || bone >= Parent.Length || Parent[bone] != parent) return false;
+            anchor = Anchor[bone];
+            connected = Rest[bone];
             return true;
         }
     }
