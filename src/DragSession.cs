@@ -289,11 +289,11 @@ namespace TheDeadRemain
             if (view.IsOwner())
             {
                 // A non-null result is the owner's refusal text.
-                string away = carcass.OwnerAcceptDrag(ZDOMan.GetSessionID());
-                if (away != null)
+                string reason = carcass.OwnerAcceptDrag(ZDOMan.GetSessionID());
+                if (reason != null)
                 {
                     pending = null;
-                    Refuse(carcass, player, away);
+                    Refuse(carcass, player, reason);
                     return false;
                 }
                 return OnGranted(carcass);
@@ -674,14 +674,14 @@ namespace TheDeadRemain
                     OnGranted(carcass);
                     return;
                 }
-                string away = carcass.OwnerAcceptDrag(ZDOMan.GetSessionID());
-                if (away == null)
+                string reason = carcass.OwnerAcceptDrag(ZDOMan.GetSessionID());
+                if (reason == null)
                 {
                     OnGranted(carcass);
                     return;
                 }
                 pending = null;
-                Refuse(carcass, player, away);
+                Refuse(carcass, player, reason);
                 return;
             }
             // Every second the owner is re-read, but the RPC is sent again only when ownership has
@@ -710,76 +710,76 @@ namespace TheDeadRemain
         {
             Hold hold = active;
             Carcass carcass = hold.Carcass;
-            string away = null;
+            string reason = null;
             // The checks run in order and only the first reason is kept for the log.
             if (player != hold.Player)
             {
-                away = "no player";
+                reason = "no player";
             }
             else if (carcass == null || !carcass.IsValid || carcass.Removing)
             {
-                away = "carcass gone";
+                reason = "carcass gone";
             }
             else if (!carcass.IsOwner)
             {
-                away = "ownership lost";
+                reason = "ownership lost";
             }
             else if (!carcass.Dragging)
             {
                 // Stage 2 and later counts as bones, as in LocalRefusal.
-                away = carcass.Stage >= Stages.Bones ? "bones" : "frozen";
+                reason = carcass.Stage >= Stages.Bones ? "bones" : "frozen";
             }
             else if (hold.Joint == null || hold.Body == null || hold.Anchor == null)
             {
-                away = "grip broke";
+                reason = "grip broke";
             }
             else if (player.IsDead())
             {
-                away = "death";
+                reason = "death";
             }
             else if (player.IsTeleporting())
             {
-                away = "teleport";
+                reason = "teleport";
             }
             else if (player.IsSwimming())
             {
-                away = "swimming";
+                reason = "swimming";
             }
             else if (player.IsAttached() || player.IsAttachedToShip() || player.GetDoodadController() != null)
             {
-                away = "attached";
+                reason = "attached";
             }
             else if (player.GetStandingOnShip() != null)
             {
-                away = "on a ship";
+                reason = "on a ship";
             }
             else if (player.InPlaceMode())
             {
-                away = "place mode";
+                reason = "place mode";
             }
             else if (player.InDodge())
             {
-                away = "dodge";
+                reason = "dodge";
             }
             else if (player.IsSleeping() || player.InBed())
             {
-                away = "sleep";
+                reason = "sleep";
             }
             else if (player.InAttack())
             {
-                away = "attack";
+                reason = "attack";
             }
             else if (Time.frameCount > hold.StartFrame && Released(player, hold))
             {
-                away = "let go";
+                reason = "let go";
             }
             else
             {
-                away = SnagCheck(player, hold);
+                reason = SnagCheck(player, hold);
             }
-            if (away != null)
+            if (reason != null)
             {
-                End(away);
+                End(reason);
             }
         }
 
