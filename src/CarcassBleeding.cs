@@ -34,7 +34,7 @@ namespace TheDeadRemain
                 return;
             }
             nextBloodCheck = now + BloodCheckInterval;
-            if (!TdrConfig.DragBloodTrail.Value || CarcassVisuals.Headless || Stage >= 2 || Visual.Bones)
+            if (!TdrConfig.DragBloodTrail.Value || CarcassVisuals.Headless || Stage >= Stages.Bones || Visual.Bones)
             {
                 return;
             }
@@ -46,13 +46,13 @@ namespace TheDeadRemain
                 return;
             }
             // sqrt(Size / 1.5) kept within 0.7-1.6: Size 1 gives 0.82, Size 6 gives 1.6.
-            float mass = Mathf.Clamp(Mathf.Sqrt(Size / BloodSpacingGrowth), 0.7f, 1.6f);
+            float mass = Mathf.Clamp(Mathf.Sqrt(Size / 1.5f), 0.7f, 1.6f);
             if (bloodBudget < 0)
             {
                 int cap = TdrConfig.DragBloodMaxDrops.Value;
                 // Once per move: cap * wet^1.5 * mass, never more than 2 * cap minus drops this
                 // carcass already left. Cap 40, wet 1, mass 1 gives 40.
-                bloodBudget = Mathf.Clamp(Mathf.RoundToInt(cap * Mathf.Pow(wet, BloodSpacingGrowth) * mass), 0, Mathf.Max(0, 2 * cap - bloodTotal));
+                bloodBudget = Mathf.Clamp(Mathf.RoundToInt(cap * Mathf.Pow(wet, 1.5f) * mass), 0, Mathf.Max(0, 2 * cap - bloodTotal));
             }
             // One slot per piece root; a single piece uses slot 0.
             int slots = islandOf != null && islandOf.Length == bodies.Length ? islandCount : 0;
@@ -93,10 +93,10 @@ namespace TheDeadRemain
                 bloodAnchorSet[slot] = true;
                 return;
             }
-            Vector3 heal = center - bloodLast[slot];
-            heal.y = 0f;
+            Vector3 step = center - bloodLast[slot];
+            step.y = 0f;
             bloodLast[slot] = center;
-            if (heal.sqrMagnitude > BloodJumpSqr)
+            if (step.sqrMagnitude > BloodJumpSqr)
             {
                 bloodAnchor[slot] = center;
                 return;
@@ -104,7 +104,7 @@ namespace TheDeadRemain
             Vector3 travel = center - bloodAnchor[slot];
             travel.y = 0f;
             float distanceSqr = travel.sqrMagnitude;
-            float needed = Mathf.Lerp(1.2f, 0.4f, wet) * (CrimsonBloodLink.DripDistance / 1.2f) * (1f + BloodSpacingGrowth * bloodDrops / Mathf.Max(1f, (float)bloodBudget));
+            float needed = Mathf.Lerp(1.2f, 0.4f, wet) * (CrimsonBloodLink.DripDistance / 1.2f) * (1f + BloodSpacingGrowth * bloodDrops / Mathf.Max(1f, bloodBudget));
             if (distanceSqr < needed * needed)
             {
                 return;
@@ -145,7 +145,7 @@ namespace TheDeadRemain
             Vector3 across = new Vector3(-travel.z, 0f, travel.x);
             Vector3 at = center + across * (UnityEngine.Random.Range(-0.12f, 0.12f) * mass) + travel * UnityEngine.Random.Range(-0.1f, 0.1f) + Vector3.up * 0.5f;
             RaycastHit hit;
-            if (!BloodGround(at, 0.5f + Mathf.Max(BloodSpacingGrowth, Size), out hit) || hit.normal.y < 0.55f)
+            if (!BloodGround(at, 0.5f + Mathf.Max(1.5f, Size), out hit) || hit.normal.y < 0.55f)
             {
                 return false;
             }

@@ -32,7 +32,7 @@ namespace TheDeadRemain
             lastTickDay = day;
             int feeders = 0;
             int birds = 0;
-            if (Settled && Stage < 2)
+            if (Settled && Stage < Stages.Bones)
             {
                 feeders = FeedingSlots.CountFeeders(this);
                 birds = BirdFlocks.LandedBirdCount(this);
@@ -43,11 +43,11 @@ namespace TheDeadRemain
                 Feeders = feeders;
                 zdo.Set(ZdoKeys.FeederCount, feeders, false);
             }
-            float processes = TdrConfig.FeedRatePerFeeder.Value;
-            float feedRate = feeders * processes;
+            float perFeeder = TdrConfig.FeedRatePerFeeder.Value;
+            float feedRate = feeders * perFeeder;
             if (TdrConfig.BirdsAffectDecay.Value)
             {
-                feedRate += birds * TdrConfig.BirdFeedWeight.Value * processes;
+                feedRate += birds * TdrConfig.BirdFeedWeight.Value * perFeeder;
             }
             double feedSeconds = Math.Min(elapsed, GameTime.RealSecondsToDays(FeedSecondsCap));
             // Time decay uses the full elapsed days, feeding only the capped part: two feeders at
@@ -75,7 +75,7 @@ namespace TheDeadRemain
         /// </summary>
         private void ApplyProgress(ZDO zdo, float now, double nowDay, bool forceWrite)
         {
-            if (progress >= 3f)
+            if (progress >= Stages.Gone)
             {
                 Gone("decayed", TdrConfig.Loot.Value == LootMode.Vanilla);
                 return;
@@ -84,7 +84,7 @@ namespace TheDeadRemain
             {
                 progress = 0f;
             }
-            int newStage = Mathf.Clamp((int)Math.Floor(progress), 0, 2);
+            int newStage = Mathf.Clamp((int)Math.Floor(progress), Stages.Fresh, Stages.Bones);
             bool stageChanged = newStage != Stage;
             Stage = newStage;
             FeedProgress = Mathf.Clamp01(progress - newStage);
@@ -111,7 +111,7 @@ namespace TheDeadRemain
             ZDO zdo = NView.GetZDO();
             int oldStage = Stage;
             ReadPredicted(zdo);
-            if (Stage < oldStage && progress > oldStage - 0.01f)
+            if (Stage < oldStage && progress > oldStage - SkewMargin)
             {
                 Stage = oldStage;
                 FeedProgress = 0f;
@@ -126,7 +126,7 @@ namespace TheDeadRemain
 
         private void ReadStage(ZDO zdo)
         {
-            Stage = Mathf.Clamp(zdo.GetInt(ZdoKeys.Stage, 0), 0, 2);
+            Stage = Mathf.Clamp(zdo.GetInt(ZdoKeys.Stage, 0), Stages.Fresh, Stages.Bones);
             FeedProgress = Mathf.Clamp01(zdo.GetFloat(ZdoKeys.FeedProgress, 0f));
         }
 
@@ -134,7 +134,7 @@ namespace TheDeadRemain
         {
             // Capped at 2.999 so a non-owner never predicts the removal itself.
             float predicted = Mathf.Clamp(CarcassRegistry.ProgressFromZdo(zdo, GameTime.NowDay), 0f, MaxShownProgress);
-            Stage = Mathf.Clamp((int)Math.Floor(predicted), 0, 2);
+            Stage = Mathf.Clamp((int)Math.Floor(predicted), Stages.Fresh, Stages.Bones);
             FeedProgress = Mathf.Clamp01(predicted - Stage);
             progress = predicted;
         }
@@ -162,7 +162,7 @@ namespace TheDeadRemain
             {
                 return false;
             }
-            if (value >= 3f)
+            if (value >= Stages.Gone)
             {
                 Gone(reason, TdrConfig.Loot.Value == LootMode.Vanilla);
                 return true;
@@ -264,7 +264,7 @@ namespace TheDeadRemain
 
         private bool TryRestorePose(ZDO zdo)
         {
-            return ApplyPose(zdo.GetByteArray(ZdoKeys.Pose, (byte[])null));
+            return ApplyPose(zdo.GetByteArray(ZdoKeys.Pose, null));
         }
 
         private bool ApplyPose(byte[] data)

@@ -42,7 +42,7 @@ namespace TheDeadRemain
             /// Index into carcass.AllBodies; -1 when the body was not found there, which Begin
             /// replaces with the nearest body.
             /// </summary>
-            internal int Body;
+            internal int BodyIndex;
             /// <summary>
             /// Body-local, so the point still lands on the same spot if the body moves before the
             /// owner answers.
@@ -123,7 +123,7 @@ namespace TheDeadRemain
         // The carry pose is forced while a drag runs.
         internal static bool ForcesEncumbered;
         internal static ZSyncAnimation LocalZanim;
-        internal static float AnchorSpeed = 3f;
+        internal static float AnchorSpeed = AnchorMinSpeed;
         private static Func<bool> dismembermentCarrying;
         private static bool dismembermentBound;
 
@@ -136,9 +136,9 @@ namespace TheDeadRemain
             // DragMaxSize 2 and share 0.5: 1.5 × 0.8 = 1.2, which sits 0.2 of the way from 1 to 2,
             // so the cap is 20% of the way from DragSpeedSmall to DragSpeedLarge. The 1.01 floor
             // keeps the range non-empty when DragMaxSize is 1 or less.
-            float shown = Mathf.InverseLerp(1f, Mathf.Max(1.01f, TdrConfig.DragMaxSize.Value), size
+            float along = Mathf.InverseLerp(1f, Mathf.Max(1.01f, TdrConfig.DragMaxSize.Value), size
                 * Mathf.Lerp(0.6f, 1f, Mathf.Clamp01(share)));
-            return Mathf.Lerp(TdrConfig.DragSpeedSmall.Value, TdrConfig.DragSpeedLarge.Value, shown);
+            return Mathf.Lerp(TdrConfig.DragSpeedSmall.Value, TdrConfig.DragSpeedLarge.Value, along);
         }
 
         // ---------------------------------------------------------------
@@ -260,10 +260,10 @@ namespace TheDeadRemain
                 Refuse(carcass, player, refusal);
                 return false;
             }
-            Rigidbody byRays;
-            Vector3 rayGrip;
-            PickGrip(carcass, player, nearestIfMissed, out byRays, out rayGrip);
-            if (byRays == null)
+            Rigidbody picked;
+            Vector3 pickedGrip;
+            PickGrip(carcass, player, nearestIfMissed, out picked, out pickedGrip);
+            if (picked == null)
             {
                 Refuse(carcass, player, "nothing to hold on to");
                 return false;
@@ -273,8 +273,8 @@ namespace TheDeadRemain
             // Id matches pending.
             pending = new Request
             {
-                Carcass = carcass, Id = carcass.Id, Body = Array.IndexOf(carcass.AllBodies, byRays),
-                Grip = byRays.transform.InverseTransformPoint(rayGrip), Source = source,
+                Carcass = carcass, Id = carcass.Id, BodyIndex = Array.IndexOf(carcass.AllBodies, picked),
+                Grip = picked.transform.InverseTransformPoint(pickedGrip), Source = source,
                 Until = now + AnswerSeconds, NextResend = now + ResendSeconds,
                 Frame = Time.frameCount,
             };
@@ -289,11 +289,11 @@ namespace TheDeadRemain
             if (view.IsOwner())
             {
                 // A non-null result is the owner's refusal text.
-                string away = carcass.OwnerAcceptDrag(ZDOMan.GetSessionID());
-                if (away != null)
+                string reason = carcass.OwnerAcceptDrag(ZDOMan.GetSessionID());
+                if (reason != null)
                 {
                     pending = null;
-                    Refuse(carcass, player, away);
+                    Refuse(carcass, player, reason);
                     return false;
                 }
                 return OnGranted(carcass);
@@ -331,7 +331,7 @@ namespace TheDeadRemain
                 return "your hands are full";
             }
             // Stage 2 and later counts as bones here, as in UpdateActive.
-            if (carcass.Stage >= 2 || carcass.Visual.Bones)
+            if (carcass.Stage >= Stages.Bones || carcass.Visual.Bones)
             {
                 return "nothing left but bones";
             }
@@ -345,7 +345,7 @@ namespace TheDeadRemain
             }
             // A carcass that is neither settled nor moving is refused until it has been loaded for
             // 2 seconds.
-            if (!carcass.Settled && !carcass.Moving && carcass.SecondsLoaded < 2f)
+            if (!carcass.Settled && !carcass.Moving && carcass.SecondsLoaded < Carcass.MinSecondsLoadedToDrag)
             {
                 return "wait until it lies still";
             }
@@ -416,8 +416,7 @@ namespace TheDeadRemain
             }
             // Cleared before Refuse so the carcass is not left waiting for an answer.
             pending = null;
-            string text = string.IsNullOrEmpty(reason) ? "refused" : reason;
-            Refuse(carcass, Player.m_localPlayer, text);
+            Refuse(carcass, Player.m_localPlayer, string.IsNullOrEmpty(reason) ? "refused" : reason);
         }
 
         internal static bool OnGranted(Carcass carcass)
@@ -465,7 +464,7 @@ namespace TheDeadRemain
             // refusal below, or OnGranted's catch).
             carcass.BeginOwnerMove();
             Rigidbody[] bodies = carcass.AllBodies;
-            Rigidbody body = request.Body >= 0 && request.Body < bodies.Length ? bodies[request.Body] : null;
+            Rigidbody body = request.BodyIndex >= 0 && request.BodyIndex < bodies.Length ? bodies[request.BodyIndex] : null;
             Vector3 grip = request.Grip;
             // The body list may change while the request waits.
             if (!carcass.IsLiveBody(body))
@@ -508,10 +507,10 @@ namespace TheDeadRemain
                 anchor.useGravity = false;
                 anchor.interpolation = RigidbodyInterpolation.Interpolate;
                 anchor.position = point;
-                DragAnchor drag = anchorObject.AddComponent<DragAnchor>();
-                drag.Player = player;
-                drag.Body = anchor;
-                drag.Carcass = carcass;
+                DragAnchor driver = anchorObject.AddComponent<DragAnchor>();
+                driver.Player = player;
+                driver.Body = anchor;
+                driver.Carcass = carcass;
 
                 // A plain ConfigurableJoint between the body and the anchor,
                 // free on every axis and pulled by drives sized to the
@@ -548,7 +547,7 @@ namespace TheDeadRemain
                 hold = new Hold
                 {
                     Carcass = carcass, Player = player, Body = body, BodyIndex = Array.IndexOf(bodies, body),
-                    Grip = grip, Joint = joint, AnchorObject = anchorObject, Anchor = anchor, Driver = drag,
+                    Grip = grip, Joint = joint, AnchorObject = anchorObject, Anchor = anchor, Driver = driver,
                     Source = request.Source, StartFrame = Time.frameCount, From = point, Since = Time.time,
                 };
             }
@@ -570,7 +569,7 @@ namespace TheDeadRemain
             SpeedCap = speedCap;
             // The anchor runs a little ahead of the speed cap so it does not trail the player. A
             // cap of 2 m/s gives 3 m/s; a cap of 4 m/s gives 4.6 m/s.
-            AnchorSpeed = Mathf.Max(3f, speedCap + 0.6f);
+            AnchorSpeed = Mathf.Max(AnchorMinSpeed, speedCap + 0.6f);
             LocalSEMan = player.GetSEMan();
             LocalZanim = player.GetZAnim();
             Capping = true;
@@ -675,14 +674,14 @@ namespace TheDeadRemain
                     OnGranted(carcass);
                     return;
                 }
-                string away = carcass.OwnerAcceptDrag(ZDOMan.GetSessionID());
-                if (away == null)
+                string reason = carcass.OwnerAcceptDrag(ZDOMan.GetSessionID());
+                if (reason == null)
                 {
                     OnGranted(carcass);
                     return;
                 }
                 pending = null;
-                Refuse(carcass, player, away);
+                Refuse(carcass, player, reason);
                 return;
             }
             // Every second the owner is re-read, but the RPC is sent again only when ownership has
@@ -711,76 +710,76 @@ namespace TheDeadRemain
         {
             Hold hold = active;
             Carcass carcass = hold.Carcass;
-            string away = null;
+            string reason = null;
             // The checks run in order and only the first reason is kept for the log.
             if (player != hold.Player)
             {
-                away = "no player";
+                reason = "no player";
             }
             else if (carcass == null || !carcass.IsValid || carcass.Removing)
             {
-                away = "carcass gone";
+                reason = "carcass gone";
             }
             else if (!carcass.IsOwner)
             {
-                away = "ownership lost";
+                reason = "ownership lost";
             }
             else if (!carcass.Dragging)
             {
                 // Stage 2 and later counts as bones, as in LocalRefusal.
-                away = carcass.Stage >= 2 ? "bones" : "frozen";
+                reason = carcass.Stage >= Stages.Bones ? "bones" : "frozen";
             }
             else if (hold.Joint == null || hold.Body == null || hold.Anchor == null)
             {
-                away = "grip broke";
+                reason = "grip broke";
             }
             else if (player.IsDead())
             {
-                away = "death";
+                reason = "death";
             }
             else if (player.IsTeleporting())
             {
-                away = "teleport";
+                reason = "teleport";
             }
             else if (player.IsSwimming())
             {
-                away = "swimming";
+                reason = "swimming";
             }
             else if (player.IsAttached() || player.IsAttachedToShip() || player.GetDoodadController() != null)
             {
-                away = "attached";
+                reason = "attached";
             }
             else if (player.GetStandingOnShip() != null)
             {
-                away = "on a ship";
+                reason = "on a ship";
             }
             else if (player.InPlaceMode())
             {
-                away = "place mode";
+                reason = "place mode";
             }
             else if (player.InDodge())
             {
-                away = "dodge";
+                reason = "dodge";
             }
             else if (player.IsSleeping() || player.InBed())
             {
-                away = "sleep";
+                reason = "sleep";
             }
             else if (player.InAttack())
             {
-                away = "attack";
+                reason = "attack";
             }
             else if (Time.frameCount > hold.StartFrame && Released(player, hold))
             {
-                away = "let go";
+                reason = "let go";
             }
             else
             {
-                away = SnagCheck(player, hold);
+                reason = SnagCheck(player, hold);
             }
-            if (away != null)
+            if (reason != null)
             {
-                End(away);
+                End(reason);
             }
         }
 
@@ -859,7 +858,7 @@ namespace TheDeadRemain
             Capping = false;
             ForcesEncumbered = false;
             SpeedCap = float.MaxValue;
-            AnchorSpeed = 3f;
+            AnchorSpeed = AnchorMinSpeed;
             // Each cleanup step has its own try, so one failure does not leave the others undone.
             try
             {
