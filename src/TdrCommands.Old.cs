@@ -119,9 +119,9 @@ namespace TheDeadRemain
                           .Append(", capped at creation ").Append(CarcassFactory.CappedThisSession)
                           .Append(", removed by the server sweep ").Append(ServerCarcassIndex.RemovedBySweep).Append(" (")
                           .Append(ServerCarcassIndex.SweepsRun).Append(" sweeps)\n");
-                        sb.Append("Lifespan ").Append(F(TdrConfig.LifespanDays.Value)).Append(" days (")
-                          .Append(F(GameTime.BaseRatePerDay)).Append(" stages/day), loot ").Append(TdrConfig.Loot.Value)
-                          .Append(", day length ").Append(F((float)GameTime.DayLength))
+                        sb.Append("Lifespan ").Append(Format(TdrConfig.LifespanDays.Value)).Append(" days (")
+                          .Append(Format(GameTime.BaseRatePerDay)).Append(" stages/day), loot ").Append(TdrConfig.Loot.Value)
+                          .Append(", day length ").Append(Format((float)GameTime.DayLength))
                           .Append(" s, now day ").Append(GameTime.NowDay.ToString("0.000", CultureInfo.InvariantCulture)).Append('\n');
                         // A negative CarcassPatternCount means no carcass list restricts species,
                         // so it is shown as "all" rather than as a number.
@@ -167,12 +167,12 @@ namespace TheDeadRemain
                         }
                         if (found.Count == 0)
                         {
-                                return "No loaded carcass within " + F(ListRange) + " m (" + loaded.Count + " loaded in all).";
+                                return "No loaded carcass within " + Format(ListRange) + " m (" + loaded.Count + " loaded in all).";
                         }
                         // Sorted by distance, the key of each pair, so the nearest comes first.
                         found.Sort((a, b) => a.Key.CompareTo(b.Key));
                         StringBuilder sb = new StringBuilder();
-                        sb.Append(found.Count).Append(" carcass(es) within ").Append(F(ListRange)).Append(" m:");
+                        sb.Append(found.Count).Append(" carcass(es) within ").Append(Format(ListRange)).Append(" m:");
                         for (int i = 0; i < found.Count; i++)
                         {
                                 Carcass c = found[i].Value;
@@ -180,7 +180,7 @@ namespace TheDeadRemain
                                   .Append("  P=").Append(c.Progress.ToString("0.00", CultureInfo.InvariantCulture))
                                   .Append("  feeders ").Append(c.Feeders).Append("  birds ").Append(BirdFlocks.LandedBirdCount(c))
                                   .Append("  owner ").Append(c.IsOwner ? "yes" : "no").Append("  settled ").Append(c.Settled ? "yes" : "no")
-                                  .Append("  ").Append(F(found[i].Key)).Append(" m  ").Append(c.Id);
+                                  .Append("  ").Append(Format(found[i].Key)).Append(" m  ").Append(c.Id);
                         }
                         return sb.ToString();
                 }
@@ -197,7 +197,7 @@ namespace TheDeadRemain
                         Carcass c = NearestTarget();
                         if (c == null)
                         {
-                                return "No carcass within " + F(TargetRange) + " m.";
+                                return "No carcass within " + Format(TargetRange) + " m.";
                         }
                         // Only the owner changes a carcass, so a non-owner is refused here rather
                         // than writing state it does not own.
@@ -226,7 +226,7 @@ namespace TheDeadRemain
                         Carcass c = NearestTarget();
                         if (c == null)
                         {
-                                return "No carcass within " + F(TargetRange) + " m.";
+                                return "No carcass within " + Format(TargetRange) + " m.";
                         }
                         if (!c.IsOwner)
                         {
@@ -238,8 +238,8 @@ namespace TheDeadRemain
                         // Removing is checked after AddProgress because enough days can push the
                         // carcass past its last stage and start its removal.
                         return c.Removing
-                                ? name + " aged " + F(days) + " days: Gone."
-                                : name + " aged " + F(days) + " days: P " + before.ToString("0.00", CultureInfo.InvariantCulture)
+                                ? name + " aged " + Format(days) + " days: Gone."
+                                : name + " aged " + Format(days) + " days: P " + before.ToString("0.00", CultureInfo.InvariantCulture)
                                         + " -> " + c.Progress.ToString("0.00", CultureInfo.InvariantCulture) + " (" + Stages.Name(c.Stage) + ").";
                 }
 
@@ -361,7 +361,7 @@ namespace TheDeadRemain
                         return TryOrigin(out origin) ? CarcassRegistry.FindNearest(origin, TargetRange, null) : null;
                 }
 
-                private static string F(float value)
+                private static string Format(float value)
                 {
                         // Invariant culture keeps '.' as the decimal point; up to two decimals,
                         // trailing zeros dropped, e.g. 60 shows as "60" and 2.5 as "2.5".

@@ -145,10 +145,10 @@ internal static class TdrCommands
             .Append(", removed by the server sweep ").Append(ServerCarcassIndex.RemovedBySweep)
             .Append(" (").Append(ServerCarcassIndex.SweepsRun).Append(" sweeps)\n");
 
-        text.Append("Lifespan ").Append(F(TdrConfig.LifespanDays.Value)).Append(" days (")
-            .Append(F(GameTime.BaseRatePerDay)).Append(" stages/day), loot ")
+        text.Append("Lifespan ").Append(Format(TdrConfig.LifespanDays.Value)).Append(" days (")
+            .Append(Format(GameTime.BaseRatePerDay)).Append(" stages/day), loot ")
             .Append(TdrConfig.Loot.Value)
-            .Append(", day length ").Append(F((float)GameTime.DayLength))
+            .Append(", day length ").Append(Format((float)GameTime.DayLength))
             .Append(" s, now day ").Append(GameTime.NowDay.ToString("0.000", CultureInfo.InvariantCulture))
             .Append('\n');
 
@@ -207,7 +207,7 @@ internal static class TdrCommands
 
         if (found.Count == 0)
         {
-            return "No loaded carcass within " + F(ListRange) + " m (" +
+            return "No loaded carcass within " + Format(ListRange) + " m (" +
                    loaded.Count.ToString() + " loaded in all).";
         }
 
@@ -215,7 +215,7 @@ internal static class TdrCommands
         found.Sort((a, b) => a.Key.CompareTo(b.Key));
 
         var text = new StringBuilder();
-        text.Append(found.Count).Append(" carcass(es) within ").Append(F(ListRange)).Append(" m:");
+        text.Append(found.Count).Append(" carcass(es) within ").Append(Format(ListRange)).Append(" m:");
 
         for (int i = 0; i < found.Count; i++)
         {
@@ -227,7 +227,7 @@ internal static class TdrCommands
                 .Append("  owner ").Append(c.IsOwner ? "yes" : "no")
                 .Append("  settled ").Append(c.Settled ? "yes" : "no")
                 .Append(c.Moving ? (c.Dragging || c.DraggedByOther ? "  dragged" : "  moving") : "")
-                .Append("  ").Append(F(found[i].Key)).Append(" m  ").Append(c.Id);
+                .Append("  ").Append(Format(found[i].Key)).Append(" m  ").Append(c.Id);
         }
 
         return text.ToString();
@@ -249,7 +249,7 @@ internal static class TdrCommands
         Carcass target = NearestTarget();
         if (target == null)
         {
-            return "No carcass within " + F(TargetRange) + " m.";
+            return "No carcass within " + Format(TargetRange) + " m.";
         }
         if (!target.IsOwner)
         {
@@ -276,7 +276,7 @@ internal static class TdrCommands
         Carcass target = NearestTarget();
         if (target == null)
         {
-            return "No carcass within " + F(TargetRange) + " m.";
+            return "No carcass within " + Format(TargetRange) + " m.";
         }
         if (!target.IsOwner)
         {
@@ -293,10 +293,10 @@ internal static class TdrCommands
         // Once aging has pushed the carcass into removal, its progress is not reported.
         if (target.Removing)
         {
-            return who + " aged " + F(days) + " days: Gone.";
+            return who + " aged " + Format(days) + " days: Gone.";
         }
 
-        return who + " aged " + F(days) + " days: P " + before.ToString("0.00", CultureInfo.InvariantCulture)
+        return who + " aged " + Format(days) + " days: P " + before.ToString("0.00", CultureInfo.InvariantCulture)
                + " -> " + target.Progress.ToString("0.00", CultureInfo.InvariantCulture)
                + " (" + Stages.Name(target.Stage) + ").";
     }
@@ -440,7 +440,7 @@ internal static class TdrCommands
         }
         if (target == null)
         {
-            return "No carcass within " + F(TargetRange) + " m.";
+            return "No carcass within " + Format(TargetRange) + " m.";
         }
 
         return target.JointReport();
@@ -485,7 +485,7 @@ internal static class TdrCommands
         return CarcassRegistry.FindNearest(origin, TargetRange, null);
     }
 
-    private static string F(float value)
+    private static string Format(float value)
     {
         // Up to two decimals, with a dot in every culture: 2.5f gives "2.5" and 60f gives "60".
         return value.ToString("0.##", CultureInfo.InvariantCulture);

@@ -112,87 +112,87 @@ namespace TheDeadRemain {
         public static void Bind(ConfigFile config) {
             file = config;
 
-            Enabled = B(General, "Enabled", true, "Master switch for new carcasses. Off = every new death "
+            Enabled = Bind(General, "Enabled", true, "Master switch for new carcasses. Off = every new death "
                 + "is a vanilla ragdoll again; carcasses already in the world run out their decay.", null);
-            LifespanDays = B(General, "LifespanDays", 3f, "In-game days a carcass lasts when nothing feeds "
+            LifespanDays = Bind(General, "LifespanDays", 3f, "In-game days a carcass lasts when nothing feeds "
                 + "on it (Fresh, Picked, Bones: one third each). Feeding makes it faster.", new AcceptableValueRange<float>(0.25f, 30f));
-            Loot = B(General, "LootMode", LootMode.Harvest, "Harvest: the loot stays in the carcass until "
+            Loot = Bind(General, "LootMode", LootMode.Harvest, "Harvest: the loot stays in the carcass until "
                 + "you butcher it (E); a Picked carcass gives less, Bones nothing. Vanilla: the loot drops "
                 + "beside the body at the usual moment and the body stays.", null);
-            PickedLootFactor = B(General, "PickedLootFactor", 0.5f, "Share of each loot stack a Picked "
+            PickedLootFactor = Bind(General, "PickedLootFactor", 0.5f, "Share of each loot stack a Picked "
                 + "carcass still gives when butchered (rounded at random, so 1 item drops half the time).", new AcceptableValueRange<float>(0f, 1f));
-            CarcassCreatures = B(General, "CarcassCreatures", "*", "Creatures (prefab names or patterns, "
+            CarcassCreatures = Bind(General, "CarcassCreatures", "*", "Creatures (prefab names or patterns, "
                 + "comma separated) whose death leaves a carcass. * = every creature with a persistent "
                 + "ragdoll. A * inside a name matches any run of characters (Troll*, *_Summoned).", null);
-            NeverCarcass = B(General, "NeverCarcass", DefaultNeverCarcass, "Creatures that never leave a "
+            NeverCarcass = Bind(General, "NeverCarcass", DefaultNeverCarcass, "Creatures that never leave a "
                 + "carcass. Wins over CarcassCreatures. Players and bosses are always skipped.", null);
-            CarcassesInWards = B(General, "CarcassesInWards", false, "Off = a creature that dies inside an "
+            CarcassesInWards = Bind(General, "CarcassesInWards", false, "Off = a creature that dies inside an "
                 + "active ward leaves a vanilla ragdoll that vanishes as usual, so a base never becomes a charnel house.", null);
 
-            MaxPerZone = B(Caps, "MaxPerZone", 8, "Carcasses in one 64 m zone. A new one past the cap sends "
+            MaxPerZone = Bind(Caps, "MaxPerZone", 8, "Carcasses in one 64 m zone. A new one past the cap sends "
                 + "the oldest straight to Gone (its loot drops first).", new AcceptableValueRange<int>(1, 64));
-            MaxWorld = B(Caps, "MaxWorld", 200, "Carcasses in the whole world (enforced by the server every "
+            MaxWorld = Bind(Caps, "MaxWorld", 200, "Carcasses in the whole world (enforced by the server every "
                 + "30 s). The oldest go first.", new AcceptableValueRange<int>(1, 5000));
-            LogCarcassCounts = B(Caps, "LogCarcassCounts", false, "Log the carcass counts (loaded, server "
+            LogCarcassCounts = Bind(Caps, "LogCarcassCounts", false, "Log the carcass counts (loaded, server "
                 + "index, total ZDOs, fullest zone) every CountLogMinutes.", null);
-            CountLogMinutes = B(Caps, "CountLogMinutes", 5f, "Minutes between two count lines.", new AcceptableValueRange<float>(0.5f, 120f));
+            CountLogMinutes = Bind(Caps, "CountLogMinutes", 5f, "Minutes between two count lines.", new AcceptableValueRange<float>(0.5f, 120f));
 
-            FeedRatePerFeeder = B(Decay, "FeedRatePerFeeder", 1.5f, "Stages per in-game day that each feeding "
+            FeedRatePerFeeder = Bind(Decay, "FeedRatePerFeeder", 1.5f, "Stages per in-game day that each feeding "
                 + "scavenger adds on top of the time floor (one stage = one third of the carcass).", new AcceptableValueRange<float>(0f, 20f));
-            BirdsAffectDecay = B(Decay, "BirdsAffectDecay", true, "Birds feeding on the ground also speed "
+            BirdsAffectDecay = Bind(Decay, "BirdsAffectDecay", true, "Birds feeding on the ground also speed "
                 + "decay (a small weight each).", null);
-            BirdFeedWeight = B(Decay, "BirdFeedWeight", 0.15f, "One landed bird counts as this many ground "
+            BirdFeedWeight = Bind(Decay, "BirdFeedWeight", 0.15f, "One landed bird counts as this many ground "
                 + "scavengers.", new AcceptableValueRange<float>(0f, 1f));
-            BiomeDecayMultipliers = B(Decay, "BiomeDecayMultipliers", DefaultBiomeMultipliers, "Time-floor "
+            BiomeDecayMultipliers = Bind(Decay, "BiomeDecayMultipliers", DefaultBiomeMultipliers, "Time-floor "
                 + "multiplier per biome (Heightmap.Biome names), fixed when the carcass is made. Below 1 = "
                 + "things keep longer. Unlisted biomes use 1.", null);
-            SettleTimeoutSeconds = B(Decay, "SettleTimeoutSeconds", 20f, "A ragdoll still moving after this "
+            SettleTimeoutSeconds = Bind(Decay, "SettleTimeoutSeconds", 20f, "A ragdoll still moving after this "
                 + "many seconds is frozen where it is.", new AcceptableValueRange<float>(3f, 120f));
 
-            EnableBirds = B(Birds, "EnableBirds", true, "A flock circles over every Fresh or Picked carcass "
+            EnableBirds = Bind(Birds, "EnableBirds", true, "A flock circles over every Fresh or Picked carcass "
                 + "by day; birds land to feed and scatter when anything comes near. Visual only.", null);
-            BirdsPerFlock = B(Birds, "BirdsPerFlock", 5, "Birds per flock (each flock is this +-1).", new AcceptableValueRange<int>(1, 12));
-            CircleHeight = B(Birds, "CircleHeight", 22f, "Metres above the carcass the flock circles at.", new AcceptableValueRange<float>(5f, 80f));
-            CircleRadius = B(Birds, "CircleRadius", 14f, "Radius of the circle in metres.", new AcceptableValueRange<float>(3f, 60f));
-            FlushRange = B(Birds, "FlushRange", 15f, "Anything alive (player or creature) this close to the "
+            BirdsPerFlock = Bind(Birds, "BirdsPerFlock", 5, "Birds per flock (each flock is this +-1).", new AcceptableValueRange<int>(1, 12));
+            CircleHeight = Bind(Birds, "CircleHeight", 22f, "Metres above the carcass the flock circles at.", new AcceptableValueRange<float>(5f, 80f));
+            CircleRadius = Bind(Birds, "CircleRadius", 14f, "Radius of the circle in metres.", new AcceptableValueRange<float>(3f, 60f));
+            FlushRange = Bind(Birds, "FlushRange", 15f, "Anything alive (player or creature) this close to the "
                 + "carcass scatters the birds on the ground and stops new landings.", new AcceptableValueRange<float>(2f, 60f));
-            BirdScale = B(Birds, "BirdScale", 1f, "Bird size multiplier.", new AcceptableValueRange<float>(0.25f, 4f));
-            BirdsVisibleDistance = B(Birds, "BirdsVisibleDistance", 180f, "Flocks farther than this from the "
+            BirdScale = Bind(Birds, "BirdScale", 1f, "Bird size multiplier.", new AcceptableValueRange<float>(0.25f, 4f));
+            BirdsVisibleDistance = Bind(Birds, "BirdsVisibleDistance", 180f, "Flocks farther than this from the "
                 + "camera are hidden and not updated.", new AcceptableValueRange<float>(30f, 1000f));
-            BirdsAtNight = B(Birds, "BirdsAtNight", false, "Keep flocks over carcasses at night too.", null);
+            BirdsAtNight = Bind(Birds, "BirdsAtNight", false, "Keep flocks over carcasses at night too.", null);
 
-            EnableScavengers = B(Scavengers, "EnableScavengers", true, "Wolves, boars, bears and the like walk "
+            EnableScavengers = Bind(Scavengers, "EnableScavengers", true, "Wolves, boars, bears and the like walk "
                 + "to a nearby carcass and feed on it when they are not hunting.", null);
-            ScavengerRanks = B(Scavengers, "ScavengerRanks", DefaultScavengerRanks, "Creature:rank pairs, "
+            ScavengerRanks = Bind(Scavengers, "ScavengerRanks", DefaultScavengerRanks, "Creature:rank pairs, "
                 + "comma separated. Only listed creatures scavenge. A higher rank displaces a lower one; "
                 + "equal ranks fight. Names may use * patterns.", null);
-            ScavengeRange = B(Scavengers, "ScavengeRange", 40f, "Metres a scavenger looks for a carcass.", new AcceptableValueRange<float>(5f, 150f));
-            ScavengerVisitChance = B(Scavengers, "ScavengerVisitChance", DefaultVisitChances, "Biome:percent "
+            ScavengeRange = Bind(Scavengers, "ScavengeRange", 40f, "Metres a scavenger looks for a carcass.", new AcceptableValueRange<float>(5f, 150f));
+            ScavengerVisitChance = Bind(Scavengers, "ScavengerVisitChance", DefaultVisitChances, "Biome:percent "
                 + "pairs (Heightmap.Biome names, the carcass's biome): the chance that a scavenger in range "
                 + "goes to that carcass at all. Rolled once per scavenger and carcass, so one that passes "
                 + "keeps coming back and one that fails never comes. Unlisted biomes use 100.", null);
-            MaxFeeders = B(Scavengers, "MaxFeeders", 4, "Scavengers feeding on one carcass at once; more "
+            MaxFeeders = Bind(Scavengers, "MaxFeeders", 4, "Scavengers feeding on one carcass at once; more "
                 + "arrivals contest it.", new AcceptableValueRange<int>(1, 12));
-            FeedingAlertMultiplier = B(Scavengers, "FeedingAlertMultiplier", 0.35f, "A feeding scavenger sees "
+            FeedingAlertMultiplier = Bind(Scavengers, "FeedingAlertMultiplier", 0.35f, "A feeding scavenger sees "
                 + "and hears only this share of its usual range (distracted).", new AcceptableValueRange<float>(0.05f, 1f));
-            InterruptRange = B(Scavengers, "InterruptRange", 8f, "A player this close to a feeding or "
+            InterruptRange = Bind(Scavengers, "InterruptRange", 8f, "A player this close to a feeding or "
                 + "approaching scavenger makes it attack at once.", new AcceptableValueRange<float>(1f, 40f));
-            ScavengersEatOwnKind = B(Scavengers, "ScavengersEatOwnKind", false, "Let a creature feed on a "
+            ScavengersEatOwnKind = Bind(Scavengers, "ScavengersEatOwnKind", false, "Let a creature feed on a "
                 + "carcass of its own species.", null);
 
-            EnableContests = B(Competition, "EnableContests", true, "Equal-rank scavengers fight over a full carcass.", null);
-            ContestCooldown = B(Competition, "ContestCooldown", 20f, "Real seconds between two contests at one carcass.", new AcceptableValueRange<float>(1f, 600f));
-            FightSeconds = B(Competition, "FightSeconds", 10f, "Real seconds a contest lasts before both sides stand down.", new AcceptableValueRange<float>(2f, 120f));
-            WaitRadius = B(Competition, "WaitRadius", 10f, "Metres from the carcass where a displaced or "
+            EnableContests = Bind(Competition, "EnableContests", true, "Equal-rank scavengers fight over a full carcass.", null);
+            ContestCooldown = Bind(Competition, "ContestCooldown", 20f, "Real seconds between two contests at one carcass.", new AcceptableValueRange<float>(1f, 600f));
+            FightSeconds = Bind(Competition, "FightSeconds", 10f, "Real seconds a contest lasts before both sides stand down.", new AcceptableValueRange<float>(2f, 120f));
+            WaitRadius = Bind(Competition, "WaitRadius", 10f, "Metres from the carcass where a displaced or "
                 + "lower-rank scavenger waits.", new AcceptableValueRange<float>(3f, 60f));
-            WaitTimeoutSeconds = B(Competition, "WaitTimeoutSeconds", 90f, "Real seconds a waiting scavenger "
+            WaitTimeoutSeconds = Bind(Competition, "WaitTimeoutSeconds", 90f, "Real seconds a waiting scavenger "
                 + "waits before it gives up.", new AcceptableValueRange<float>(5f, 900f));
-            ContestDamageMultiplier = B(Competition, "ContestDamageMultiplier", 0.25f, "Damage one contest "
+            ContestDamageMultiplier = Bind(Competition, "ContestDamageMultiplier", 0.25f, "Damage one contest "
                 + "fighter does to the other. 1 = vanilla (two wolves settle it in one or two bites); lower = "
                 + "a longer fight that usually ends with both alive. Hits on anything else are untouched.", new AcceptableValueRange<float>(0.05f, 1f));
 
-            VerboseLogging = B(Debug, "VerboseLogging", false, "Extra log lines while testing.", null);
-            LogEvents = B(Debug, "LogEvents", false, "One '[tdr]' info line per carcass create, stage change, gone, "
+            VerboseLogging = Bind(Debug, "VerboseLogging", false, "Extra log lines while testing.", null);
+            LogEvents = Bind(Debug, "LogEvents", false, "One '[tdr]' info line per carcass create, stage change, gone, "
                 + "cap, butcher, feed and contest in LogOutput.log (for scripted tests).", null);
 
             // Parse the lists once before hooking change events. Otherwise the dictionaries and
@@ -275,7 +275,7 @@ namespace TheDeadRemain {
             return float.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
 
-        private static ConfigEntry<T> B<T>(string section, string key, T value, string description, AcceptableValueBase range) {
+        private static ConfigEntry<T> Bind<T>(string section, string key, T value, string description, AcceptableValueBase range) {
             // Each bind gets a lower Order than the one before it (1000, 999, …), so the
             // configuration manager lists keys top to bottom in bind order.
             return file.Bind(section, key, value, new ConfigDescription(description, range, new ConfigurationManagerAttributes { Order = 1000 - order++ }));

@@ -143,69 +143,69 @@ namespace TheDeadRemain
         public static void Bind(ConfigFile config)
         {
             file = config;
-            Enabled = B(General, "Enabled", true, "Master switch for new carcasses. Off = every new death is a vanilla ragdoll again; carcasses already in the world run out their decay.");
-            LifespanDays = B(General, "LifespanDays", 3f, "In-game days a carcass lasts when nothing feeds on it (Fresh, Picked, Bones: one third each). Feeding makes it faster.", new AcceptableValueRange<float>(0.25f, 30f));
-            Loot = B(General, "LootMode", LootMode.Harvest, "Harvest: the loot stays in the carcass until you butcher it (E); a Picked carcass gives less, Bones nothing. Vanilla: the loot drops beside the body at the usual moment and the body stays.");
-            PickedLootFactor = B(General, "PickedLootFactor", 0.5f, "Share of each loot stack a Picked carcass still gives when butchered (rounded at random, so 1 item drops half the time).", new AcceptableValueRange<float>(0f, 1f));
-            CarcassCreatures = B(General, "CarcassCreatures", "*", "Creatures (prefab names or patterns, comma separated) whose death leaves a carcass. * = every creature with a persistent ragdoll. A * inside a name matches any run of characters (Troll*, *_Summoned).");
-            NeverCarcass = B(General, "NeverCarcass", DefaultNeverCarcass, "Creatures that never leave a carcass. Wins over CarcassCreatures. Players and bosses are always skipped.");
-            CarcassesInWards = B(General, "CarcassesInWards", false, "Off = a creature that dies inside an active ward leaves a vanilla ragdoll that vanishes as usual, so a base never becomes a charnel house.");
+            Enabled = Bind(General, "Enabled", true, "Master switch for new carcasses. Off = every new death is a vanilla ragdoll again; carcasses already in the world run out their decay.");
+            LifespanDays = Bind(General, "LifespanDays", 3f, "In-game days a carcass lasts when nothing feeds on it (Fresh, Picked, Bones: one third each). Feeding makes it faster.", new AcceptableValueRange<float>(0.25f, 30f));
+            Loot = Bind(General, "LootMode", LootMode.Harvest, "Harvest: the loot stays in the carcass until you butcher it (E); a Picked carcass gives less, Bones nothing. Vanilla: the loot drops beside the body at the usual moment and the body stays.");
+            PickedLootFactor = Bind(General, "PickedLootFactor", 0.5f, "Share of each loot stack a Picked carcass still gives when butchered (rounded at random, so 1 item drops half the time).", new AcceptableValueRange<float>(0f, 1f));
+            CarcassCreatures = Bind(General, "CarcassCreatures", "*", "Creatures (prefab names or patterns, comma separated) whose death leaves a carcass. * = every creature with a persistent ragdoll. A * inside a name matches any run of characters (Troll*, *_Summoned).");
+            NeverCarcass = Bind(General, "NeverCarcass", DefaultNeverCarcass, "Creatures that never leave a carcass. Wins over CarcassCreatures. Players and bosses are always skipped.");
+            CarcassesInWards = Bind(General, "CarcassesInWards", false, "Off = a creature that dies inside an active ward leaves a vanilla ragdoll that vanishes as usual, so a base never becomes a charnel house.");
 
-            MaxPerZone = B(Caps, "MaxPerZone", 8, "Carcasses in one 64 m zone. A new one past the cap sends the oldest straight to Gone (its loot drops first).", new AcceptableValueRange<int>(1, 64));
-            MaxWorld = B(Caps, "MaxWorld", 200, "Carcasses in the whole world (enforced by the server every 30 s). The oldest go first.", new AcceptableValueRange<int>(1, 5000));
-            LogCarcassCounts = B(Caps, "LogCarcassCounts", false, "Log the carcass counts (loaded, server index, total ZDOs, fullest zone) every CountLogMinutes.");
-            CountLogMinutes = B(Caps, "CountLogMinutes", 5f, "Minutes between two count lines.", new AcceptableValueRange<float>(0.5f, 120f));
+            MaxPerZone = Bind(Caps, "MaxPerZone", 8, "Carcasses in one 64 m zone. A new one past the cap sends the oldest straight to Gone (its loot drops first).", new AcceptableValueRange<int>(1, 64));
+            MaxWorld = Bind(Caps, "MaxWorld", 200, "Carcasses in the whole world (enforced by the server every 30 s). The oldest go first.", new AcceptableValueRange<int>(1, 5000));
+            LogCarcassCounts = Bind(Caps, "LogCarcassCounts", false, "Log the carcass counts (loaded, server index, total ZDOs, fullest zone) every CountLogMinutes.");
+            CountLogMinutes = Bind(Caps, "CountLogMinutes", 5f, "Minutes between two count lines.", new AcceptableValueRange<float>(0.5f, 120f));
 
-            FeedRatePerFeeder = B(Decay, "FeedRatePerFeeder", 1.5f, "Stages per in-game day that each feeding scavenger adds on top of the time floor (one stage = one third of the carcass).", new AcceptableValueRange<float>(0f, 20f));
-            BirdsAffectDecay = B(Decay, "BirdsAffectDecay", true, "Birds feeding on the ground also speed decay (a small weight each).");
-            BirdFeedWeight = B(Decay, "BirdFeedWeight", 0.15f, "One landed bird counts as this many ground scavengers.", new AcceptableValueRange<float>(0f, 1f));
-            BiomeDecayMultipliers = B(Decay, "BiomeDecayMultipliers", DefaultBiomeMultipliers, "Time-floor multiplier per biome (Heightmap.Biome names), fixed when the carcass is made. Below 1 = things keep longer. Unlisted biomes use 1.");
-            SettleTimeoutSeconds = B(Decay, "SettleTimeoutSeconds", 20f, "A ragdoll still moving after this many seconds is frozen where it is.", new AcceptableValueRange<float>(3f, 120f));
+            FeedRatePerFeeder = Bind(Decay, "FeedRatePerFeeder", 1.5f, "Stages per in-game day that each feeding scavenger adds on top of the time floor (one stage = one third of the carcass).", new AcceptableValueRange<float>(0f, 20f));
+            BirdsAffectDecay = Bind(Decay, "BirdsAffectDecay", true, "Birds feeding on the ground also speed decay (a small weight each).");
+            BirdFeedWeight = Bind(Decay, "BirdFeedWeight", 0.15f, "One landed bird counts as this many ground scavengers.", new AcceptableValueRange<float>(0f, 1f));
+            BiomeDecayMultipliers = Bind(Decay, "BiomeDecayMultipliers", DefaultBiomeMultipliers, "Time-floor multiplier per biome (Heightmap.Biome names), fixed when the carcass is made. Below 1 = things keep longer. Unlisted biomes use 1.");
+            SettleTimeoutSeconds = Bind(Decay, "SettleTimeoutSeconds", 20f, "A ragdoll still moving after this many seconds is frozen where it is.", new AcceptableValueRange<float>(3f, 120f));
 
-            EnableBirds = B(Birds, "EnableBirds", true, "A flock circles over every Fresh or Picked carcass by day; birds land to feed and scatter when anything comes near. Visual only.");
-            BirdsPerFlock = B(Birds, "BirdsPerFlock", 5, "Birds per flock (each flock is this +-1).", new AcceptableValueRange<int>(1, 12));
-            CircleHeight = B(Birds, "CircleHeight", 22f, "Metres above the carcass the flock circles at.", new AcceptableValueRange<float>(5f, 80f));
-            CircleRadius = B(Birds, "CircleRadius", 14f, "Radius of the circle in metres.", new AcceptableValueRange<float>(3f, 60f));
-            FlushRange = B(Birds, "FlushRange", 15f, "Anything alive (player or creature) this close to the carcass scatters the birds on the ground and stops new landings.", new AcceptableValueRange<float>(2f, 60f));
-            BirdScale = B(Birds, "BirdScale", 1f, "Bird size multiplier.", new AcceptableValueRange<float>(0.25f, 4f));
-            BirdsVisibleDistance = B(Birds, "BirdsVisibleDistance", 180f, "Flocks farther than this from the camera are hidden and not updated.", new AcceptableValueRange<float>(30f, 1000f));
-            BirdsAtNight = B(Birds, "BirdsAtNight", false, "Keep flocks over carcasses at night too.");
-            BirdsKillable = B(Birds, "BirdsKillable", true, "Birds over a carcass can be killed like vanilla birds: one hit (an arrow or spear at a flying one, any weapon at one on the ground) kills it, with vanilla's death puff, and it drops vanilla's loot (Feathers). The rest of the flock scatters, and a bird killed over a carcass never comes back to it.");
-            MinFeathersPerBird = B(Birds, "MinFeathersPerBird", 1, "At least this many Feathers drop from every bird killed over a carcass (vanilla's own drop already gives 3).", new AcceptableValueRange<int>(1, 20));
-            SneakFlushRange = B(Birds, "SneakFlushRange", 3f, "A crouching player only scatters the birds this close to the carcass (FlushRange applies to everyone else), so you can sneak up on feeding birds and strike them. Set it as high as FlushRange to turn this off.", new AcceptableValueRange<float>(1f, 60f));
+            EnableBirds = Bind(Birds, "EnableBirds", true, "A flock circles over every Fresh or Picked carcass by day; birds land to feed and scatter when anything comes near. Visual only.");
+            BirdsPerFlock = Bind(Birds, "BirdsPerFlock", 5, "Birds per flock (each flock is this +-1).", new AcceptableValueRange<int>(1, 12));
+            CircleHeight = Bind(Birds, "CircleHeight", 22f, "Metres above the carcass the flock circles at.", new AcceptableValueRange<float>(5f, 80f));
+            CircleRadius = Bind(Birds, "CircleRadius", 14f, "Radius of the circle in metres.", new AcceptableValueRange<float>(3f, 60f));
+            FlushRange = Bind(Birds, "FlushRange", 15f, "Anything alive (player or creature) this close to the carcass scatters the birds on the ground and stops new landings.", new AcceptableValueRange<float>(2f, 60f));
+            BirdScale = Bind(Birds, "BirdScale", 1f, "Bird size multiplier.", new AcceptableValueRange<float>(0.25f, 4f));
+            BirdsVisibleDistance = Bind(Birds, "BirdsVisibleDistance", 180f, "Flocks farther than this from the camera are hidden and not updated.", new AcceptableValueRange<float>(30f, 1000f));
+            BirdsAtNight = Bind(Birds, "BirdsAtNight", false, "Keep flocks over carcasses at night too.");
+            BirdsKillable = Bind(Birds, "BirdsKillable", true, "Birds over a carcass can be killed like vanilla birds: one hit (an arrow or spear at a flying one, any weapon at one on the ground) kills it, with vanilla's death puff, and it drops vanilla's loot (Feathers). The rest of the flock scatters, and a bird killed over a carcass never comes back to it.");
+            MinFeathersPerBird = Bind(Birds, "MinFeathersPerBird", 1, "At least this many Feathers drop from every bird killed over a carcass (vanilla's own drop already gives 3).", new AcceptableValueRange<int>(1, 20));
+            SneakFlushRange = Bind(Birds, "SneakFlushRange", 3f, "A crouching player only scatters the birds this close to the carcass (FlushRange applies to everyone else), so you can sneak up on feeding birds and strike them. Set it as high as FlushRange to turn this off.", new AcceptableValueRange<float>(1f, 60f));
 
-            EnableScavengers = B(Scavengers, "EnableScavengers", true, "Wolves, boars, bears and the like walk to a nearby carcass and feed on it when they are not hunting.");
-            ScavengerRanks = B(Scavengers, "ScavengerRanks", DefaultScavengerRanks, "Creature:rank pairs, comma separated. Only listed creatures scavenge. A higher rank displaces a lower one; equal ranks fight. Names may use * patterns.");
-            ScavengeRange = B(Scavengers, "ScavengeRange", 40f, "Metres a scavenger looks for a carcass.", new AcceptableValueRange<float>(5f, 150f));
-            ScavengerVisitChance = B(Scavengers, "ScavengerVisitChance", DefaultVisitChances, "Biome:percent pairs (Heightmap.Biome names, the carcass's biome): the chance that a scavenger in range goes to that carcass at all. Rolled once per scavenger and carcass, so one that passes keeps coming back and one that fails never comes. Unlisted biomes use 100.");
-            MaxFeeders = B(Scavengers, "MaxFeeders", 4, "Scavengers feeding on one carcass at once; more arrivals contest it.", new AcceptableValueRange<int>(1, 12));
-            FeedingAlertMultiplier = B(Scavengers, "FeedingAlertMultiplier", 0.35f, "A feeding scavenger sees and hears only this share of its usual range (distracted).", new AcceptableValueRange<float>(0.05f, 1f));
-            InterruptRange = B(Scavengers, "InterruptRange", 8f, "A player this close to a feeding or approaching scavenger makes it attack at once.", new AcceptableValueRange<float>(1f, 40f));
-            ScavengersEatOwnKind = B(Scavengers, "ScavengersEatOwnKind", false, "Let a creature feed on a carcass of its own species.");
+            EnableScavengers = Bind(Scavengers, "EnableScavengers", true, "Wolves, boars, bears and the like walk to a nearby carcass and feed on it when they are not hunting.");
+            ScavengerRanks = Bind(Scavengers, "ScavengerRanks", DefaultScavengerRanks, "Creature:rank pairs, comma separated. Only listed creatures scavenge. A higher rank displaces a lower one; equal ranks fight. Names may use * patterns.");
+            ScavengeRange = Bind(Scavengers, "ScavengeRange", 40f, "Metres a scavenger looks for a carcass.", new AcceptableValueRange<float>(5f, 150f));
+            ScavengerVisitChance = Bind(Scavengers, "ScavengerVisitChance", DefaultVisitChances, "Biome:percent pairs (Heightmap.Biome names, the carcass's biome): the chance that a scavenger in range goes to that carcass at all. Rolled once per scavenger and carcass, so one that passes keeps coming back and one that fails never comes. Unlisted biomes use 100.");
+            MaxFeeders = Bind(Scavengers, "MaxFeeders", 4, "Scavengers feeding on one carcass at once; more arrivals contest it.", new AcceptableValueRange<int>(1, 12));
+            FeedingAlertMultiplier = Bind(Scavengers, "FeedingAlertMultiplier", 0.35f, "A feeding scavenger sees and hears only this share of its usual range (distracted).", new AcceptableValueRange<float>(0.05f, 1f));
+            InterruptRange = Bind(Scavengers, "InterruptRange", 8f, "A player this close to a feeding or approaching scavenger makes it attack at once.", new AcceptableValueRange<float>(1f, 40f));
+            ScavengersEatOwnKind = Bind(Scavengers, "ScavengersEatOwnKind", false, "Let a creature feed on a carcass of its own species.");
 
-            EnableContests = B(Competition, "EnableContests", true, "Equal-rank scavengers fight over a full carcass.");
-            ContestCooldown = B(Competition, "ContestCooldown", 20f, "Real seconds between two contests at one carcass.", new AcceptableValueRange<float>(1f, 600f));
-            FightSeconds = B(Competition, "FightSeconds", 10f, "Real seconds a contest lasts before both sides stand down.", new AcceptableValueRange<float>(2f, 120f));
-            WaitRadius = B(Competition, "WaitRadius", 10f, "Metres from the carcass where a displaced or lower-rank scavenger waits.", new AcceptableValueRange<float>(3f, 60f));
-            WaitTimeoutSeconds = B(Competition, "WaitTimeoutSeconds", 90f, "Real seconds a waiting scavenger waits before it gives up.", new AcceptableValueRange<float>(5f, 900f));
-            ContestDamageMultiplier = B(Competition, "ContestDamageMultiplier", 0.25f, "Damage one contest fighter does to the other. 1 = vanilla (two wolves settle it in one or two bites); lower = a longer fight that usually ends with both alive. Hits on anything else are untouched.", new AcceptableValueRange<float>(0.05f, 1f));
+            EnableContests = Bind(Competition, "EnableContests", true, "Equal-rank scavengers fight over a full carcass.");
+            ContestCooldown = Bind(Competition, "ContestCooldown", 20f, "Real seconds between two contests at one carcass.", new AcceptableValueRange<float>(1f, 600f));
+            FightSeconds = Bind(Competition, "FightSeconds", 10f, "Real seconds a contest lasts before both sides stand down.", new AcceptableValueRange<float>(2f, 120f));
+            WaitRadius = Bind(Competition, "WaitRadius", 10f, "Metres from the carcass where a displaced or lower-rank scavenger waits.", new AcceptableValueRange<float>(3f, 60f));
+            WaitTimeoutSeconds = Bind(Competition, "WaitTimeoutSeconds", 90f, "Real seconds a waiting scavenger waits before it gives up.", new AcceptableValueRange<float>(5f, 900f));
+            ContestDamageMultiplier = Bind(Competition, "ContestDamageMultiplier", 0.25f, "Damage one contest fighter does to the other. 1 = vanilla (two wolves settle it in one or two bites); lower = a longer fight that usually ends with both alive. Hits on anything else are untouched.", new AcceptableValueRange<float>(0.05f, 1f));
 
-            EnableDragging = B(Dragging, "EnableDragging", true, "PickUpKey (8 - Keys) or Shift+E (the alt key + Use, like vanilla's item stands and saddles) on a carcass grabs it by the part you look at and drags it. E alone still butchers.");
-            Drag = B(Dragging, "DragMode", DragMode.Toggle, "Toggle: press PickUpKey or E again to let go. Hold: drag while you hold the key you grabbed it with (PickUpKey or E), let go when you release it.");
-            DragMaxSize = B(Dragging, "DragMaxSize", 5f, "Creatures bigger than this (metres, the larger of height and width) are too heavy to drag. Lox and bears are 3.5, trolls 6.6.", new AcceptableValueRange<float>(0.5f, 20f));
-            DragSpeedSmall = B(Dragging, "DragSpeedSmall", 2.4f, "Top speed in m/s while dragging something small (a boar or a deer). No running or jumping while dragging.", new AcceptableValueRange<float>(0.3f, 7f));
-            DragSpeedLarge = B(Dragging, "DragSpeedLarge", 0.8f, "Top speed in m/s while dragging something of DragMaxSize. Sizes in between scale between the two.", new AcceptableValueRange<float>(0.3f, 7f));
-            DragBreakDistance = B(Dragging, "DragBreakDistance", 1.5f, "Metres the body may lag behind your hand (caught on a fence, a rock or a door frame) for half a second before you lose your grip.", new AcceptableValueRange<float>(0.3f, 5f));
-            DragSyncHz = B(Dragging, "DragSyncHz", 8f, "Times per second the dragger sends the body's pose to other players while it moves (each send is the whole carcass, ~1 KB).", new AcceptableValueRange<float>(2f, 20f));
-            DragIntoWards = B(Dragging, "DragIntoWards", true, "Off = a carcass let go inside an active ward is removed as soon as it settles (its loot drops), as a kill there would be.");
-            DragBloodTrail = B(Dragging, "DragBloodTrail", true, "A dragged carcass leaves a trail of blood on the ground behind it, drawn by Crimson Blood (its look, lifetime and limits apply; nothing without it). Fresh bodies bleed most, Picked ones a little, bones not at all.");
-            DragBloodMaxDrops = B(Dragging, "DragBloodMaxDrops", 40, "Most blood marks one drag of a fresh boar-sized carcass leaves. They thin out along the way, so a long haul does not paint a road; bigger bodies leave more, older ones fewer. 0 = no trail.", new AcceptableValueRange<int>(0, 200));
+            EnableDragging = Bind(Dragging, "EnableDragging", true, "PickUpKey (8 - Keys) or Shift+E (the alt key + Use, like vanilla's item stands and saddles) on a carcass grabs it by the part you look at and drags it. E alone still butchers.");
+            Drag = Bind(Dragging, "DragMode", DragMode.Toggle, "Toggle: press PickUpKey or E again to let go. Hold: drag while you hold the key you grabbed it with (PickUpKey or E), let go when you release it.");
+            DragMaxSize = Bind(Dragging, "DragMaxSize", 5f, "Creatures bigger than this (metres, the larger of height and width) are too heavy to drag. Lox and bears are 3.5, trolls 6.6.", new AcceptableValueRange<float>(0.5f, 20f));
+            DragSpeedSmall = Bind(Dragging, "DragSpeedSmall", 2.4f, "Top speed in m/s while dragging something small (a boar or a deer). No running or jumping while dragging.", new AcceptableValueRange<float>(0.3f, 7f));
+            DragSpeedLarge = Bind(Dragging, "DragSpeedLarge", 0.8f, "Top speed in m/s while dragging something of DragMaxSize. Sizes in between scale between the two.", new AcceptableValueRange<float>(0.3f, 7f));
+            DragBreakDistance = Bind(Dragging, "DragBreakDistance", 1.5f, "Metres the body may lag behind your hand (caught on a fence, a rock or a door frame) for half a second before you lose your grip.", new AcceptableValueRange<float>(0.3f, 5f));
+            DragSyncHz = Bind(Dragging, "DragSyncHz", 8f, "Times per second the dragger sends the body's pose to other players while it moves (each send is the whole carcass, ~1 KB).", new AcceptableValueRange<float>(2f, 20f));
+            DragIntoWards = Bind(Dragging, "DragIntoWards", true, "Off = a carcass let go inside an active ward is removed as soon as it settles (its loot drops), as a kill there would be.");
+            DragBloodTrail = Bind(Dragging, "DragBloodTrail", true, "A dragged carcass leaves a trail of blood on the ground behind it, drawn by Crimson Blood (its look, lifetime and limits apply; nothing without it). Fresh bodies bleed most, Picked ones a little, bones not at all.");
+            DragBloodMaxDrops = Bind(Dragging, "DragBloodMaxDrops", 40, "Most blood marks one drag of a fresh boar-sized carcass leaves. They thin out along the way, so a long haul does not paint a road; bigger bodies leave more, older ones fewer. 0 = no trail.", new AcceptableValueRange<int>(0, 200));
 
-            ButcherKey = B(Keys, "ButcherKey", new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.B), "Butchers the carcass you look at, exactly like E. Bind it to a pad combo in Controller Chords as mod:bradatro.valheim.thedeadremain|8 - Keys|ButcherKey. With devcommands and debugmode on, Valheim's own B also toggles no-cost building; J and N are free even then.");
-            PickUpKey = B(Keys, "PickUpKey", new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.P), "Grabs the carcass you look at to drag it; press again to let go (DragMode Hold: drag while held). Bind it in Controller Chords as mod:bradatro.valheim.thedeadremain|8 - Keys|PickUpKey.");
+            ButcherKey = Bind(Keys, "ButcherKey", new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.B), "Butchers the carcass you look at, exactly like E. Bind it to a pad combo in Controller Chords as mod:bradatro.valheim.thedeadremain|8 - Keys|ButcherKey. With devcommands and debugmode on, Valheim's own B also toggles no-cost building; J and N are free even then.");
+            PickUpKey = Bind(Keys, "PickUpKey", new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.P), "Grabs the carcass you look at to drag it; press again to let go (DragMode Hold: drag while held). Bind it in Controller Chords as mod:bradatro.valheim.thedeadremain|8 - Keys|PickUpKey.");
 
-            VerboseLogging = B(Debug, "VerboseLogging", false, "Extra log lines while testing.");
-            LogEvents = B(Debug, "LogEvents", false, "One '[tdr]' info line per carcass create, stage change, gone, cap, butcher, feed, contest, grab, drop and denied drag in LogOutput.log (for scripted tests).");
+            VerboseLogging = Bind(Debug, "VerboseLogging", false, "Extra log lines while testing.");
+            LogEvents = Bind(Debug, "LogEvents", false, "One '[tdr]' info line per carcass create, stage change, gone, cap, butcher, feed, contest, grab, drop and denied drag in LogOutput.log (for scripted tests).");
 
             // This must run after every entry is bound, because it reads five of them. The
             // handlers are added only after it, so startup parses once rather than once per
@@ -332,7 +332,7 @@ namespace TheDeadRemain
         /// <summary>
         /// A null range leaves the value without limits in the configuration manager.
         /// </summary>
-        private static ConfigEntry<T> B<T>(string section, string key, T value, string description,
+        private static ConfigEntry<T> Bind<T>(string section, string key, T value, string description,
             AcceptableValueBase range = null)
         {
             // The configuration manager lists a higher Order first, so entries
